@@ -23,7 +23,7 @@ internal static class AnalysisPayloads
         evidence = f.Evidence.ToString(),
         // The project map's vocabulary, so the action is legible without opening the file. Absent for
         // symbols the map cannot locate, which is the same rule as get_project_flow's `role`.
-        role = f.Role == SymbolRole.Unknown ? null : f.Role.ToString(),
+        role = f.Role == SymbolRole.Plain ? null : f.Role.ToString(),
     };
 
     /// <remarks>
@@ -141,7 +141,7 @@ internal static class AnalysisPayloads
         fanOut = p.FanOut,
         kind = p.Kind.ToString(),
         // The project map's vocabulary, so one lens leads into another (#370).
-        role = p.Role == SymbolRole.Unknown ? null : p.Role.ToString(),
+        role = p.Role == SymbolRole.Plain ? null : p.Role.ToString(),
     };
 
     /// <summary>
@@ -154,6 +154,6 @@ internal static class AnalysisPayloads
         fanIn = p.FanIn,
         fanOut = p.FanOut,
         kind = p.Kind.ToString(),
-        role = p.Role == SymbolRole.Unknown ? null : p.Role.ToString(),
+        role = p.Role == SymbolRole.Plain ? null : p.Role.ToString(),
     };
 }

@@ -38,10 +38,10 @@ internal static class DigestPayloads
             isolated = callables.Count(n => !connected.Contains(n.Id)),
             totalNodes = g.Truncated ? g.TotalNodes : (int?)null,
             truncated = g.Truncated ? (bool?)true : null,
-            roles = callables.Where(n => n.Role != SymbolRole.Unknown).GroupBy(n => n.Role)
+            roles = callables.Where(n => n.Role != SymbolRole.Plain).GroupBy(n => n.Role)
                 .OrderByDescending(r => r.Count()).ThenBy(r => r.Key.ToString(), StringComparer.Ordinal)
                 .ToDictionary(r => r.Key.ToString(), r => r.Count()),
-            roleBearers = callables.Count(n => n.Role == SymbolRole.Unknown),
+            roleBearers = callables.Count(n => n.Role == SymbolRole.Plain),
             externalComponents = g.Nodes.Where(n => BoundaryCatalog.IsBoundaryId(n.Kind)).Select(n => new
             {
                 kind = n.Kind,
@@ -69,5 +69,5 @@ internal static class DigestPayloads
     /// <summary>
     /// Unknown is reported as null so the payload only names roles the map could assign.
     /// </summary>
-    private static string? RoleOrNull(SymbolRole role) => role == SymbolRole.Unknown ? null : role.ToString();
+    private static string? RoleOrNull(SymbolRole role) => role == SymbolRole.Plain ? null : role.ToString();
 }

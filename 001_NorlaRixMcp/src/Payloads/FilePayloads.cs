@@ -69,11 +69,11 @@ internal static class FilePayloads
         via = l.Via,
         role = RoleName(l.Role),
         // The #354 vocabulary, so a dependency reads as the kind of concern its role stands for.
-        kind = l.Role == SymbolRole.Unknown ? null : NodeStyleCatalog.KindOf(l.Role),
+        kind = l.Role == SymbolRole.Plain ? null : NodeStyleCatalog.KindOf(l.Role),
     };
 
     /// <summary>
     /// Same Unknown-to-null rule as the other payload classes.
     /// </summary>
-    private static string? RoleName(SymbolRole role) => role == SymbolRole.Unknown ? null : role.ToString();
+    private static string? RoleName(SymbolRole role) => role == SymbolRole.Plain ? null : role.ToString();
 }

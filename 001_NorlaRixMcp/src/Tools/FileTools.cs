@@ -133,7 +133,7 @@ public sealed class FileTools(RepoSessionCache repos, IFileGraphService files, I
             dependents = rels.Dependents.Select(FilePayloads.LinkDto),
             // What this file IS in the architecture (Controller, Repository, Entity…) and why
             // — from the attribute/naming-convention evidence, never an inference from edges.
-            role = map.FactForFile(resolved) is { Role: not Core.Models.SymbolRole.CodeUnit } f
+            role = map.FactForFile(resolved) is { Role: not Core.Models.SymbolRole.Plain } f
                 ? new { role = f.Role.ToString(), reason = f.Reason, evidence = f.Evidence.ToString() }
                 : null,
             // Null when the file isn't in git (untracked, or the repo has no history) — so the

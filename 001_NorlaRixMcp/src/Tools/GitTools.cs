@@ -80,8 +80,8 @@ public sealed class GitTools(RepoSessionCache repos, IGitService git)
             var window = ToolArgs.Limit(args, 500, "window");
             var scanned = _git.GetCommitFileSets(path, maxCommits: window);
             // minCommits: 2 keeps a single shared commit from being ranked as a coupling.
-            var report = ChangeCoupling.Rank(scanned, relative, minCommits: 2,
-                truncatedWindow: scanned.Count >= window);
+            var report = ChangeCoupling.Rank(scanned, relative, minShared: 2,
+                windowFull: scanned.Count >= window);
             coupling = new
             {
                 couples = report.Pairs.Select(p => new

@@ -301,7 +301,7 @@ public sealed class GraphTools
         // Clusters with no role and empty clusters are skipped. A requested role absent from this
         // map is neither expanded nor reported as collapsed.
         var sizes = flow.View(focus).Nodes
-            .Where(n => n.Role != SymbolRole.None && n.Count > 0)
+            .Where(n => n.Role != SymbolRole.Plain && n.Count > 0)
             .GroupBy(n => n.Role).ToDictionary(g => g.Key, g => g.Max(n => n.Count));
         // Only two thirds of the budget goes to expanded members, leaving the rest for the
         // clusters, edges and envelope. For example, if Max were 90,000, the expansion allowance
@@ -338,7 +338,7 @@ public sealed class GraphTools
         // Sizes are computed exactly as in FitExpansion, so the file counts shown match the costs
         // that kept each role collapsed.
         var sizes = flow.View(focus).Nodes
-            .Where(n => n.Role != SymbolRole.None && n.Count > 0)
+            .Where(n => n.Role != SymbolRole.Plain && n.Count > 0)
             .GroupBy(n => n.Role).ToDictionary(g => g.Key, g => g.Max(n => n.Count));
         return new
         {
@@ -378,7 +378,7 @@ public sealed class GraphTools
 
         // None parses as a valid enum value but is not a role a file can be asked for, so it is
         // refused along with unknown names.
-        if (!Enum.TryParse<SymbolRole>(name, ignoreCase: true, out var role) || role == SymbolRole.None)
+        if (!Enum.TryParse<SymbolRole>(name, ignoreCase: true, out var role) || role == SymbolRole.Plain)
         {
             return ToolError.BadRequest($"'{name}' is not a role.",
                 new { roles = roles.Provenance().Select(p => p.Role.ToString()) });

@@ -15,8 +15,8 @@ public sealed class LinuxSystemInfoProvider : ISystemInfoProvider
         return new SystemInfo(
             OsName: osName ?? "Linux",
             OsVersion: osVersion ?? System.Environment.OSVersion.Version.ToString(),
-            ProcessArchitecture: RuntimeInformation.OSArchitecture.ToString(),
-            DotnetVersion: RuntimeInformation.FrameworkDescription.Trim());
+            Architecture: RuntimeInformation.OSArchitecture.ToString(),
+            RuntimeVersion: RuntimeInformation.FrameworkDescription.Trim());
     }
 
     // Reads PRETTY_NAME / NAME / VERSION from /etc/os-release.

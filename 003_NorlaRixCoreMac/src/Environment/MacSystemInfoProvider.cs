@@ -21,7 +21,7 @@ public sealed class MacSystemInfoProvider : ISystemInfoProvider
             OsName: name,
             OsVersion: version,
             Architecture: RuntimeInformation.OSArchitecture.ToString(),
-            DotNetVersion: RuntimeInformation.FrameworkDescription.Trim());
+            RuntimeVersion: RuntimeInformation.FrameworkDescription.Trim());
     }
 
     private static string? RunSwVers(string arg)

@@ -3,6 +3,7 @@ using NorlaRix.Core.Common;
 using NorlaRix.Core.Models;
 using Microsoft.Win32;
 using System.Runtime.Versioning;
+using IOPath = System.IO.Path;
 
 namespace NorlaRix.Core.Windows.Shells;
 
@@ -19,8 +20,8 @@ public sealed class WindowsShellCatalog : IShellCatalog
     /// SpecialFolder.ProgramFiles would point at the x86 folder.
     /// </summary>
     private static string ProgramFiles =>
-        Environment.GetEnvironmentVariable("ProgramW6432")
-        ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        System.Environment.GetEnvironmentVariable("ProgramW6432")
+        ?? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
 
     /// <summary>
     /// The order of additions is the preference order that Resolve relies on, so new shells must be
@@ -45,13 +46,13 @@ public sealed class WindowsShellCatalog : IShellCatalog
         }
 
         var winPowerShell = IOPath.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
         if (File.Exists(winPowerShell))
         {
             shells.Add(new InstalledShell("powershell", "Windows PowerShell", winPowerShell, ["-NoLogo"], "fa-solid fa-terminal"));
         }
 
-        var comSpec = Environment.GetEnvironmentVariable("ComSpec");
+        var comSpec = System.Environment.GetEnvironmentVariable("ComSpec");
         if (!string.IsNullOrWhiteSpace(comSpec) && File.Exists(comSpec))
         {
             shells.Add(new InstalledShell("cmd", "Command Prompt", comSpec, [], "fa-solid fa-square-terminal"));
@@ -92,9 +93,9 @@ public sealed class WindowsShellCatalog : IShellCatalog
         var candidates = new List<string>
         {
             IOPath.Combine(ProgramFiles, "Git", "bin", "bash.exe"),
-            IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Git", "bin", "bash.exe"),
+            IOPath.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), "Git", "bin", "bash.exe"),
             IOPath.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 "Programs", "Git", "bin", "bash.exe"),
         };
 

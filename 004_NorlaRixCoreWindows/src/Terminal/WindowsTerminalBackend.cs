@@ -215,7 +215,7 @@ internal sealed class ConPtySession : ITerminalSession
     //   DALLAZO_PTY_DEBUG=1 dotnet run --project src/NorlaRix.App
     //   DALLAZO_PTY_DEBUG=1 ./NorlaRixGui
     private static readonly bool DebugEnabled =
-        Environment.GetEnvironmentVariable("DALLAZO_PTY_DEBUG") == "1";
+        System.Environment.GetEnvironmentVariable("DALLAZO_PTY_DEBUG") == "1";
 
     private const int ReadBufferSize = 16 * 1024;
     private readonly object _writeLock = new();
@@ -387,7 +387,7 @@ internal sealed class ConPtySession : ITerminalSession
         // The sorted, case-insensitive map means an overlay key such as "path" replaces the
         // inherited "Path" and does not add a duplicate.
         var merged = new SortedDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (System.Collections.DictionaryEntry entry in Environment.GetEnvironmentVariables())
+        foreach (System.Collections.DictionaryEntry entry in System.Environment.GetEnvironmentVariables())
         {
             if (entry.Key is not string name || entry.Value is not string value)
             {

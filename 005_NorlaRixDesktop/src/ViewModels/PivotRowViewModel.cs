@@ -99,7 +99,7 @@ internal static class PivotVisuals
     {
         // None returns null rather than an empty tuple so callers can test HasValue to hide the
         // badge.
-        if (role == SymbolRole.None)
+        if (role == SymbolRole.Plain)
             return null;
 
         var style = NodePalette.Style(role);

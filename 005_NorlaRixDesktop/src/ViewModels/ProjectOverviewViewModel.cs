@@ -61,7 +61,7 @@ public sealed class ProjectOverviewViewModel
         HasApiServer = s.HasFlag(NorlaRix.Core.Models.ProjectSurface.ApiServer);
         HasApiClient = s.HasFlag(NorlaRix.Core.Models.ProjectSurface.ApiClient);
         HasDatabase = s.HasFlag(NorlaRix.Core.Models.ProjectSurface.Database);
-        HasCli = s.HasFlag(NorlaRix.Core.Models.ProjectSurface.CliTool);
+        HasCli = s.HasFlag(NorlaRix.Core.Models.ProjectSurface.Cli);
         BuildCms(cms);
 
         // The Callables tile reads 0 when the overview has no call stats, so there are always four

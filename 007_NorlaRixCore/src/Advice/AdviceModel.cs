@@ -1,12 +1,6 @@
 namespace NorlaRix.Core.Advice;
 
 /// <summary>
-/// How advice is grouped for presentation. This fixed set is a
-/// presentation constant, not a lexical table.
-/// </summary>
-public enum AdviceCategory { BigImprovement, MaybeImprovement, SmallImprovement, Removal, Coupling, Architecture }
-
-/// <summary>
 /// One check that can raise advice: its id, its group, its display priority and the text shown for it.
 /// </summary>
 /// <param name="Id">The check's stable name, as surfaced by <c>-judge-code</c>.</param>

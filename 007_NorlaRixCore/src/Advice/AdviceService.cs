@@ -487,7 +487,7 @@ public sealed class AdviceService : IAdviceService
         // threshold is applied below.
         var report = ChangeCoupling.Rank(
             f.Commits, codePaths,
-            minShared: CouplingShared, maxFilesPerCommit: MaxFilesPerCommit);
+            minShared: CouplingShared, sweepThreshold: MaxFilesPerCommit);
 
         // The graph's linked pairs, by git-relative spellings on both sides so a root
         // prefix on the project cannot make a real link invisible.

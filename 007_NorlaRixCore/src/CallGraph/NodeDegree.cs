@@ -9,5 +9,5 @@ public sealed record NodeDegree(int FanIn, int FanOut, HubRole Role)
     /// <summary>
     /// Heavy is decided by Role alone, never by the raw counts.
     /// </summary>
-    public bool IsHeavy => Role != HubRole.None;
+    public bool IsHeavy => Role != HubRole.Ordinary;
 }

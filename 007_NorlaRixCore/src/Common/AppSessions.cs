@@ -1,12 +1,6 @@
 namespace NorlaRix.Core.Common;
 
 /// <summary>
-/// One running app: its process and how to reach it. Isolation is by address+token, exactly
-/// like relaunch--each relaunched app is its own isolated instance on its own port.
-/// </summary>
-public sealed record AppSession(int Pid, int Port, string Token, DateTime StartedUtc);
-
-/// <summary>
 /// Per-process session descriptors under %LocalAppData%\NorlaRix\sessions\. The GUI writes
 /// one on startup, deletes it on exit, and the --git CLI path enumerates them to hand a
 /// review request over when one is already running (doc/launching.md).

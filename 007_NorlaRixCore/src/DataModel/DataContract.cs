@@ -9,7 +9,7 @@ public sealed record DataEntity
     public required string Name { get; init; }
     public required string FilePath { get; init; }
     public int Line { get; init; }
-    public EntityOrigin Origin { get; init; } = EntityOrigin.Code;
+    public EntityOrigin Origin { get; init; } = EntityOrigin.Annotation;
     public IReadOnlyList<DataProperty> Properties { get; init; } = Array.Empty<DataProperty>();
     public string? IdentifierName { get; init; }
 }

@@ -60,7 +60,7 @@ public sealed record DeadCodeFinding
     /// unexported function is dormant because nothing can reach it; a CLI command registered by
     /// convention is not, so the consumer needs to know which it is when interpreting the finding.
     /// </summary>
-    public FileRole Role { get; init; }
+    public SymbolRole Role { get; init; }
 }
 
 /// <summary>

@@ -12,17 +12,6 @@ public sealed record FeedbackReport(FeedbackKind Kind, string Message, string Ap
     };
 }
 
-/// <summary>Why a feedback send failed.</summary>
-public enum FeedbackFailure
-{
-    /// <summary>
-    /// Default reason, which successful results carry.
-    /// </summary>
-    None,
-    NoLicence,
-    ServiceRejected,
-}
-
 /// <summary>The outcome of sending a report: success, or the reason it didn't get through.</summary>
 public sealed record FeedbackResult(bool Ok, FeedbackFailure Failure = FeedbackFailure.None)
 {

@@ -13,10 +13,10 @@ public sealed record BranchMount(string SourcePath, string? Branch, string? Tip,
     /// True when the asked-for branch couldn't be shown and the files are something else. The one
     /// that must be impossible to miss: this is wrong code, not unindexed code.
     /// </summary>
-    public bool FellBack => Outcome is BranchMountOutcome.AlreadyMounted
-                                    or BranchMountOutcome.AlreadyMountedAtAncestor
-                                    or BranchMountOutcome.NoIndex
-                                    or BranchMountOutcome.Failed;
+    public bool FellBack => Outcome is BranchMountOutcome.GitUnavailable
+                                    or BranchMountOutcome.NotARepository
+                                    or BranchMountOutcome.BranchGone
+                                    or BranchMountOutcome.MountFailed;
 
     /// <summary>True when there's no isolated tree and the source root is the answer. Not a failure.</summary>
     public bool IsWorkingTree => !IsMounted;

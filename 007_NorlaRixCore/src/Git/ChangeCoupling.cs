@@ -1,4 +1,3 @@
-using NorlaRix.Core.Mining;
 
 namespace NorlaRix.Core.Git;
 

@@ -23,7 +23,7 @@ public sealed record GitCloneResult
     public string? Subject { get; init; }
 
     /// <summary>True for the two causes a token can fix — the cue for a "re-enter your token" prompt.</summary>
-    public bool NeedsAuth => Reason is GitCloneFailure.Unauthenticated or GitCloneFailure.Forbidden;
+    public bool NeedsAuth => Reason is GitCloneFailure.NoStoredCredential or GitCloneFailure.AuthFailed;
 
     /// <summary>
     /// Detail and Subject stay null on success; only Fail fills them.

@@ -316,7 +316,7 @@ public sealed class GitDiffService : IGitDiffService
             // A changed file absent from both graphs has no role either way — count it rather
             // than dropping it from the picture.
             var node = nodesTo.GetValueOrDefault(rel) ?? nodesFrom.GetValueOrDefault(rel);
-            if (node is null || node.Role == SymbolRole.Unknown) { uncategorised++; continue; }
+            if (node is null || node.Role == SymbolRole.Plain) { uncategorised++; continue; }
             roles[node.Role] = roles.GetValueOrDefault(node.Role) + 1;
         }
 

@@ -252,7 +252,7 @@ public sealed class CodeIndexService : ICodeIndexService
                 var relChild = rel.Length == 0 ? name : rel + "/" + name;
                 // Ignore rules match on the forward-slash relative path, whatever the platform's
                 // separator, and each child scope is layered on its parent's rules.
-                if (ignore.IsIgnored(relChild, isDirectory: true)) continue;
+                if (ignore.IsIgnored(relChild, isDir: true)) continue;
                 stack.Push((sub, relChild, ignore.ForDirectory(sub, relChild)));
             }
 
@@ -267,7 +267,7 @@ public sealed class CodeIndexService : ICodeIndexService
                 if (! _byExtension.ContainsKey(Path.GetExtension(f))) continue;
                 if (IsGeneratedArtifact(fileName)) continue;
                 var relFile = rel.Length == 0 ? fileName : rel + "/" + fileName;
-                if (ignore.IsIgnored(relFile, isDirectory: false)) continue;
+                if (ignore.IsIgnored(relFile, isDir: false)) continue;
                 yield return f;
             }
         }

@@ -1,4 +1,3 @@
-using NorlaRix.Core.Indexing.TreeSitter;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Indexing;

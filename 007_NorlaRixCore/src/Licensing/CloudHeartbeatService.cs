@@ -206,7 +206,7 @@ internal sealed class CloudHeartbeatService : IHeartbeatService, IDisposable
 
         var result = await _api.HeartbeatAsync(token, fingerprint, cancellationToken).ConfigureAwait(false);
 
-        if (result.Outcome == HeartbeatOutcome.Confirmed)
+        if (result.Outcome == HeartbeatOutcome.Success)
         {
             // Validation is stamped before health is restored, so the next interval is measured
             // from this success.
@@ -245,7 +245,7 @@ internal sealed class CloudHeartbeatService : IHeartbeatService, IDisposable
         if (string.IsNullOrEmpty(token)) { RegisterMiss(); return; }
 
         result = await _api.HeartbeatAsync(token, fingerprint, cancellationToken).ConfigureAwait(false);
-        if (result.Outcome == HeartbeatOutcome.Confirmed)
+        if (result.Outcome == HeartbeatOutcome.Success)
         {
             await MarkValidatedAsync(cancellationToken).ConfigureAwait(false);
             RegisterSuccess();

@@ -51,7 +51,7 @@ internal sealed record TokenExchangeResponse(
             RefreshToken: RefreshToken,
             AccessTokenExpiresAt: AccessTokenExpiresAt,
             RefreshTokenExpiresAt: RefreshTokenExpiresAt,
-            MachineFingerprintHash: fingerprintHash,
+            FingerprintHash: fingerprintHash,
             AccountId: AccountId,
             AccountEmail: AccountEmail,
             Tier: Tier,

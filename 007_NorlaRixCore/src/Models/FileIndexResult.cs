@@ -1,4 +1,3 @@
-using NorlaRix.Core.Graph;
 
 namespace NorlaRix.Core.Models;
 

@@ -1,4 +1,3 @@
-using NorlaRix.Core.Parsing;
 
 namespace NorlaRix.Core.Models;
 

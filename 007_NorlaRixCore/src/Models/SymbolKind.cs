@@ -58,4 +58,8 @@ public enum SymbolKind
     /// and every symbol that binds to it gets an edge.
     /// </summary>
     File,
+    /// <summary>An annotation type declaration (Java's <c>@interface</c>).</summary>
+    Annotation,
+    /// <summary>An extension of another type (Swift, Kotlin and Dart <c>extension</c>).</summary>
+    Extension,
 }

@@ -37,14 +37,14 @@ public sealed record DefinitionResult(IReadOnlyList<DefinitionTarget> Targets, D
             "Not in this project",
             word,
             "It comes from a package or the framework. This index holds one repository's own files, so there is no declaration here to open.",
-            Because: "This repository uses the name but never declares it.",
+            Evidence: "This repository uses the name but never declares it.",
             true),
 
         DefinitionEvidence.None when Targets.Count == 0 => new DefinitionNotice(
             "No definition found",
             word,
             "Nothing in this repository declares this name, and nothing here refers to it either.",
-            Because: "It may be a local variable, a keyword, or a typo.",
+            Evidence: "It may be a local variable, a keyword, or a typo.",
             false),
 
         _ => null,

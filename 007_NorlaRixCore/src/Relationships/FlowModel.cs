@@ -6,87 +6,6 @@ using NorlaRix.Core.Stacks;
 namespace NorlaRix.Core.Relationships;
 
 /// <summary>
-/// How much Flow trusts a node's <see cref="FlowNode.Role"/>.
-///
-/// Known is rendered as plain fact; the others as a hedge visible in the
-/// node's label. The point of keeping this distinct rather than just
-/// emitting a role: the model that consumes the flow has no way of knowing
-/// which calls were resolved compiler-exactly and which were spelling-guessed,
-/// and treats both with equal weight. A bizarre downstream inference then
-/// reads as a mysterious model failure, when it is actually an input the
-/// model had no reason to distrust.
-/// </summary>
-public enum RoleEvidence
-{
-    /// <summary>
-    /// Definite, and traceable to a rule rather than to a hunch: a class's
-    /// own target kind declared by its name, an attribute's attached edge,
-    /// an attributed class or method child. Strong enough that a patternless
-    /// shell around such a target cannot veto it.
-    /// </summary>
-    Known,
-    /// <summary>
-    /// Observed fact, no pattern involved. Only a strong Known may correct
-    /// this. A spelling guess cannot be upgraded by structure; an attributed
-    /// container vetoes the pattern.
-    /// </summary>
-    Structural,
-    /// <summary>
-    /// A structure pattern matched it. Shared-role detail -
-    /// Abstraction, Restriction, Transfer, Exit and Entry.
-    /// Never silently remapped to Producer, Consumer, Middleware or Process;
-    /// a pattern hit on a node already carrying one of those roles is a
-    /// deliberate no-op.
-    /// Any class-local correction carries back onto instances of the class.
-    /// It also says "lower confidence" rather than leaving a
-    /// known roleless call looking as certain as a resolved one.
-    /// </summary>
-    LaterRuleMatch,
-    /// <summary>
-    /// A name or call-spelling guess. Never sufficient on its own; only an
-    /// optional refinement alongside real structural evidence.
-    /// </summary>
-    Heuristic,
-    /// <summary>
-    /// Unclassified or conflicting evidence - rendered with an explicit
-    /// "?" rather than faked determinism.
-    /// </summary>
-    Unknown,
-}
-
-/// <summary>
-/// How a node declared itself, kept separate from <see cref="FlowNode.Role"/>.
-///
-/// Role is the verdict a consumer acts on; this is the attribute that verdict
-/// was built from, and it says nothing about where the role came from.
-/// Folding both into one value states the interpretation as if it were the
-/// source's own word.
-/// </summary>
-public enum NodeStructure
-{
-    /// <summary>A plain, unattributed member or class - nothing declared it.</summary>
-    Plain,
-    /// <summary>A method or class attributed [ApiEndpoint].</summary>
-    Endpoint,
-    /// <summary>A method attributed [EndpointDependency] - an edge, not a producer.</summary>
-    EndpointDependency,
-    /// <summary>A class attributed with one of the quality-target kinds.</summary>
-    QualityTarget,
-    /// <summary>
-    /// A class whose CONTENTS are attributed rather than the class itself -
-    /// one of [EndpointContainer] / [ExternalDependency] / [ManagementContainer].
-    /// </summary>
-    Container,
-    /// <summary>A class attributed [Manages] - part of the management chain.</summary>
-    ManagementSubject,
-    /// <summary>
-    /// A structure pattern retracted this node's attribute - Restriction,
-    /// or a former boundary that still names a real countable target.
-    /// </summary>
-    LaterRuleMatch,
-}
-
-/// <summary>
 /// One node in a flow graph. Id is a stable, human-citable token an agent
 /// can give back to drill in - not a claim that it names a file path.
 /// </summary>
@@ -153,7 +72,7 @@ public sealed record FlowNode
     /// a consumer can tell a source's attribute from Flow's interpretation
     /// of it, instead of both being folded into a single label.
     /// </summary>
-    public NodeStructure Structure { get; init; } = NodeStructure.Plain;
+    public NodeStructure? Structure { get; init; }
     public string Detail { get; init; } = string.Empty;
 }
 

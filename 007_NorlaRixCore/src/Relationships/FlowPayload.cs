@@ -1,3 +1,4 @@
+using NorlaRix.Core.Models;
 using System;
 using System.Linq;
 
@@ -48,7 +49,7 @@ public static class FlowPayload
             // kind is the derived semantic kind; style_kind is an authored depiction fallback
             // for whatever the derived kinds don't depict, and role is the optional declared
             // landmark role, omitted when none is declared.
-            style_kind = FlowView.StyleKindOf(n), role = n.Role == DeclaredRole.None ? null : n.Role.ToString(),
+            style_kind = FlowView.StyleKindOf(n), role = n.Role == SymbolRole.Plain ? null : n.Role.ToString(),
             count = n.Count == 0 ? (int?)null : n.Count,
             // Position and provenance for the flow canvases: `layer` and `lane` place the node,
             // file/line let a node answer "go to source" without a second request. 0 means "the

@@ -1,4 +1,3 @@
-using NorlaRix.Core.Frameworks;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Relationships;
@@ -219,8 +218,8 @@ public sealed record FlowView
             SourceId = e.SourceId,
             TargetId = e.TargetId,
             Kind = NorlaRix.Core.Relationships.Boundaries.BoundaryCatalog.IsBoundaryId(StripLane(e.TargetId))
-                ? RelationKind.BoundaryUse
-                : RelationKind.References,
+                ? RelationKind.Touches
+                : RelationKind.UsesType,
             Label = e.Label,
         }).ToList();
 

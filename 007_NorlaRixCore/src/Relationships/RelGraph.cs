@@ -5,30 +5,6 @@ using NorlaRix.Core.Models;
 namespace NorlaRix.Core.Relationships;
 
 /// <summary>
-/// Why we believe a node's architectural <see cref="RelNode.Role"/>.
-/// </summary>
-/// <remarks>
-/// A first-class provenance tag so the graph (and the UI) can show which
-/// nodes are a confident deterministic role versus a <see cref="Heuristic"/>
-/// name match versus <see cref="UserAssigned"/>. <see cref="Structural"/> is
-/// the default for nodes.
-/// </remarks>
-public enum RoleEvidence
-{
-    /// <summary>Role comes from the node's own kind, e.g. the structural roles
-    /// assigned by class / interface / record / enum declarations. The confident
-    /// default.</summary>
-    Structural,
-
-    /// <summary>Role comes from naming conventions only, e.g. a type whose name
-    /// ends in <c>Service</c> with no direct fact backing the role.</summary>
-    Heuristic,
-
-    /// <summary>Set by an explicit user role override.</summary>
-    UserAssigned,
-}
-
-/// <summary>
 /// A node in the relationship graph. Carries the architectural
 /// <see cref="Role"/> plus, when known, evidence.
 /// </summary>

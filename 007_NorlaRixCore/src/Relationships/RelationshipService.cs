@@ -39,7 +39,7 @@ public sealed partial class RelationshipService : IRelationshipService
             // while a pairing uses TryAdd, so a file's own role takes precedence over being named
             // as another file's template only when the file's own node came first or later in the
             // loop.
-            if (node.Role != SymbolRole.None && !string.IsNullOrEmpty(node.File))
+            if (node.Role != SymbolRole.Plain && !string.IsNullOrEmpty(node.File))
                 facts[RoleMap.Norm(node.File!)] = new(node.Role, node.RoleEvidence, node.RoleReason);
             // The pass records the pairing the view itself never names: this file's template IS another's,
             // whatever it calls itself here.
@@ -81,7 +81,7 @@ public sealed partial class RelationshipService : IRelationshipService
 
         // Front-facing nodes get the user in front of them: at the entry surfaces they lead into, else at the
         // node itself.
-        var controllers = nodes.Where(n => n.Role is SymbolRole.Controller or SymbolRole.Component or SymbolRole.View or SymbolRole.Template).ToList();
+        var controllers = nodes.Where(n => n.Role is SymbolRole.Controller or SymbolRole.Component or SymbolRole.Template).ToList();
         if (controllers.Count > 0)
         {
             nodes.Add(new RelNode { Id = FlowUserId, Name = "User", Kind = "flow:user", Layer = 0, Detail = "outside the system" });
@@ -406,6 +406,9 @@ public sealed partial class RelationshipService : IRelationshipService
         }
         return new(types, methods, PrimaryTypeOf(path, owned, index));
     }
+
+    /// <summary>A name folded for comparison: letters and digits only, lower case ("user-service" ~ "UserService").</summary>
+    private static string Stem(string name) => new string(name.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
     /// <summary>The type a file is ABOUT: the one named after it, else the one holding most members.</summary>
     private static string PrimaryTypeOf(string path, List<CodeSymbol> owned, SymbolIndex index)

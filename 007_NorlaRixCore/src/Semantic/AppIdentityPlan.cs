@@ -8,7 +8,7 @@ namespace NorlaRix.Core.Semantic;
 /// <item><description>A curated answer is never overwritten (<c>Edited</c>), and never flagged
 /// either.</description></item>
 /// <item><description>A stored answer whose vocabulary kept enough of its terms is
-/// <see cref="IdentityState.Confident"/>; otherwise it is <see cref="IdentityState.Marginal"/>.</description></item>
+/// <see cref="IdentityState.Fresh"/>; otherwise it is <see cref="IdentityState.Drifted"/>.</description></item>
 /// <item><description>An app with too little signal is <c>Insufficient</c>.</description></item>
 /// </list>
 /// </summary>

@@ -42,7 +42,7 @@ public static class DomainVocabularyReader
 
         // Routes and pages are the capped lists, so this test asks whether any non-empty route or
         // page survived cleaning, not whether the stack declared any.
-        v.Screens = (routes.Count == 0 && pages.Count == 0) ? Screens(roles) : Array.Empty<string>();
+        v = v with { Screens = (routes.Count == 0 && pages.Count == 0) ? Screens(roles) : Array.Empty<string>() };
 
         return v;
     }

@@ -285,7 +285,7 @@ public static class FeatureExpander
         HashSet<string> omnipresentSeeds,
         bool userConfirmed)
     {
-        var declaredEvidence = userConfirmed ? FeatureEvidence.UserConfirmed : FeatureEvidence.Declared;
+        var declaredEvidence = userConfirmed ? FeatureEvidence.UserAssigned : FeatureEvidence.Seed;
         var overlapCount = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var reachedSet in reached)
             foreach (var nodeId in reachedSet.Keys)
@@ -314,7 +314,7 @@ public static class FeatureExpander
                 // may still receive the Shared label below.
                 if (overlapCount.GetValueOrDefault(file) > threshold) continue;
                 Add(byFile, file, new FeatureFact(
-                    feature, FeatureEvidence.Inferred,
+                    feature, FeatureEvidence.Reached,
                     $"reached from {hit.Origin.Noun} ({Hops(hit.Hops)})") { Hops = hit.Hops });
             }
         }
@@ -346,7 +346,7 @@ public static class FeatureExpander
         // Looks up the normalized key, the same one Add writes under.
         if (!byFile.TryGetValue(FeatureMap.Norm(file), out var facts)) return false;
         return facts.Any(f =>
-            f.Evidence is FeatureEvidence.Declared or FeatureEvidence.UserConfirmed);
+            f.Evidence is FeatureEvidence.Seed or FeatureEvidence.UserAssigned);
     }
 
     private static void Add(Dictionary<string, List<FeatureFact>> byFile, string file, FeatureFact fact)

@@ -127,7 +127,7 @@ public sealed class FeatureMap
             .Select(g => new FeatureProvenance(
                 g.Key,
                 Total: g.Count(),
-                Declared: g.Count(x => x.Evidence is FeatureEvidence.Declared or FeatureEvidence.Derived),
+                Declared: g.Count(x => x.Evidence is FeatureEvidence.Seed or FeatureEvidence.UserAssigned),
                 Reached: g.Count(x => x.Evidence == FeatureEvidence.Reached)))
             .OrderByDescending(p => p.Total)
             .ThenBy(p => p.Feature, StringComparer.Ordinal)

@@ -37,7 +37,7 @@ public sealed record FeaturesPlan(
 
     /// <summary>
     /// Grade stored features against the project now. The key matches
-    /// exactly → <see cref="IdentityState.Valid"/>; the vocabulary changed
+    /// exactly → <see cref="IdentityState.Fresh"/>; the vocabulary changed
     /// → "Stale — moved on since", with the fraction/decay for the badge;
     /// no features → "Missing, here's how they check". Identical
     /// discipline and order to <see cref="DomainPlan.Evaluate"/>.

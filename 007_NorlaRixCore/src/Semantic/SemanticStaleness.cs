@@ -21,9 +21,9 @@ public static class SemanticStaleness
     /// <summary>Whether an answer should be computed for a stored answer in <paramref name="state"/>.</summary>
     public static bool CanCompute(IdentityState state)
     {
-        // Only a missing or stale answer is recomputed. Every other state, including Marginal and
-        // Unknown, is left alone, so a Marginal answer is reported but not replaced.
-        return state == IdentityState.None || state == IdentityState.Stale;
+        // Only a missing or stale answer is recomputed. Every other state, including Drifted and
+        // Unknown, is left alone, so a Drifted answer is reported but not replaced.
+        return state == IdentityState.Absent || state == IdentityState.Stale;
     }
 
     /// <summary>Grades <paramref name="stored"/> against the folded <paramref name="vocabulary"/>.</summary>
@@ -37,7 +37,7 @@ public static class SemanticStaleness
         // No stored answer: nothing to judge, so the data alone decides whether there is
         // anything to name.
         if (stored == null || !stored.HasAnswer)
-            return new SemanticVerdict(vocabulary.HasEnoughSignal ? IdentityState.None : IdentityState.Insufficient, Retention: 1.0);
+            return new SemanticVerdict(vocabulary.HasEnoughSignal ? IdentityState.Absent : IdentityState.Insufficient, Retention: 1.0);
 
         // An empty fingerprint on either side gives Unknown rather than Stale, so the answer is
         // neither recomputed nor scored.
@@ -58,11 +58,11 @@ public static class SemanticStaleness
         if (!string.Equals(SemanticFingerprint.Coarse(vocabulary), storedCoarse, System.StringComparison.Ordinal))
             return new SemanticVerdict(IdentityState.Stale, Retention: 1.0);
 
-        // Retention equal to the floor counts as Confident. If 2 of 4 stored terms survive, the
-        // score is 0.5, while 1 of 4 gives 0.25 and Marginal.
+        // Retention equal to the floor counts as Fresh. If 2 of 4 stored terms survive, the
+        // score is 0.5, while 1 of 4 gives 0.25 and Drifted.
         var retention = Retention(stored.Vocabulary, vocabulary);
         return new SemanticVerdict(
-            retention < RetentionFloor ? IdentityState.Marginal : IdentityState.Confident,
+            retention < RetentionFloor ? IdentityState.Drifted : IdentityState.Fresh,
             retention);
     }
 

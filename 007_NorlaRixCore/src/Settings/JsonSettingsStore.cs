@@ -61,7 +61,7 @@ public sealed record AppSettings
     /// language only when no file exists yet.
     /// </summary>
     public AppLanguage Language { get; init; }
-    public AppTheme Theme { get; init; } = AppTheme.System;
+    public AppTheme Theme { get; init; } = AppTheme.Dark;
     public bool IsSidebarCollapsed { get; init; }
     public string? LastRepositoryPath { get; init; }
     public bool AutoReindex { get; init; } = true;

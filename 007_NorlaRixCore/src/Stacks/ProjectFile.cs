@@ -83,6 +83,15 @@ internal static partial class GeneratedFiles
         catch { return false; }
     }
 
+    /// A standalone machine marker decides alone; a bare generation claim
+    /// counts only beside an edit warning.
+    public static bool IsGenerated(string head)
+    {
+        if (head.Length == 0) return false;
+        bool Has(string[] phrases) => phrases.Any(p => head.Contains(p, StringComparison.OrdinalIgnoreCase));
+        return Has(StandaloneMarkers) || (Has(GenerationClaims) && Has(EditProhibitions));
+    }
+
     public static string? ReadHead(string path)
     {
         try

@@ -137,7 +137,7 @@ public sealed class StackDetector : IStackDetector
         try
         {
             // Unknown owner (plain directory analysis): no language filter.
-            facts = _index.CollectAstFacts(directory, languageId: null, CancellationToken.None);
+            facts = _index.CollectAstFacts(directory, null, CancellationToken.None);
         }
         catch { }
 

@@ -9,7 +9,7 @@ public static class StdlibCatalog
     static StdlibCatalog()
     {
         // Only these four stacks feed the set; a stack not listed here adds no names to it.
-        var hints = new IReadOnlyCollection<string>[]
+        var hints = new IEnumerable<IReadOnlyCollection<string>>[]
         {
             NorlaRix.Core.Stacks.CSharp.CSharpStackDetector.ModuleStdlib,
             NorlaRix.Core.Stacks.Java.JavaStackDetector.ModuleStdlib,
@@ -19,6 +19,7 @@ public static class StdlibCatalog
         // Ordinal comparison keeps names case-sensitive; a name shared by several stacks is stored
         // once.
         Methods = hints
+            .SelectMany(module => module)
             .SelectMany(names => names)
             .ToHashSet(StringComparer.Ordinal);
     }

@@ -60,7 +60,7 @@ internal sealed class SurfaceAccumulator
     }
 
     private static int Ranks(TechnologyFact t)
-        => (t.Role == TechnologyRole.Server ? 2 : 0) + (t.Host != null ? 1 : 0);
+        => (t.Role == TechnologyRole.Engine ? 2 : 0) + (t.Host != null ? 1 : 0);
 
     /// <summary>
     /// Surface is ordered by its name string, not its numeric value, so output order stays stable

@@ -1,5 +1,4 @@
 using System.IO;
-using NorlaRix.Core.Search;
 
 namespace NorlaRix.Core.Watching;
 

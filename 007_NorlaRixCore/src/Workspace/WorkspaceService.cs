@@ -749,8 +749,8 @@ public sealed class WorkspaceService : IWorkspaceService, IDisposable
         // A pair needs at least 2 shared commits, and commits touching more than 30 files are
         // ignored. When the window came back full (500 commits), the history may be truncated, and
         // the report is told so.
-        return ChangeCoupling.For(sets, rel, minimumSupport: 2, maxFilesPerCommit: 30,
-                                  windowIsFull: sets.Count >= CouplingWindow);
+        return ChangeCoupling.For(sets, rel, minShared: 2, sweepThreshold: 30,
+                                  windowFull: sets.Count >= CouplingWindow);
     }
 
     /// <summary>

@@ -244,7 +244,7 @@ internal static class FileTreeBuilder
                         roles[role] = roles.GetValueOrDefault(role) + count;
                     }
                 }
-                else if (kid.Role != SymbolRole.None)
+                else if (kid.Role != SymbolRole.Plain)
                 {
                     roles[kid.Role] = roles.GetValueOrDefault(kid.Role) + 1;
                 }

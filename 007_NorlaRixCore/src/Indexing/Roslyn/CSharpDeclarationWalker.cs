@@ -1,9 +1,11 @@
 using NorlaRix.Core.Indexing.Roslyn.Capture;
 using NorlaRix.Core.Indexing.Roslyn.Syntax;
 using NorlaRix.Core.Models;
+using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Text;
+using SymbolKind = NorlaRix.Core.Models.SymbolKind;
 
 namespace NorlaRix.Core.Indexing.Roslyn;
 

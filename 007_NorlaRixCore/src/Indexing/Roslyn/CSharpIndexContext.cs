@@ -1,6 +1,7 @@
 using NorlaRix.Core.Models;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Text;
+using SymbolKind = NorlaRix.Core.Models.SymbolKind;
 
 namespace NorlaRix.Core.Indexing.Roslyn;
 

@@ -47,7 +47,7 @@ public static class QualifiedName
     }
 
     /// The final dot-separated segment of a name, with generic arguments stripped.
-    public static string DottedTail(string raw)
+    public static string DottedTail(this string raw)
     {
         var generic = raw.IndexOf('<');
         if (generic >= 0) raw = raw[..generic];

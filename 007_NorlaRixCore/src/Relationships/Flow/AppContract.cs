@@ -12,7 +12,18 @@ internal sealed record AppContract(
     string From,
     string To,
     IReadOnlyList<ContractCall> Calls,
-    int Total);
+    int Total)
+{
+    /// <summary>"N endpoint(s)", or "N of M endpoints" when this contract was trimmed.</summary>
+    public string Label => Total <= Calls.Count
+      ? $"{Calls.Count} endpoint{(Calls.Count == 1 ? "" : "s")}"
+      : $"{Calls.Count} of {Total:N0} endpoints";
+
+    /// <summary>Footer note when this contract had more endpoints than were pulled.</summary>
+    public string? Truncation => Total <= Calls.Count
+      ? null
+      : $"… {Total - Calls.Count:N0} more";
+}
 
 /// <summary>
 /// Derives <see cref="AppContract"/>s from the stack's route model — endpoints (the provider side)

@@ -6,12 +6,6 @@ using NorlaRix.Core.Stacks.Containers;
 
 namespace NorlaRix.Core.Relationships.Flow;
 
-/// <summary>
-/// One edge of the flow picture. <see cref="Label"/> is the FROM symbol's OWN wording for the facet
-/// — never a role, layer or kind name.
-/// </summary>
-internal sealed record FlowEdge(string SourceId, string TargetId, string Label, EdgeConfidence Confidence);
-
 /// <summary>The label a flow edge carries for its relation kind; empty for any other kind.</summary>
 internal static class FlowEdgeLabel
 {
@@ -28,47 +22,6 @@ internal static class FlowEdgeLabel
         _ => string.Empty,
     };
 }
-
-/// <summary>What a flow node <i>is</i> — code (a symbol) or a boundary (a contact point). How it is
-/// DRAWN is not stored here: the renderer derives shape and palette from the live
-/// <c>docs/diagram-styles.json</c> at render time.</summary>
-internal enum FlowNodeKind
-{
-    Code,
-    Boundary
-}
-
-/// <summary>One symbol or one boundary.</summary>
-internal sealed class FlowNode
-{
-    public required string Id { get; init; }
-    public required string Label { get; init; }
-
-    /// <summary>Code vs boundary — what the node <i>is</i>. The renderer picks WHICH boundary's step
-    /// ring from <see cref="BoundaryKind"/>.</summary>
-    public FlowNodeKind Kind { get; init; }
-
-    public SymbolRole Role { get; init; } = SymbolRole.Plain;
-
-    /// <summary>For a <see cref="FlowNodeKind.Boundary"/>: which boundary it is ("Database",
-    /// "Messaging", "Email", "Filesystem", "Cache", "External API"). Empty for code.</summary>
-    public string BoundaryKind { get; init; } = string.Empty;
-
-    /// <summary>The build file's layer when one is declared, else the convention reading.</summary>
-    public string? Layer { get; init; }
-
-    /// <summary>The source's OWN identifiers for one behaviour at this node ("action", "correction")
-    /// — the GRAMMAR a narration is written in: roles teach families, names say what the seam IS.</summary>
-    public IReadOnlyList<string> Facts { get; init; } = [];
-
-    /// <summary>Client technologies detected at a node's file (consumed externals, e.g.
-    /// Stripe.NET / NServiceBus). Empty when the file imports no consumed third-party SDK.</summary>
-    public IReadOnlyList<string> Technologies { get; init; } = [];
-}
-
-/// <summary>One link the scope holds that the chosen head drops — rendered as a stub
-/// to its OWN app (the edges a focused render would otherwise silently lose).</summary>
-internal sealed record SeveredLink(string FarApp, string KeptId);
 
 /// <summary>
 /// The SCOPE for a flow narration: the code nodes, the boundary nodes, and every edge between them.

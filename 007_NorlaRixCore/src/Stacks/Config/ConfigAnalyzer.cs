@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using NorlaRix.Core.Common;
-using NorlaRix.Core.Contracts;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Stacks.Config;

@@ -85,7 +85,8 @@ public sealed class JavaStackDetector : ILanguageStackDetector
             result.Surfaces.Frameworks.Count > 0 ? result.Surfaces.Frameworks : new[] { "Java" },
             result.Surfaces.Surfaces,
             result.Surfaces.Evidence,
-            endpoints)
+            endpoints,
+            Array.Empty<Endpoint>())
         { Middleware = result.Middleware, Entities = entities, Technologies = result.Surfaces.Technologies, DispatchedMarkers = dispatched.ToArray() };
     }
 

@@ -1,7 +1,4 @@
-using NorlaRix.Core.Checks;
-using NorlaRix.Core.Checks.BadPractices;
 using NorlaRix.Core.Models;
-using NorlaRix.Core.Ports;
 
 #pragma warning disable CS1591
 

@@ -93,7 +93,7 @@ public sealed class NodeStackDetector : ILanguageStackDetector
             ? accum.Frameworks
             : new[] { "Node.js" };
         return new StackReport(Language: language, Frameworks: frameworks, Surfaces: accum.Surfaces,
-                               Evidence: accum.Evidence, Endpoints: exposed, Consumed: result.Consumed)
+                               Evidence: accum.Evidence, Endpoints: exposed, ConsumedEndpoints: result.Consumed)
         {
             Middleware = result.Middleware,
             Entities = result.Entities,

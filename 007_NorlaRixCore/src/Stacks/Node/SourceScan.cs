@@ -14,6 +14,6 @@ internal static class SourceScan
     /// text is passed through StripCode by its extension before any signal regex runs on it.
     /// </summary>
     public static IReadOnlyList<SourceFile> Read(string root) =>
-        SourceWalk.Read(root, SourceExts, ExtraIgnore, maxFileBytes: 2500, allowCamelCaps: 7, Skip)
+        SourceWalk.Read(root, SourceExts, ExtraIgnore, maxFiles: 2500, maxDepth: 7, Skip)
                   .Select(s => new SourceFile(s.Path, SourceText.StripCode(s.Text, Path.GetExtension(s.Path)))).ToList();
 }

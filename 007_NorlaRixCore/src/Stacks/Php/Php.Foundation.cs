@@ -1,4 +1,3 @@
-using NorlaRix.Core.EntryPoints;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Stacks.Php;

@@ -97,7 +97,7 @@ public sealed class PhpStackDetector : ILanguageStackDetector
             }
             if (entities.Count > 0)
             {
-                surfaces.Add(ProjectSurface.DataLayer, Confidence.High,
+                surfaces.Add(ProjectSurface.Database, Confidence.High,
                     $"{entities.Count} ORM entit{(entities.Count == 1 ? "y" : "ies")}");
             }
         }

@@ -1,4 +1,3 @@
-using NorlaRix.Core.Context;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Stacks.Python;

@@ -1,5 +1,4 @@
 using System.Text;
-using NorlaRix.Core.Context;
 
 namespace NorlaRix.Core.Stacks.Python;
 
@@ -14,11 +13,11 @@ internal static class PythonManifest
         // matching and an absent file adds only a blank line.
         var sb = new StringBuilder();
         foreach (var glob in Globs)
-            sb.Append(scan.Read(glob, maxFiles: 16)).Append('\n');
+            sb.Append(scan.Read(glob, cap: 16)).Append('\n');
         // Split requirement names are read the same way as whole manifests, so they match in any
         // folder the scan reaches, each capped at 16 files.
         foreach (var name in SplitNames)
-            sb.Append(scan.Read(name, maxFiles: 16)).Append('\n');
+            sb.Append(scan.Read(name, cap: 16)).Append('\n');
         return sb.ToString();
     }
 

@@ -133,7 +133,7 @@ public sealed class PythonStackDetector : ILanguageStackDetector
 
             if (entities.Count > 0)
             {
-                surfaces.Add(ProjectSurface.DataPersistence, Confidence.High,
+                surfaces.Add(ProjectSurface.Database, Confidence.High,
                     $"{entities.Count} ORM entit{(entities.Count == 1 ? "y" : "ies")}");
             }
         }
@@ -142,12 +142,12 @@ public sealed class PythonStackDetector : ILanguageStackDetector
         var frameworks = surfaces.Frameworks.Count > 0 ? surfaces.Frameworks : new[] { "Python" };
 
         return new StackReport(
-            name: "Python",
-            frameworks: frameworks,
-            surfaces: surfaces.Surfaces,
-            evidence: surfaces.Evidence,
-            endpoints: endpoints,
-            consumedEndpoints: consumed)
+            Language: "Python",
+            Frameworks: frameworks,
+            Surfaces: surfaces.Surfaces,
+            Evidence: surfaces.Evidence,
+            Endpoints: endpoints,
+            ConsumedEndpoints: consumed)
         {
             Middleware = middleware,
             Entities = entities,

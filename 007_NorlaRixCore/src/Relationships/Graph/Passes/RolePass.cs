@@ -264,7 +264,7 @@ internal static class RolePass
             GetList(internalDeps, e.SourceId).Add(e.TargetId);
             // Any internal Imports edge is enough to mark a node; that alone makes it a Service
             // candidate below.
-            if (e.Kind == RelationKind.Imports) isCompOrCtx.Add(e.SourceId);
+            if (e.Kind == RelationKind.UsesType) isCompOrCtx.Add(e.SourceId);
         }
 
         // external systems (not internal code) whose touch makes a node a service

@@ -29,7 +29,7 @@ internal sealed class DrupalCms : ICmsDetector
         var scan = ctx.Scan;
         // Drupal core — the recommended project, or core itself (when the
         // repo vendors drupal/core, the project file still names it).
-        var composer = scan.Read("composer.json", maxFiles: 16);
+        var composer = scan.Read("composer.json", cap: 16);
         // The composer markers are checked before any module manifest, so a site that also carries
         // modules reports "App", not a module type.
         if (composer.Contains("drupal/core-recommended", StringComparison.OrdinalIgnoreCase)
@@ -45,7 +45,7 @@ internal sealed class DrupalCms : ICmsDetector
 
         // The Any probe answers "not Drupal" without reading any manifest text.
         if (!scan.Any("*.info.yml")) return null;
-        var info = scan.Read("*.info.yml", maxFiles: 16);
+        var info = scan.Read("*.info.yml", cap: 16);
         // Any one signal is enough. "Drupal" is matched case-sensitively, and a bare "type:" line
         // alone also qualifies.
         if (!info.Contains("core_version_requirement", StringComparison.Ordinal)

@@ -24,7 +24,7 @@ internal sealed class JoomlaCms : ICmsDetector
             return new CmsReport(
                 Cms: "Joomla",
                 Role: "App",
-                Adapters: ["Joomla"],
+                Frameworks: ["Joomla"],
                 EntryPoints: [new EntryPoint("configuration.php", "config", "Joomla configuration")]);
         }
 
@@ -48,7 +48,7 @@ internal sealed class JoomlaCms : ICmsDetector
         return new CmsReport(
             Cms: "Joomla",
             Role: role,
-            Adapters: ["Joomla"],
+            Frameworks: ["Joomla"],
             EntryPoints: [new EntryPoint("*.xml", "config", $"Joomla {kind} manifest")]);
     }
 }

@@ -59,7 +59,7 @@ internal sealed class SpringModule : IJavaModule
         var endpoints = SpringRoutes.Extract(controllers, ctx.Types).ToList();
         r.Endpoints.AddRange(endpoints);
         if (endpoints.Count > 0)
-            r.Surfaces.Add(ProjectSurface.Api, Confidence.High, $"{endpoints.Count} endpoint{(endpoints.Count == 1 ? "" : "s")}");
+            r.Surfaces.Add(ProjectSurface.ApiServer, Confidence.High, $"{endpoints.Count} endpoint{(endpoints.Count == 1 ? "" : "s")}");
 
         // Things that wrap every request: controller advice, interceptors, filters.
         foreach (var t in ctx.Types)

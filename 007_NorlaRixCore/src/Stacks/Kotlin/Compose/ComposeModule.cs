@@ -1,3 +1,4 @@
+using S = NorlaRix.Core.Models.ProjectSurface;
 using System.IO;
 using NorlaRix.Core.Models;
 

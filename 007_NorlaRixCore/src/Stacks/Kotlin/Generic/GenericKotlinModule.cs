@@ -1,3 +1,4 @@
+using S = NorlaRix.Core.Models.ProjectSurface;
 using NorlaRix.Core.Models;
 
 namespace NorlaRix.Core.Stacks.Kotlin.Generic;

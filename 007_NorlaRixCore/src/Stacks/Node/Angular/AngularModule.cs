@@ -293,14 +293,14 @@ internal sealed class AngularModule : INodeModule
 
     public IReadOnlyList<FileRoleRule> RoleFiles { get; } = new[]
     {
-        new FileRoleRule(".component.ts", SymbolRole.Component, IdentifierGated: true),
-        new FileRoleRule(".directive.ts", SymbolRole.Component, IdentifierGated: true),
-        new FileRoleRule(".service.ts", SymbolRole.Service, IdentifierGated: true),
-        new FileRoleRule(".guard.ts", SymbolRole.Middleware, IdentifierGated: true),
-        new FileRoleRule(".interceptor.ts", SymbolRole.Middleware, IdentifierGated: true),
-        new FileRoleRule(".resolver.ts", SymbolRole.Middleware, IdentifierGated: true),
-        new FileRoleRule(".pipe.ts", SymbolRole.Helper, IdentifierGated: true),
-        new FileRoleRule(".module.ts", SymbolRole.Lifecycle, IdentifierGated: true),
+        new FileRoleRule(".component.ts", SymbolRole.Component, Mandated: true),
+        new FileRoleRule(".directive.ts", SymbolRole.Component, Mandated: true),
+        new FileRoleRule(".service.ts", SymbolRole.Service, Mandated: true),
+        new FileRoleRule(".guard.ts", SymbolRole.Middleware, Mandated: true),
+        new FileRoleRule(".interceptor.ts", SymbolRole.Middleware, Mandated: true),
+        new FileRoleRule(".resolver.ts", SymbolRole.Middleware, Mandated: true),
+        new FileRoleRule(".pipe.ts", SymbolRole.Helper, Mandated: true),
+        new FileRoleRule(".module.ts", SymbolRole.Lifecycle, Mandated: true),
     };
 
     public FrameworkEntryPoints EntryPoints { get; } = new()

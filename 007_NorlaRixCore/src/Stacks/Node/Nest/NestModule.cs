@@ -1,3 +1,4 @@
+using NorlaRix.Core.Models;
 namespace NorlaRix.Core.Stacks.Node.Nest;
 
 /// <summary>

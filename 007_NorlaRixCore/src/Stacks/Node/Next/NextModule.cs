@@ -1,3 +1,4 @@
+using NorlaRix.Core.Models;
 using System.Text.RegularExpressions;
 
 namespace NorlaRix.Core.Stacks.Node.Next;

@@ -109,6 +109,6 @@ internal sealed class CodeIgniterModule : IPhpModule
 
     private static readonly DepSignal[] Signals =
     [
-        new("codeigniter4/framework", ProjectSurface.WebUi | ProjectSurface.ApiServer, Detail: "CodeIgniter"),
+        new("codeigniter4/framework", ProjectSurface.WebUi | ProjectSurface.ApiServer, Framework: "CodeIgniter"),
     ];
 }

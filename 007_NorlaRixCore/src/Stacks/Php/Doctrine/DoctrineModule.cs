@@ -79,7 +79,7 @@ internal sealed class DoctrineModule : IPhpModule
 
     private static readonly DepSignal[] Signals =
     [
-        new("doctrine/orm", ProjectSurface.Database, Detail: "Doctrine"),
+        new("doctrine/orm", ProjectSurface.Database, Framework: "Doctrine"),
         new("doctrine/dbal", ProjectSurface.Database),
     ];
 }
