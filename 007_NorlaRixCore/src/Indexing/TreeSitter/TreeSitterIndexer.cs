@@ -237,7 +237,7 @@ public sealed class TreeSitterIndexer : ILanguageIndexer, IDisposable
             // A member's declared annotations, merged with the decorators pending from a wrapper.
             var annotations = DecoratorCapture.MergeAnnotations(
                 pendingDecorators,
-                shapeType || _profile.CaptureCallableAnnotations && effectiveKind is SymbolKind.Dependency or SymbolKind.Field or SymbolKind.Function
+                shapeType || _profile.CaptureCallableAnnotations && effectiveKind is SymbolKind.Method or SymbolKind.Field or SymbolKind.Function
                     ? _typeShapes.CollectAnnotations(child) : null);
             // The types a declaration uses in its own signature.
             var usedTypes = _typeShapes.CollectUsedTypes(child, effectiveKind);

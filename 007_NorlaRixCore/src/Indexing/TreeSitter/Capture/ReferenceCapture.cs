@@ -126,7 +126,7 @@ internal sealed class ReferenceCapture
         else return;
         if (string.IsNullOrEmpty(name)) return;
         ctx.AddReference(name, selector, referenceNode: previous, receiver: receiverKind);
-        _callSites.Capture(ctx, selector, previous, name, receiverExpr: ReceiverOf(previous));
+        _callSites.Capture(ctx, selector, previous, name, receiverOverride: ReceiverOf(previous));
     }
 
     private static string ReceiverOf(Node previous)

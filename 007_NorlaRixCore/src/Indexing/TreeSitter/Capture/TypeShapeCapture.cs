@@ -72,7 +72,7 @@ internal sealed class TypeShapeCapture
         {
             // FieldCapture already walks every member's type; its `RawType` is the written type text.
             var fields = new List<FieldShape>();
-            _fields.ScanFields(node, fields, recurseNested: true);
+            _fields.ScanFields(node, fields, isRoot: true);
             foreach (var field in fields)
                 if (field.RawType is { } rawType && !into.Contains(rawType)) into.Add(rawType);
             CollectBaseTypeArguments(node, into);
@@ -98,8 +98,8 @@ internal sealed class TypeShapeCapture
         var fields = new List<FieldShape>();
         var baseTypes = CollectBaseTypes(typeNode);
         var annotations = CollectAnnotations(typeNode);
-        // recurseNested includes nested members in this type's field list.
-        _fields.ScanFields(typeNode, fields, recurseNested: true);
+        // The type node is the root, so the scan descends into its own body.
+        _fields.ScanFields(typeNode, fields, isRoot: true);
         ctx.AddType(new TypeShape
         {
             Name = name,

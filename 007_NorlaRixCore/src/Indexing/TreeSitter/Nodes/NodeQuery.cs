@@ -12,7 +12,7 @@ public static class NodeQuery
 
     /// <summary>Pre-order descendants. Named children only: punctuation and keywords carry no
     /// information for indexing.</summary>
-    public static IEnumerable<Node> Descendants(Node node, bool includeSelf = false)
+    public static IEnumerable<Node> Descendants(this Node node, bool includeSelf = false)
     {
         if (includeSelf) yield return node;
         foreach (var child in node.NamedChildren)
