@@ -7,7 +7,7 @@ public sealed record GuardOptions(string? RepoPath, string? StateDirectory)
 {
     /// <summary>The repository's index file; null when no repository was named or it has no index yet.</summary>
     public string? IndexPath { get; init; } = RepoPath is { Length: > 0 } repo
-        && File.Exists(AppPaths.IndexFileForRepository(repo)) ? AppPaths.IndexFileForRepository(repo) : null;
+        && AppPaths.IndexFileForRepository(repo) is var index && File.Exists(index) ? index : null;
 
     public static GuardOptions Parse(string[] args)
     {
