@@ -64,8 +64,9 @@ internal sealed class OrmModule : INodeModule
     /// </summary>
     private static void Prisma(string path, string text, List<DataEntity> into)
     {
-        var models = PrismaModel.Matches(text).Select(m => m.Groups[1].Value).ToHashSet(StringComparer.Ordinal);
-        foreach (Match m in PrismaModel.Matches(text))
+        var blocks = PrismaModel.Matches(text);
+        var models = blocks.Select(m => m.Groups[1].Value).ToHashSet(StringComparer.Ordinal);
+        foreach (Match m in blocks)
         {
             var fields = new List<string>();
             var relations = new List<EntityRelation>();
