@@ -1,19 +1,17 @@
 using NorlaRix.Core.Abstractions;
-using NorlaRix.Core.Indexing;
+using Microsoft.Extensions.DependencyInjection;
 using NorlaRix.Core.Models;
-using NorlaRix.Core.Storage;
 
 namespace NorlaRix.Tests;
 
 public class TreeSitterIndexingTests
 {
-    private static (ISymbolStore Store, CodeIndexService Index, string Root) IndexRepo(Dictionary<string, string> files)
+    private static (ISymbolStore Store, ICodeIndexService Index, string Root) IndexRepo(Dictionary<string, string> files)
     {
-        var root = Directory.CreateTempSubdirectory("norlarix-ts-").FullName;
-        foreach (var (name, text) in files) File.WriteAllText(Path.Combine(root, name), text);
-        // The indexers as AddDallazoCore registers them: every language pack's.
-        var index = new CodeIndexService(LanguagePack.All.SelectMany(p => p.Indexers).Select(make => make()));
-        var factory = new SqliteSymbolStoreFactory();
+        var root = TestHost.Repo(files);
+        var services = TestHost.Services();
+        var index = services.GetRequiredService<ICodeIndexService>();
+        var factory = services.GetRequiredService<ISymbolStoreFactory>();
         var store = factory.Open(factory.ResolveStorePath(root));
         index.IndexRepository(root, store);
         return (store, index, root);
@@ -57,5 +55,27 @@ public class TreeSitterIndexingTests
 
         Assert.Contains(store.AllSymbols(), s => s.Name == "fine" && s.Kind == SymbolKind.Function);
         Assert.Contains(store.GetFiles(), f => f.FilePath.EndsWith("broken.py"));
+    }
+
+    [Fact]
+    public void DecoratorsAnnotationsAndFieldsAreCaptured()
+    {
+        var (store, index, root) = IndexRepo(new()
+        {
+            ["api.py"] = "@dataclass(frozen=True)\nclass Point:\n    x: int\n\n@app.route('/p')\ndef show():\n    return 1\n",
+            ["User.java"] = "package demo;\n\n@Entity\npublic class User extends Base {\n    @Column(name = \"mail\")\n    private String email;\n}\n",
+        });
+
+        Assert.Contains("route", store.FindDefinitions("show").Single().Annotations);
+        var user = store.FindDefinitions("User").Single();
+        Assert.Contains("Entity", user.Annotations);
+        Assert.Contains("Base", user.BaseTypes);
+
+        var types = index.CollectAstFacts(root).Types;
+        var point = types.Single(t => t.Name == "Point");
+        Assert.Contains(point.Decorators, d => d.Name == "dataclass");
+        var email = types.Single(t => t.Name == "User").Fields.Single(f => f.Name == "email");
+        Assert.Equal("String", email.RawType);
+        Assert.Contains(email.Decorators, d => d.Name == "Column" && d.NamedStrings("name").Contains("mail"));
     }
 }

@@ -114,7 +114,7 @@ public sealed class FileTools(RepoSessionCache repos, IFileGraphService files, I
 
         // How it has evolved in git. A symbol index says what is in the file now; this says
         // how it got there — the next engineer's first three questions after "what's in this".
-        var history = _git.GetFileHistory(Path.GetFullPath(path), resolved, limit: ToolArgs.Limit(args, 5, "recent"));
+        var history = _git.GetFileHistory(Path.GetFullPath(path), resolved, recent: ToolArgs.Limit(args, 5, "recent"));
 
         return ToolJson.Json(new
         {

@@ -78,7 +78,7 @@ public sealed class GitTools(RepoSessionCache repos, IGitService git)
             // The window default is 500. It is read separately from limit, so listing fewer
             // commits does not shrink the history that coupling examines.
             var window = ToolArgs.Limit(args, 500, "window");
-            var scanned = _git.GetCommitFileSets(path, maxCommits: window);
+            var scanned = _git.GetCommitFileSets(path, window: window);
             // minCommits: 2 keeps a single shared commit from being ranked as a coupling.
             var report = ChangeCoupling.Rank(scanned, relative, minShared: 2,
                 windowFull: scanned.Count >= window);

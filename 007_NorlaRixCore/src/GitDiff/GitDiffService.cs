@@ -608,11 +608,11 @@ public sealed class GitDiffService : IGitDiffService
     /// The first 12 hex digits of a SHA-1 of the normalized path give a short, fixed-length key for
     /// file names.
     /// </summary>
-    private static string RepoKey(string repo) => Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(PathPolicy.Normalize(repo)))).Substring(0, 12).ToLowerInvariant();
+    internal static string RepoKey(string repo) => Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(PathPolicy.Normalize(repo)))).Substring(0, 12).ToLowerInvariant();
     /// <summary>
     /// Hashes of ten characters or fewer are kept whole, and every result is lower-cased.
     /// </summary>
-    private static string Short(string hash) => hash.Length > 10 ? hash[..10].ToLowerInvariant() : hash.ToLowerInvariant();
+    internal static string Short(string hash) => hash.Length > 10 ? hash[..10].ToLowerInvariant() : hash.ToLowerInvariant();
 
     /// <summary>A commit's edge, normalized to git-relative node ids where the pair is file↔file.</summary>
     private readonly record struct NormEdge(string Src, string Tgt, RelationKind Kind, string? Label);
