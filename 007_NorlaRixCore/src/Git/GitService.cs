@@ -100,13 +100,14 @@ public sealed class GitService : Abstractions.IGitService
         foreach (var line in Lines(refs))
         {
             var parts = line.Split('\t');
-            if (parts.Length < 3 || parts[0].EndsWith("/HEAD", StringComparison.Ordinal)) continue;
+            // A branch that is not checked out ends in a blank HEAD mark, which the trim removes.
+            if (parts.Length < 2 || parts[0].EndsWith("/HEAD", StringComparison.Ordinal)) continue;
             var remote = parts[0].StartsWith("refs/remotes/", StringComparison.Ordinal);
             branches.Add(new GitBranch
             {
                 Name = parts[0][(remote ? "refs/remotes/" : "refs/heads/").Length..],
                 Tip = parts[1],
-                IsCurrent = parts[2] == "*",
+                IsCurrent = parts.Length > 2 && parts[2] == "*",
                 IsRemote = remote,
             });
         }
