@@ -7,6 +7,11 @@ namespace NorlaRix.Tests;
 /// <summary>The services as a Linux program composes them, and throwaway repositories to point them at.</summary>
 internal static class TestHost
 {
+    /// <summary>Every per-user store (projects, settings, indexes, worktrees) goes to a fresh folder.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void IsolateDataRoot() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("norlarix-data-").FullName);
+
     public static IServiceCollection Collection() =>
         new ServiceCollection().AddDallazoCore().AddDallazoFileLogging("tests").AddDallazoLinux();
 

@@ -2,6 +2,9 @@ using Microsoft.Extensions.DependencyInjection;
 using NorlaRix.Core.Abstractions;
 using NorlaRix.Core.Advice;
 using NorlaRix.Core.Models;
+using NorlaRix.Core.Navigation;
+using NorlaRix.Core.Projects;
+using NorlaRix.Core.Settings;
 using NorlaRix.Core.Relationships;
 
 namespace NorlaRix.Tests;
@@ -121,5 +124,46 @@ public class WorkspaceTests
 
         reopened.RestoreAdvice(new AdviceDismissal("maint.dead-code"));
         Assert.Contains(reopened.GetAdvice().Findings, f => f.CheckId == "maint.dead-code");
+    }
+
+    [Fact]
+    public async Task SearchDefinitionReferencesOverviewAndReindex()
+    {
+        var (services, ws, root) = await Open();
+        using var _s = services;
+        Assert.Contains(ws.SearchSymbols("OrderRepo"), s => s.FullName == "Shop.Data.OrderRepository");
+        var target = Assert.Single(ws.ResolveDefinition(new DefinitionQuery("Load", Path.Combine(root, "Services/OrderService.cs"), 6)).Targets);
+        Assert.EndsWith("OrderRepository.cs", target.FilePath);
+        Assert.Contains(ws.FindReferences("Load"), r => r.FilePath.EndsWith("OrderService.cs"));
+
+        var overview = ws.GetProjectOverview();
+        Assert.Equal(7, overview.Files);
+        Assert.Contains(overview.Languages, l => l.Language == "C#");
+
+        File.WriteAllText(Path.Combine(root, "Data/Orphan.cs"), "namespace Shop.Data;\npublic class Orphan\n{\n    public void Renamed() { }\n}\n");
+        await ws.ReindexAsync();
+        Assert.Equal(["Orphan.cs"], ws.LastDelta!.FilesModified.Select(Path.GetFileName));
+        Assert.Empty(ws.FindDefinitions("Nobody"));
+        Assert.Single(ws.FindDefinitions("Renamed"));
+    }
+
+    [Fact]
+    public void ProjectsAndSettingsAreLoadedBackAndTheFreePlanHoldsOneProject()
+    {
+        var first = TestHost.Repo(Shop);
+        using (var services = TestHost.Services())
+        {
+            var projects = services.GetRequiredService<IProjectManager>();
+            foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+            projects.Add(first, "Shop");
+            Assert.Throws<ProjectLimitReachedException>(() => projects.Add(TestHost.Repo(Shop)));
+
+            var settings = services.GetRequiredService<ISettingsStore>();
+            settings.Save(settings.Load() with { Theme = AppTheme.Light });
+        }
+
+        using var reloaded = TestHost.Services();
+        Assert.Contains(reloaded.GetRequiredService<IProjectManager>().Projects, p => p.Name == "Shop" && p.Path == first);
+        Assert.Equal(AppTheme.Light, reloaded.GetRequiredService<ISettingsStore>().Load().Theme);
     }
 }
