@@ -1,12 +1,54 @@
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using NorlaRix.Core.Common;
 using NorlaRix.Core.Files;
 using NorlaRix.Core.Models;
 using NorlaRix.Core.Relationships;
 using NorlaRix.Core.Stacks;
 using NorlaRix.Mcp.Session;
+using NorlaRix.Mcp.Tools;
 
 namespace NorlaRix.Mcp.Protocol;
+
+/// <summary>
+/// Every tool of the eight tool classes, by name: <c>tools/list</c> describes them and
+/// <c>tools/call</c> runs one, its text result held to <see cref="ResultBudget"/>.
+/// </summary>
+public sealed class McpTools
+{
+    private readonly IReadOnlyList<ToolSpec> _tools;
+
+    public McpTools(IndexingTools indexing, ProjectTools projects, FileTools files, SymbolTools symbols,
+        AnalysisTools analysis, GraphTools graph, GitTools git, StackTools stack)
+    {
+        _tools = [.. indexing.Tools, .. projects.Tools, .. files.Tools, .. symbols.Tools,
+                  .. analysis.Tools, .. graph.Tools, .. git.Tools, .. stack.Tools];
+    }
+
+    public IReadOnlyList<object> Definitions =>
+        _tools.Select(t => (object)new { name = t.Name, description = t.Description, inputSchema = t.InputSchema }).ToList();
+
+    /// <summary>Runs the named tool on the call's <c>arguments</c>; an unknown tool, a bad argument or a refusal is an error result.</summary>
+    public object Call(JsonNode? @params)
+    {
+        var name = @params?["name"]?.GetValue<string>() ?? string.Empty;
+        var tool = _tools.FirstOrDefault(t => t.Name == name);
+        if (tool is null)
+            return Result(ToolError.NotFound($"Unknown tool '{name}'.", _tools.Select(t => t.Name)), isError: true);
+        try
+        {
+            var text = ResultBudget.Enforce(name, tool.Handle(@params?["arguments"]));
+            return Result(text, ToolError.Is(text));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException or UnauthorizedAccessException or FormatException)
+        {
+            return Result(ToolError.BadRequest(ex.Message), isError: true);
+        }
+    }
+
+    private static object Result(string text, bool isError) =>
+        new { content = new[] { new { type = "text", text } }, isError = isError ? true : (bool?)null };
+}
 
 internal static class SchemaBuilder
 {
@@ -47,7 +89,7 @@ internal static class ToolArgs
             "files" => ProjectGraphScope.Files,
             "classes" => ProjectGraphScope.Classes,
             "functions" => ProjectGraphScope.Functions,
-            _ => ProjectGraphScope.Roles,
+            _ => ProjectGraphScope.Auto,
         };
 
 }
@@ -67,6 +109,16 @@ internal static class ToolError
     /// </summary>
     private static string Reply(string message, object? available)
         => ToolJson.Json(new { message, available });
+
+    /// <summary>Whether a tool's text is one of these replies: exactly a message and what is available.</summary>
+    internal static bool Is(string text)
+    {
+        try
+        {
+            return JsonNode.Parse(text) is JsonObject o && o.Count == 2 && o.ContainsKey("message") && o.ContainsKey("available");
+        }
+        catch (System.Text.Json.JsonException) { return false; }
+    }
 }
 
 internal static class ToolJson

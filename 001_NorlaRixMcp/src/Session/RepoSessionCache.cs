@@ -311,7 +311,7 @@ public sealed class RepoSessionCache
     // so asking for them builds nothing a second time. Only the class and
     // function levels are drawn here.
     internal RelationshipGraph ProjectGraph(string path, ProjectGraphScope scope)
-        => scope is not (ProjectGraphScope.Roles or ProjectGraphScope.Files)
+        => scope is not (ProjectGraphScope.Auto or ProjectGraphScope.Files)
             ? _relationships.GetProjectGraph(Store(path), scope, Stack(path))
             : FileGraph(path);
 

@@ -1,3 +1,4 @@
+using NorlaRix.Core.DeadCode;
 using System.Linq;
 using NorlaRix.Core.Abstractions;
 using NorlaRix.Mcp.Payloads;
@@ -34,28 +35,28 @@ public sealed class AnalysisTools
         new(
             Name: "find_callers",
             Description: "Resolve a symbol and return who calls it and what it calls (function- and class-scoped), each with file:line.",
-            InputSchema: SchemaBuilder.Schema([SchemaBuilder.RepoPath, ("symbol", SchemaBuilder.Str("Symbol name to analyse."))], "path", "symbol"),
-            Handler: args => FindCallers(ToolArgs.ReqPath(args), ToolArgs.Req(args, "symbol"))),
+            InputSchema: SchemaBuilder.Schema(new { path = SchemaBuilder.RepoPath, symbol = SchemaBuilder.Str("Symbol name to analyse.") }, "path", "symbol"),
+            Handle: args => FindCallers(ToolArgs.ReqPath(args), ToolArgs.Req(args, "symbol"))),
         new(
             Name: "find_dead_code",
             Description: "List apparently-unused callables (name never called, not a framework entry point), graded High/Medium/Low confidence, highest first. Carries the counts it skipped (test/generated/config files) so the list can't read as 'everything unused in this repo'.",
-            InputSchema: SchemaBuilder.Schema([SchemaBuilder.RepoPath, ("limit", SchemaBuilder.Int("Max findings to list (default 100, highest confidence first)."))], "path"),
-            Handler: FindDeadCode),
+            InputSchema: SchemaBuilder.Schema(new { path = SchemaBuilder.RepoPath, limit = SchemaBuilder.Int("Max findings to list (default 100, highest confidence first).") }, "path"),
+            Handle: FindDeadCode),
         new(
             Name: "find_pivots",
             Description: "The call graph's PIVOTS — the load-bearing code, ranked two ways: 'impact' (highest fan-in = most depended-on, so a change ripples widest) and 'heavy' (highest fan-out = the orchestrators that pull in the most other code). Each carries fan_in + fan_out + a kind (hub | orchestrator | both). Name-collision (ambiguous) edges and test files are excluded so the list is real pivots, not common names.",
-            InputSchema: SchemaBuilder.Schema([SchemaBuilder.RepoPath, ("limit", SchemaBuilder.Int("Max entries per leaderboard (default 25)."))], "path"),
-            Handler: Pivots),
+            InputSchema: SchemaBuilder.Schema(new { path = SchemaBuilder.RepoPath, limit = SchemaBuilder.Int("Max entries per leaderboard (default 25).") }, "path"),
+            Handle: Pivots),
         new(
             Name: "get_call_graph_stats",
             Description: "Project-level call-graph analytics: callable/edge counts, resolved-vs-external ratio, entry points (never-called) and leaves, average fan-out, and the most-called / busiest-calling / top-external leaderboards. The shape of the whole codebase's control flow.",
-            InputSchema: SchemaBuilder.Schema([SchemaBuilder.RepoPath], "path"),
-            Handler: CallGraphStats),
+            InputSchema: SchemaBuilder.Schema(new { path = SchemaBuilder.RepoPath }, "path"),
+            Handle: CallGraphStats),
         new(
             Name: "get_data_model",
             Description: "Reconstruct a Merise-style conceptual data model: entities + properties + identifiers, associations with cardinalities, and inheritance links. Entities are capped most-connected-first, and associations are filtered to the entities returned so no link points at something absent.",
-            InputSchema: SchemaBuilder.Schema([SchemaBuilder.RepoPath, ("limit", SchemaBuilder.Int("Max entities (default 40, most-connected first)."))], "path"),
-            Handler: DataModel),
+            InputSchema: SchemaBuilder.Schema(new { path = SchemaBuilder.RepoPath, limit = SchemaBuilder.Int("Max entities (default 40, most-connected first).") }, "path"),
+            Handle: DataModel),
     ];
 
     /// <summary>

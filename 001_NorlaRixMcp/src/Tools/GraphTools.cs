@@ -136,7 +136,7 @@ public sealed class GraphTools
 
     /// <summary>True when <paramref name="g"/> plausibly fits — an estimate, not an oracle.</summary>
     private static bool ProjectGraphMightFit(RelationshipGraph g) =>
-        (long)g.Nodes.Count * CharsPerGraphNode <= ResultBudget.Max;
+        (long)g.Nodes.Count * CharsPerGraphNode <= ResultBudget.MaxChars;
 
     /// <summary>The one-line answer to "how big is this"; the projection follows it.</summary>
     private static string EstimatedSize(RelationshipGraph g) =>
@@ -291,7 +291,7 @@ public sealed class GraphTools
 
     /// <summary>
     /// Expand as many of <paramref name="wanted"/> as fit in two thirds of
-    /// <see cref="ResultBudget.Max"/>, smallest first; the rest STAY CLUSTERS. The role reads
+    /// <see cref="ResultBudget.MaxChars"/>, smallest first; the rest STAY CLUSTERS. The role reads
     /// "24 services" and drilling it does open — a refusal would read as an empty bucket.
     /// </summary>
     private static (IReadOnlySet<SymbolRole> Expanded, IReadOnlyList<SymbolRole> Collapsed)
@@ -306,7 +306,7 @@ public sealed class GraphTools
         // Only two thirds of the budget goes to expanded members, leaving the rest for the
         // clusters, edges and envelope. For example, if Max were 90,000, the expansion allowance
         // would be 60,000.
-        var left = ResultBudget.Max * 2 / 3;
+        var left = ResultBudget.MaxChars * 2 / 3;
         var expand = new HashSet<SymbolRole>();
         var stays = new List<SymbolRole>();
         // Roles are taken smallest first, so as many roles as possible open. Continuing the
@@ -495,7 +495,7 @@ public sealed class GraphTools
         const int perRole = 50;
         // Groups are ordered by size, largest first. Each group's count is the true total before
         // the cap of 50 is applied.
-        var byRole = view.Nodes.Where(n => n.Kind == FlowNodeKind.File)
+        var byRole = view.Nodes.Where(n => n.Kind == FlowNodeKind.Member)
             .GroupBy(n => n.Role).OrderByDescending(g => g.Count())
             .Select(g => new
             {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using NorlaRix.Mcp.Protocol;
 
 namespace NorlaRix.Mcp.Tools;
 
