@@ -1,6 +1,6 @@
-using NorlaRix.Core.DeadCode;
 using System.Linq;
 using NorlaRix.Core.Abstractions;
+using NorlaRix.Core.DeadCode;
 using NorlaRix.Mcp.Payloads;
 using NorlaRix.Mcp.Protocol;
 using NorlaRix.Mcp.Session;

@@ -27,7 +27,7 @@ public sealed class FrameworkEntryPointDetector : IFrameworkEntryPointDetector
     public bool IsEntryPoint(CodeSymbol symbol)
     {
         if (Catalogs.IsFrameworkEntryPoint(symbol)) return true;
-        if (symbol.Annotations.Any(a => HandlerMarkers.Contains(a.TrimStart('@').Split('.')[^1]))) return true;
+        if (symbol.Annotations.Any(a => HandlerMarkers.Contains(StackSymbolOverlay.AnnotationName(a)))) return true;
         if (symbol.Language == "Python" && symbol.Name.Length > 4 && symbol.Name.StartsWith("__") && symbol.Name.EndsWith("__")) return true;
         return symbol.Language == "Go" && symbol.Name == "init";
     }

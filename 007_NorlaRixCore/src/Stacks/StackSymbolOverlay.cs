@@ -99,7 +99,7 @@ public sealed class StackSymbolOverlay
     {
         foreach (var a in sym.Annotations)
         {
-            var name = GraphNames.SimpleName(a.TrimStart('@'));
+            var name = AnnotationName(a);
             if (sym.Language == "Kotlin" && KotlinRoleCatalog.AnnotationRoles.TryGetValue(name, out var k)) return k;
             if (sym.Language is "Java" or "Kotlin" && JavaRoleCatalog.AnnotationRoles.TryGetValue(name, out var j)) return j;
         }
@@ -163,7 +163,7 @@ public sealed class StackSymbolOverlay
     public bool IsFrameworkEntryPoint(CodeSymbol sym)
     {
         if (_handlers.Contains(sym.Name) || _middleware.Contains(sym.Name)) return true;
-        if (sym.Annotations.Any(a => _report.DispatchedMarkers.Contains(GraphNames.SimpleName(a.TrimStart('@'))))) return true;
+        if (sym.Annotations.Any(a => _report.DispatchedMarkers.Contains(AnnotationName(a)))) return true;
         if (_report.DispatchedNames.Contains(sym.Name)) return true;
         if (EntryPointCatalog.LifecycleMethods.Contains(sym.Name)) return true;
         return IsEntryFile(sym.FilePath) || IsRouterFile(sym.FilePath);
@@ -191,6 +191,9 @@ public sealed class StackSymbolOverlay
                && (name.EndsWith(p, StringComparison.OrdinalIgnoreCase)
                    || Path.GetFileNameWithoutExtension(name).EndsWith(p, StringComparison.OrdinalIgnoreCase));
     }
+
+    /// <summary>An annotation's bare name: "@app.route" and "route" are both "route".</summary>
+    internal static string AnnotationName(string annotation) => GraphNames.SimpleName(annotation.TrimStart('@'));
 
     private static IEnumerable<string> Segments(string path) => path.Split('/', '\\');
 
