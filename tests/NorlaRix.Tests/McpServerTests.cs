@@ -6,6 +6,7 @@ using NorlaRix.Core.Abstractions;
 namespace NorlaRix.Tests;
 
 /// <summary>The built <c>dallazo-mcp</c>, started as a process, over its stdin and stdout.</summary>
+[Collection("Project registry")]
 public class McpServerTests
 {
     private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "dallazo-mcp.dll");

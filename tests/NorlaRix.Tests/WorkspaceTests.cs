@@ -9,6 +9,7 @@ using NorlaRix.Core.Relationships;
 
 namespace NorlaRix.Tests;
 
+[Collection("Project registry")]
 public class WorkspaceTests
 {
     private static readonly Dictionary<string, string> Shop = new()
