@@ -23,6 +23,7 @@ public sealed record AppIdentity : ISemanticAnswer
     public bool IsUserEdited { get; init; }
 
     public bool HasAnswer => Name.Length > 0;
+    public bool HasName => HasAnswer;
 }
 
 /// <summary>The judged read of a stored identity; mirrors <see cref="FeaturesPlan"/>.</summary>

@@ -72,11 +72,11 @@ public static class FeatureEngine
     /// </summary>
     private static string Label(FeatureSeedKind kind) => kind switch
     {
-        FeatureSeedKind.ExposedRoute      => "routes this application exposes",
-        FeatureSeedKind.ConsumedRoute     => "routes it calls out to",
-        FeatureSeedKind.PageRoute         => "pages",
-        FeatureSeedKind.DomainEntity      => "data entities",
-        FeatureSeedKind.UserInterfaceName => "screens",
+        FeatureSeedKind.Route         => "routes this application exposes",
+        FeatureSeedKind.ConsumedRoute => "routes it calls out to",
+        FeatureSeedKind.Page          => "pages",
+        FeatureSeedKind.Entity        => "data entities",
+        FeatureSeedKind.Screen        => "screens",
         _ => kind.ToString(),
     };
 
