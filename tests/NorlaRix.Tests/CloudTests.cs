@@ -1,0 +1,105 @@
+using System.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
+using NorlaRix.Core.Abstractions;
+using NorlaRix.Core.Feedback;
+using NorlaRix.Core.Licensing;
+using NorlaRix.Core.Models;
+using NorlaRix.Core.Settings;
+
+namespace NorlaRix.Tests;
+
+/// <summary>Sign-in, prices, feedback and refresh against stubs/cloud/server.py, and with nothing listening.</summary>
+public class CloudTests
+{
+    private static readonly string Server = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs", "cloud", "server.py");
+
+    private static string FindRoot(string from) =>
+        Directory.Exists(Path.Combine(from, "stubs", "cloud")) ? from : FindRoot(Path.GetDirectoryName(from)!);
+
+    /// <summary>A session a test hands the auth service, as the OS token store would on restore.</summary>
+    private sealed class HandedSession : ITokenStore
+    {
+        private StoredTokens? _tokens = new("access-from-test", "refresh-from-test", DateTimeOffset.UtcNow.AddHours(1), null,
+            "", "account", "someone@example.org", Tier.Free, DateTimeOffset.UtcNow);
+        public Task SaveAsync(StoredTokens tokens, CancellationToken cancellationToken = default) { _tokens = tokens; return Task.CompletedTask; }
+        public Task<StoredTokens?> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(_tokens);
+        public Task ClearAsync(CancellationToken cancellationToken = default) { _tokens = null; return Task.CompletedTask; }
+    }
+
+    private static ServiceProvider Services(bool withSession)
+    {
+        var collection = TestHost.Collection();
+        if (withSession) collection.AddSingleton<ITokenStore, HandedSession>();
+        var services = collection.BuildServiceProvider();
+        var auth = (CloudAuthService)services.GetRequiredService<IAuthService>();
+        // The browser: follows the authorize page's redirect back to the loopback callback.
+        auth.OpenBrowser = url => { _ = Task.Run(async () => { try { await new HttpClient().GetAsync(url); } catch (HttpRequestException) { } }); return true; };
+        auth.CallbackTimeout = TimeSpan.FromSeconds(2);
+        auth.RestoreFromStoreAsync().GetAwaiter().GetResult();
+        return services;
+    }
+
+    private static FeedbackReport Report => new(FeedbackKind.Idea, "Group the checks by folder", "1.0.0", "linux", "free");
+
+    [Fact]
+    public async Task AgainstTheStandInSignInIsRefusedPricesComeFromItAndFeedbackIsRecorded()
+    {
+        var work = Directory.CreateTempSubdirectory("norlarix-cloud-").FullName;
+        var feedback = Path.Combine(work, "feedback.jsonl");
+        var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in (string[])[Server, "--port", "0", "--feedback", feedback]) info.ArgumentList.Add(a);
+        using var server = Process.Start(info)!;
+        try
+        {
+            var url = (await server.StandardOutput.ReadLineAsync())!.Split(' ')[^1];
+            Environment.SetEnvironmentVariable("DALLAZO_CLOUD_URL", url);
+
+            using (var services = Services(withSession: false))
+            {
+                var signIn = await services.GetRequiredService<IAuthService>().SignInAsync();
+                Assert.Equal((SignInOutcomeKind.Failed, "This server does not sign anyone in."), (signIn.Kind, signIn.Message));
+                Assert.False(services.GetRequiredService<ILicenseService>().IsPro);
+
+                var pricing = services.GetRequiredService<IPricingService>();
+                await pricing.RefreshAsync();
+                Assert.True(pricing.IsFromServer);
+                var annual = pricing.Current.Plans.Single(p => p.Period == "annual");
+                Assert.Equal("$12", PriceFormat.Money(annual.PerMonthCents, pricing.Current.Currency, AppLanguage.English));
+
+                Assert.Equal(FeedbackFailure.NotSignedIn, (await services.GetRequiredService<IFeedbackService>().SendAsync(Report)).Failure);
+            }
+
+            using (var services = Services(withSession: true))
+            {
+                Assert.Equal(new FeedbackResult(true), await services.GetRequiredService<IFeedbackService>().SendAsync(Report));
+                Assert.Contains("Group the checks by folder", File.ReadAllText(feedback));
+
+                var auth = services.GetRequiredService<IAuthService>();
+                Assert.False(await auth.RefreshAccessTokenAsync());
+                Assert.False(auth.IsAuthenticated);
+            }
+        }
+        finally
+        {
+            server.Kill();
+            Environment.SetEnvironmentVariable("DALLAZO_CLOUD_URL", null);
+        }
+    }
+
+    [Fact]
+    public async Task WithNothingListeningEveryCallIsUnreachableAndNothingBreaks()
+    {
+        using var services = Services(withSession: true);
+        var auth = services.GetRequiredService<IAuthService>();
+
+        Assert.Equal(SignInOutcomeKind.Failed, (await auth.SignInAsync()).Kind);
+        Assert.Equal(FeedbackFailure.Network, (await services.GetRequiredService<IFeedbackService>().SendAsync(Report)).Failure);
+        Assert.False(await auth.RefreshAccessTokenAsync());
+        Assert.True(auth.IsAuthenticated);
+
+        var pricing = services.GetRequiredService<IPricingService>();
+        await pricing.RefreshAsync();
+        Assert.False(pricing.IsFromServer);
+        Assert.False(services.GetRequiredService<ILicenseService>().IsPro);
+    }
+}
