@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Avalonia.Platform;
 using NorlaRix.Core.Abstractions;
 using NorlaRix.Core.Common;

@@ -17,5 +17,5 @@ public sealed record FlowCrumb(string Label, string Focus)
 
     /// <param name="role">A <see cref="SymbolRole"/> name (a sketch item's <c>flow</c>).</param>
     public static string RoleLabel(string role) =>
-        ProjectFlow.ClusterLabel(Enum.TryParse<SymbolRole>(role, out var parsed) ? parsed : SymbolRole.General);
+        ProjectFlow.ClusterLabel(Enum.TryParse<SymbolRole>(role, out var parsed) ? parsed : SymbolRole.Plain);
 }

@@ -7,7 +7,7 @@ public sealed class NodeFileRowViewModel
 {
     public NodeFileRowViewModel(FileDetails file, string repoRoot)
     {
-        (string icon, var color) = FileIconCatalog.For(file.Name, ambiguousContent: false, ext2Fallback: false);
+        (string icon, var color) = FileIconCatalog.For(file.Name);
 
         Name = file.Name;
         RelativePath = file.RelativePath;

@@ -25,7 +25,7 @@ internal static class NodeVisuals
             return string.Empty;
 
         var engines = technologies
-            .Where(t => (t.Role == TechnologyRole.Backing)).ToList();
+            .Where(t => (t.Role == TechnologyRole.Engine)).ToList();
 
         // An engine's own address rides with its name - a connection string
         // is a specific process, and the address is its part in the wire.
@@ -37,7 +37,7 @@ internal static class NodeVisuals
         // alone yields an empty string here, unlike Technology and TechnologyName.
         List<string> surface = engines.Count == 0
             ? []
-            : [.. technologies.Where(t => t.Role == TechnologyRole.Platform).Select(t => t.Name)];
+            : [.. technologies.Where(t => t.Role == TechnologyRole.Library).Select(t => t.Name)];
 
         var parts = new List<string>();
 
@@ -60,12 +60,12 @@ internal static class NodeVisuals
         // An address names a specific process: a database server listens at
         // one place, and that is part of what the connection string says.
         var engines = technologies
-            .Where(t => t.Role == TechnologyRole.Backing)
+            .Where(t => t.Role == TechnologyRole.Engine)
             .Select(t => t.Address is null ? t.Name : t.Name + " @ " + t.Address)
             .ToList();
 
         var surface = technologies
-            .Where(t => t.Role == TechnologyRole.Platform)
+            .Where(t => t.Role == TechnologyRole.Library)
             .Select(t => t.Name)
             .ToList();
 
@@ -93,14 +93,14 @@ internal static class NodeVisuals
             return string.Empty;
 
         IReadOnlyList<string> engines = [.. technologies
-            .Where(t => (t.Role == TechnologyRole.Backing))
+            .Where(t => (t.Role == TechnologyRole.Engine))
             .Select(t => t.Name)];
 
         // Platforms are a fallback only: once any engine exists, platform names never appear in
         // this text.
         return string.Join(", ", engines.Count > 0
             ? engines
-            : technologies.Where(t => t.Role == TechnologyRole.Platform).Select(t => t.Name));
+            : technologies.Where(t => t.Role == TechnologyRole.Library).Select(t => t.Name));
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ internal static class NodeVisuals
     /// </summary>
     public static IBrush RoleTone(RoleEvidence evidence) => evidence switch
     {
-        RoleEvidence.Declared or RoleEvidence.Registered => Declared,
+        RoleEvidence.Declared or RoleEvidence.FileIdentity => Declared,
         RoleEvidence.Structural                          => Structural,
         _                                                => Convention
     };

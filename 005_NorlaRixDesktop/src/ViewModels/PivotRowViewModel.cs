@@ -82,9 +82,9 @@ internal static class PivotVisuals
     {
         (string text, string hex) = kind switch
         {
-            PivotKind.CrossHubPivot => ("PIVOT", "#8B5CF6"),
-            PivotKind.FanInHub      => ("HUB", "#3B82F6"),
-            PivotKind.FanOutHeavy   => ("HEAVY", "#F59E0B"),
+            PivotKind.Both          => ("PIVOT", "#8B5CF6"),
+            PivotKind.Hub           => ("HUB", "#3B82F6"),
+            PivotKind.Orchestrator  => ("HEAVY", "#F59E0B"),
             _                       => (string.Empty, "#94A3B8"),
         };
 
@@ -132,10 +132,10 @@ internal static class PivotVisuals
         string hex = category switch
         {
             AdviceCategory.Architecture => "#F43F5E",
-            AdviceCategory.MaintainabilityAndCodeQuality => "#10B981",
+            AdviceCategory.Maintainability => "#10B981",
             AdviceCategory.Testing => "#6366F1",
             AdviceCategory.Security => "#8B5CF6",
-            AdviceCategory.Performance => "#0EA5E9",
+            AdviceCategory.Foundations => "#0EA5E9",
             _ => "#64748B",
         };
 

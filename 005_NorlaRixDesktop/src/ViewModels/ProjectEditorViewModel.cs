@@ -184,21 +184,21 @@ public sealed partial class ProjectEditorViewModel(IFolderPicker picker, IStackD
     /// <summary>A progress event, worded for the status line while the clone runs.</summary>
     private static string Describe(GitCloneProgress progress) => progress.Stage switch
     {
-        GitCloneStage.Updating => Loc.Get("Clone_Progress_Updating"),
+        GitCloneStage.UpdatingExistingClone => Loc.Get("Clone_Progress_Updating"),
         GitCloneStage.Cloning => Loc.Format("Clone_Progress_Cloning", progress.Host ?? "", progress.Repository ?? ""),
-        GitCloneStage.Retrying => Loc.Get("Clone_Progress_Retrying"),
+        GitCloneStage.RetryingWithCredentials => Loc.Get("Clone_Progress_Retrying"),
         _ => progress.Line ?? string.Empty,
     };
 
     /// <summary>A failure, worded for the error row — fixed text except where the cause is specific.</summary>
     private static string ErrorText(GitCloneResult result) => result.Reason switch
     {
-        GitCloneFailure.EngineUnavailable => Loc.Get("Clone_Error_NoGit"),
-        GitCloneFailure.InvalidUrl => Loc.Get("Clone_Error_BadUrl"),
+        GitCloneFailure.GitUnavailable => Loc.Get("Clone_Error_NoGit"),
+        GitCloneFailure.NotARepositoryUrl => Loc.Get("Clone_Error_BadUrl"),
         GitCloneFailure.DestinationNotEmpty => Loc.Format("Clone_Error_FolderNotEmpty", result.Subject ?? ""),
         GitCloneFailure.Cancelled => Loc.Get("Clone_Error_Cancelled"),
-        GitCloneFailure.NoCredential => Loc.Format("Clone_Error_NoCredential", result.Subject ?? ""),
-        GitCloneFailure.AuthenticationFailed => Detailed("Clone_Error_AuthFailed", result.Detail),
+        GitCloneFailure.NoStoredCredential => Loc.Format("Clone_Error_NoCredential", result.Subject ?? ""),
+        GitCloneFailure.AuthFailed => Detailed("Clone_Error_AuthFailed", result.Detail),
         GitCloneFailure.Unexpected => Detailed("Clone_Error_Unexpected", result.Detail),
         _ => Detailed("Clone_Error_Failed", result.Detail),
     };

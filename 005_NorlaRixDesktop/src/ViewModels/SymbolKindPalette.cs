@@ -27,13 +27,10 @@ internal static class SymbolKindPalette
             [SymbolKind.Field] = Color.Parse("#61AFEF"),
             [SymbolKind.Event] = Color.Parse("#61AFEF"),
             [SymbolKind.Function] = Color.Parse("#98C379"),
-            [SymbolKind.Variable] = Color.Parse("#98C379"),
             [SymbolKind.Namespace] = Color.Parse("#C678DD"),
-            [SymbolKind.Package] = Color.Parse("#D19A66"),
             [SymbolKind.Module] = Color.Parse("#C678DD"),
             [SymbolKind.Delegate] = Color.Parse("#56B6C2"),
             [SymbolKind.Record] = Color.Parse("#8B95A7"),
-            [SymbolKind.Component] = Color.Parse("#56B6C2"),
         };
 
     /// <summary>

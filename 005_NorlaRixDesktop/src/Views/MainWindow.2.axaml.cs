@@ -35,10 +35,9 @@ public partial class MainWindow : Window
     /// </summary>
     private const string BrandImageUri = "avares://NorlaRix.Desktop/Assets/dallazo-brand.png";
 
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
+    private StackPanel TitleBarIdentity => this.Get<StackPanel>(nameof(TitleBarIdentity));
+    private StackPanel TitleBarControls => this.Get<StackPanel>(nameof(TitleBarControls));
+    private ItemsControl NavList => this.Get<ItemsControl>(nameof(NavList));
 
     /// <summary>
     /// Builds the whole window in code. Every control registered in nameScope becomes findable by

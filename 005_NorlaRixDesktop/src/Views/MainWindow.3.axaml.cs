@@ -18,6 +18,12 @@ namespace NorlaRix.Desktop.Views
 {
     public partial class MainWindow : Window
     {
+        private static Control BuildNavItem(NorlaRix.Desktop.ViewModels.SidebarItemViewModel item, INameScope scope) =>
+            (Control)XamlClosure_8.Build_2(null!);
+
+        private static Control BuildBranchChoiceItem(NorlaRix.Desktop.ViewModels.Pages.BranchChoice choice, INameScope scope) =>
+            BuildItemHeader();
+
         private static Control BuildItemHeader()
         {
             // The star column gets the leftover width, so only the title shrinks and trims while
@@ -28,14 +34,14 @@ namespace NorlaRix.Desktop.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
 
-            var icon = new Icon
+            var icon = new Projektanker.Icons.Avalonia.Icon
             {
                 FontSize = 10,
                 Margin = new Thickness(0, 0, 7, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(icon, 0);
-            icon.Bind(Icon.ValueProperty, new Binding("Icon"));
+            icon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("Icon"));
             grid.Children.Add(icon);
 
             var title = new TextBlock
@@ -48,7 +54,7 @@ namespace NorlaRix.Desktop.Views
             title.Bind(TextBlock.TextProperty, new Binding("Title"));
             grid.Children.Add(title);
 
-            var lockIcon = new Icon
+            var lockIcon = new Projektanker.Icons.Avalonia.Icon
             {
                 Value = "fa-solid fa-lock",
                 FontSize = 9,

@@ -51,14 +51,14 @@ namespace NorlaRix.Desktop.Views {
                 popup.IsLightDismissEnabled = false;
                 // The binding is TwoWay so that when the popup closes itself, the closed state is
                 // written back to IsQuickCardOpen.
-                popup.Bind(Popup.IsOpenProperty, new Binding("IsQuickCardOpen") { Mode = BindingMode.TwoWay });
+                popup.Bind(Popup.IsOpenProperty, new Binding("IsQuickOpen") { Mode = BindingMode.TwoWay });
 
                 Border card = new Border();
                 popup.Child = card;
                 card.Classes.Add("quickcard");
                 // From here down, Title, CloseCommand, OpenInMainWindowCommand and the content all
                 // resolve against QuickCard, not against the entry.
-                card.Bind(StyledElement.DataContextProperty, new Binding("QuickCard"));
+                card.Bind(StyledElement.DataContextProperty, new Binding("QuickPanel"));
 
                 Grid cardGrid = new Grid();
                 card.Child = cardGrid;
@@ -154,10 +154,10 @@ namespace NorlaRix.Desktop.Views {
                 root.Children.Add(button);
                 button.Classes.Add("nav");
                 // These classes drive the "nav" styles. They are toggled live as IsActive and
-                // IsSidebarCollapsed change.
+                // IsCollapsed (the sidebar's collapse, mirrored on each entry) change.
                 button.BindClass("active", new Binding("IsActive"), null);
-                button.BindClass("collapsed", new Binding("IsSidebarCollapsed"), null);
-                button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+                button.BindClass("collapsed", new Binding("IsCollapsed"), null);
+                button.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
                 button.Margin = new Thickness(0.0, 1.0, 0.0, 1.0);
                 button.HorizontalAlignment = HorizontalAlignment.Stretch;
                 // An accessible name is bound to Label, so the entry stays announced even when the
@@ -190,10 +190,10 @@ namespace NorlaRix.Desktop.Views {
                 // margin + 20 width = 38, so the label starts at 3 + 38 + 12 = 53.
                 expanded.ColumnDefinitions = new ColumnDefinitions("3,Auto,*");
                 expanded.Height = 40.0;
-                // This layout and the collapsed one below are both driven by IsSidebarCollapsed,
+                // This layout and the collapsed one below are both driven by IsCollapsed,
                 // so exactly one is visible. Both are 40 high, so the button height does not
                 // change.
-                expanded.Bind(Visual.IsVisibleProperty, new Binding("!IsSidebarCollapsed"));
+                expanded.Bind(Visual.IsVisibleProperty, new Binding("!IsCollapsed"));
 
                 Border rail = new Border();
                 expanded.Children.Add(rail);
@@ -206,7 +206,7 @@ namespace NorlaRix.Desktop.Views {
                 Projektanker.Icons.Avalonia.Icon icon = new Projektanker.Icons.Avalonia.Icon();
                 expanded.Children.Add(icon);
                 Grid.SetColumn(icon, 1);
-                icon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("Glyph"));
+                icon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("IconValue"));
                 icon.FontSize = 15.0;
                 icon.Width = 20.0;
                 icon.Margin = new Thickness(18.0, 0.0, 0.0, 0.0);
@@ -225,11 +225,11 @@ namespace NorlaRix.Desktop.Views {
                 Panel collapsed = new Panel();
                 panel.Children.Add(collapsed);
                 collapsed.Height = 40.0;
-                collapsed.Bind(Visual.IsVisibleProperty, new Binding("IsSidebarCollapsed"));
+                collapsed.Bind(Visual.IsVisibleProperty, new Binding("IsCollapsed"));
 
                 Projektanker.Icons.Avalonia.Icon collapsedIcon = new Projektanker.Icons.Avalonia.Icon();
                 collapsed.Children.Add(collapsedIcon);
-                collapsedIcon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("Glyph"));
+                collapsedIcon.Bind(Projektanker.Icons.Avalonia.Icon.ValueProperty, new Binding("IconValue"));
                 collapsedIcon.FontSize = 16.0;
                 collapsedIcon.HorizontalAlignment = HorizontalAlignment.Center;
                 collapsedIcon.VerticalAlignment = VerticalAlignment.Center;

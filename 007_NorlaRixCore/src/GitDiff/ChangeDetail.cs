@@ -32,3 +32,6 @@ public enum DiffLineKind
     Added,
     Removed,
 }
+
+/// <summary>One classified line of a unified diff: its text without the marker, and its number in the old and the new file.</summary>
+public sealed record DiffLine(DiffLineKind Kind, string Text, int? OldLine = null, int? NewLine = null);

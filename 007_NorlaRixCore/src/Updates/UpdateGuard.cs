@@ -14,7 +14,7 @@ public static class UpdateGuard
     /// Whether to offer <paramref name="candidate"/> to a user running
     /// <paramref name="current"/>.
     /// </summary>
-    public static bool ShouldOffer(string? candidate, string? current, string? highestSeen)
+    public static bool ShouldOffer(string? candidate, string? current, string? highestSeen = null)
     {
         // An unparseable candidate or running version is never offered.
         if (!TryParse(candidate, out var next))

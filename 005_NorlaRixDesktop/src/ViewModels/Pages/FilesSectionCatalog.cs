@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using NorlaRix.Core.Stacks;
+using NorlaRix.Core.Models;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
 
@@ -43,11 +44,11 @@ public static class FilesSectionCatalog
 
         // Integrations are taken from every evidence record with a classified surface, strongest first.
         new("integrations", "Integrations", "Integrations", "What this app talks to, and the evidence for it", "fa-solid fa-plug", "infra:database",
-            s => s.Evidence.Count(e => e.Surface != EvidenceSurface.Unclassified),
-            (s, _) => s.Evidence.Where(e => e.Surface != EvidenceSurface.Unclassified)
+            s => s.Evidence.Count(e => e.Surface != ProjectSurface.None),
+            (s, _) => s.Evidence.Where(e => e.Surface != ProjectSurface.None)
                 .OrderByDescending(e => e.Confidence)
                 .Select(SurfaceRowViewModel.ForEvidence),
-            singleSource: false),
+            CountsTowardAttribution: false),
 
         new("entrypoints", "Entry points", "Entry", "Bootstrap, config, registration and hook files", "fa-solid fa-rocket", "role:Entry",
             s => s.EntryPoints.Count,

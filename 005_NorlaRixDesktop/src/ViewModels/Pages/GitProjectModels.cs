@@ -69,6 +69,14 @@ public sealed partial class GitChangeRow : ObservableObject
     public IBrush StatusSoftBrush => GitChangeColors.SoftBrush(Change.Status);
 }
 
+/// <summary>What the merge-tree scan of a branch pair found: not scanned (or not scannable), clean, or conflicts.</summary>
+public enum ConflictScanStatus
+{
+    Unknown,
+    Clean,
+    Conflict,
+}
+
 /// <summary>
 /// One branch ↔ incoming branch row, with its rollup conflict status.
 /// </summary>
@@ -274,8 +282,8 @@ public static class GitChangeColors
     /// </summary>
     public static Color Color(ChangeStatus status) => status switch
     {
-        ChangeStatus.Clean => Avalonia.Media.Color.Parse("#16A34A"),
-        ChangeStatus.Conflict => Avalonia.Media.Color.Parse("#DC2626"),
+        ChangeStatus.Added => Avalonia.Media.Color.Parse("#16A34A"),
+        ChangeStatus.Removed => Avalonia.Media.Color.Parse("#DC2626"),
         ChangeStatus.Modified => Avalonia.Media.Color.Parse("#D97706"),
         _ => Avalonia.Media.Color.Parse("#90A4AE")
     };

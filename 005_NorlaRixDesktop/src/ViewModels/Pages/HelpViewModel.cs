@@ -96,10 +96,10 @@ public sealed class HelpViewModel : PageViewModelBase
     public IReadOnlyList<LegendEdge> Edges { get; } =
     [
         new(Edge(RelationKind.Calls),      false, "Calls / depends on", "One node calls or depends on another.", null),
-        new(Edge(RelationKind.Inherits),   false, "Inherits from",      "A type extends or implements another.", null),
+        new(Edge(RelationKind.InheritsFrom),   false, "Inherits from",      "A type extends or implements another.", null),
         new(Edge(RelationKind.Contains),   true,  "Contains",           "A type contains a member (dashed).", null),
         new(Edge(RelationKind.UsesType),   true,  "Uses type",          "A member uses another type (dotted).", null),
-        new(Edge(RelationKind.Dependency), false, "Touches infrastructure", "Code reads/writes a boundary (DB, cache, queue, external API…).", null),
+        new(Edge(RelationKind.Touches), false, "Touches infrastructure", "Code reads/writes a boundary (DB, cache, queue, external API…).", null),
         new(B("#16A34A"), false, "Added connection",   "A dependency that appeared in this diff (Git).", null),
         new(B("#DC2626"), true,  "Removed connection", "A dependency that disappeared in this diff (Git, dashed).", null),
     ];
@@ -118,14 +118,14 @@ public sealed class HelpViewModel : PageViewModelBase
             false, "Calls into another file",
             "This line calls something defined elsewhere in the project.",
             EdgePalette.Solid(RelationKind.Calls)),
-        new((IBrush?)EdgePalette.Wash(RelationKind.Inherits),
+        new((IBrush?)EdgePalette.Wash(RelationKind.InheritsFrom),
             false, "Inherits from another file",
             "The declaration line whose base type lives in another file.",
-            EdgePalette.Solid(RelationKind.Inherits)),
-        new((IBrush?)EdgePalette.Wash(RelationKind.Dependency),
+            EdgePalette.Solid(RelationKind.InheritsFrom)),
+        new((IBrush?)EdgePalette.Wash(RelationKind.Touches),
             false, "Touches infrastructure",
             "A driver or client call: the database, a cache, a queue, an external API.",
-            EdgePalette.Solid(RelationKind.Dependency)),
+            EdgePalette.Solid(RelationKind.Touches)),
     ];
 
     public string Title      => Loc.Get("Help_Title");
@@ -164,7 +164,7 @@ public sealed class HelpViewModel : PageViewModelBase
         NodeSilhouette.Cylinder => "cylinder",
         NodeSilhouette.Hexagon => "hexagon",
         NodeSilhouette.Shield => "shield",
-        NodeSilhouette.Dashed => "dashed",
+        NodeSilhouette.External => "dashed",
         _ => "card",
     };
 

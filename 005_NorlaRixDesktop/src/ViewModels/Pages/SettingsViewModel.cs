@@ -109,6 +109,7 @@ public sealed partial class SettingsViewModel : PageViewModelBase
     public string OsVersion { get; }
     public string Architecture { get; }
     public string RuntimeVersion { get; }
+    public string OsDescription => $"{OsName} {OsVersion}";
 
     public bool IsEnglish => LocalizationManager.CurrentLanguage == AppLanguage.English;
     public bool IsFrench => LocalizationManager.CurrentLanguage == AppLanguage.French;

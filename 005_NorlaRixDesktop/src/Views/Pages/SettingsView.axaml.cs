@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -15,6 +16,31 @@ namespace NorlaRix.Desktop.Views.Pages;
 
 public partial class SettingsView : UserControl
 {
+    public SettingsView() => InitializeComponent();
+
+    /// <summary>One shell in the terminal picker: its glyph and name.</summary>
+    private static Control BuildShellItem()
+    {
+        var icon = new Icon { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        icon.Bind(Icon.ValueProperty, new Binding(nameof(InstalledShell.IconGlyph)));
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Children = { icon, WithBinding(new TextBlock { VerticalAlignment = VerticalAlignment.Center }, TextBlock.TextProperty, nameof(InstalledShell.DisplayName)) }
+        };
+    }
+
+    /// <summary>One detected editor: its name, and where its program is.</summary>
+    private static Control BuildEditorItem()
+    {
+        var name = ValueText(nameof(InstalledEditor.Name), mono: false);
+        var path = ValueText(nameof(InstalledEditor.ExecutablePath), mono: true);
+        path.Classes.Add("muted");
+        Grid.SetColumn(path, 1);
+        return new Grid { ColumnDefinitions = new ColumnDefinitions("180,*"), Children = { name, path } };
+    }
+
     /// <summary>
     /// The sections are added in display order from top to bottom, inside a scroll viewer capped at
     /// 760 pixels wide.
@@ -47,7 +73,7 @@ public partial class SettingsView : UserControl
             Children =
             {
                 ResourceText("Settings_Indexing", "label"),
-                ToggleRow("Settings_AutoReindex", "Settings_AutoReindex_Hint", "AutoReindex")
+                ToggleRow("Settings_AutoReindex", "Settings_AutoReindex_Hint", "IsAutoReindex")
             }
         }));
         root.Children.Add(Card(new StackPanel
@@ -56,7 +82,7 @@ public partial class SettingsView : UserControl
             Children =
             {
                 ResourceText("Settings_Layout", "label"),
-                ToggleRow("Settings_ProjectHeader", "Settings_ProjectHeader_Hint", "ShowProjectHeader")
+                ToggleRow("Settings_ProjectHeader", "Settings_ProjectHeader_Hint", "IsProjectHeaderVisible")
             }
         }));
         root.Children.Add(Card(new StackPanel
@@ -65,7 +91,7 @@ public partial class SettingsView : UserControl
             Children =
             {
                 ResourceText("Settings_DemoSection", "label"),
-                ToggleRow("Settings_DemoProject", "Settings_DemoProject_Hint", "ShowDemoProject")
+                ToggleRow("Settings_DemoProject", "Settings_DemoProject_Hint", "IsDemoProjectVisible")
             }
         }));
         root.Children.Add(BuildEditorsCard());
@@ -101,10 +127,10 @@ public partial class SettingsView : UserControl
             ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildShellItem())
         };
         Grid.SetColumn(shellPicker, 1);
-        WithBinding(shellPicker, ItemsControl.ItemsSourceProperty, "TerminalShells");
+        WithBinding(shellPicker, ItemsControl.ItemsSourceProperty, "Shells");
         // Two-way binding lets a selection in the picker write the index back, and lets the view
         // model's index preselect an item.
-        WithBinding(shellPicker, ComboBox.SelectedIndexProperty, "SelectedTerminalShellIndex", BindingMode.TwoWay);
+        WithBinding(shellPicker, ComboBox.SelectedIndexProperty, "SelectedShellIndex", BindingMode.TwoWay);
 
         var fontSizeLabel = SecondaryText("Settings_TerminalFontSize");
         fontSizeLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -149,18 +175,18 @@ public partial class SettingsView : UserControl
             }
         });
         // The whole terminal card, including both rows, is hidden when the section is not visible.
-        return WithBinding(card, IsVisibleProperty, "IsTerminalSectionVisible");
+        return WithBinding(card, IsVisibleProperty, "IsTerminalSupported");
     }
 
     private static Border BuildAppearanceCard()
     {
         var languageSelector = Segmented(
-            SegmentButton("EN", "IsEnglish", "SetEnglishCommand"),
-            SegmentButton("FR", "IsFrench", "SetFrenchCommand"));
+            SegmentButton("EN", "IsEnglish", "UseEnglishCommand"),
+            SegmentButton("FR", "IsFrench", "UseFrenchCommand"));
 
         var themeSelector = Segmented(
-            SegmentButton(IconLabel("fa-solid fa-moon", 7, "Theme_Dark"), "IsDarkTheme", "SetDarkThemeCommand"),
-            SegmentButton(IconLabel("fa-solid fa-sun", 7, "Theme_Light"), "IsLightTheme", "SetLightThemeCommand"));
+            SegmentButton(IconLabel("fa-solid fa-moon", 7, "Theme_Dark"), "IsDark", "UseDarkCommand"),
+            SegmentButton(IconLabel("fa-solid fa-sun", 7, "Theme_Light"), "IsLight", "UseLightCommand"));
 
         var divider = WithResource(new Rectangle { Height = 1 }, Shape.FillProperty, "DividerBrush");
 
@@ -183,13 +209,13 @@ public partial class SettingsView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<InstalledEditor>((_, _) => BuildEditorItem())
         };
-        WithBinding(editors, ItemsControl.ItemsSourceProperty, "InstalledEditors");
-        WithBinding(editors, IsVisibleProperty, "HasInstalledEditors");
+        WithBinding(editors, ItemsControl.ItemsSourceProperty, "Editors");
+        WithBinding(editors, IsVisibleProperty, "HasEditors");
 
         var none = ResourceText("Settings_Editors_None", "muted");
         // The "!" prefix negates the bound bool, so exactly one of the editor list and the "none"
         // message is visible at a time.
-        WithBinding(none, IsVisibleProperty, "!HasInstalledEditors");
+        WithBinding(none, IsVisibleProperty, "!HasEditors");
 
         return Card(new StackPanel
         {
@@ -253,7 +279,7 @@ public partial class SettingsView : UserControl
         outsideNotice.Classes.Add("notice");
         outsideNotice.Classes.Add("external");
         // The notice is shown only when the view model reports the update as outside the window.
-        WithBinding(outsideNotice, IsVisibleProperty, "IsUpdateOutsideWindow");
+        WithBinding(outsideNotice, IsVisibleProperty, "OfferIsOutsideUpdateWindow");
 
         var installButton = new Button
         {
@@ -262,7 +288,7 @@ public partial class SettingsView : UserControl
         };
         installButton.Classes.Add("primary");
         WithBinding(installButton, Button.CommandProperty, "InstallUpdateCommand");
-        WithBinding(installButton, IsVisibleProperty, "IsUpdateAvailable");
+        WithBinding(installButton, IsVisibleProperty, "HasOffer");
         // The install button is disabled during a check as well. It is shown only when an update
         // is available.
         WithBinding(installButton, IsEnabledProperty, "!IsCheckingForUpdates");
@@ -280,7 +306,7 @@ public partial class SettingsView : UserControl
         };
         // When updates are unsupported, the whole check/install panel is hidden. The current
         // version row above stays visible.
-        WithBinding(updatePanel, IsVisibleProperty, "IsUpdateSupported");
+        WithBinding(updatePanel, IsVisibleProperty, "CanCheckForUpdates");
 
         return Card(new StackPanel
         {
@@ -288,7 +314,7 @@ public partial class SettingsView : UserControl
             Children =
             {
                 ResourceText("Settings_Updates", "label"),
-                InfoRow("Settings_Update_Version", ValueText("CurrentVersion", true)),
+                InfoRow("Settings_Update_Version", ValueText("AppVersion", true)),
                 updatePanel
             }
         });
@@ -303,8 +329,8 @@ public partial class SettingsView : UserControl
         // row.
         WithBinding(summary, IsVisibleProperty, "StorageSummary", converter: StringConverters.IsNotNullOrEmpty);
 
-        var cleanResult = ValueText("StorageCleanResult", false);
-        WithBinding(cleanResult, IsVisibleProperty, "StorageCleanResult", converter: StringConverters.IsNotNullOrEmpty);
+        var cleanResult = ValueText("StorageReclaimable", false);
+        WithBinding(cleanResult, IsVisibleProperty, "StorageReclaimable", converter: StringConverters.IsNotNullOrEmpty);
 
         var cleanButton = new Button
         {
@@ -312,9 +338,9 @@ public partial class SettingsView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
             Content = IconLabel("fa-solid fa-broom", 7, "Settings_Storage_Clean_Btn")
         };
-        WithBinding(cleanButton, Button.CommandProperty, "CleanStorageCommand");
+        WithBinding(cleanButton, Button.CommandProperty, "CleanUpStorageCommand");
         // Cleaning is disabled while a clean is running, so it cannot be triggered twice at once.
-        WithBinding(cleanButton, IsEnabledProperty, "!IsCleaningStorage");
+        WithBinding(cleanButton, IsEnabledProperty, "!IsSweeping");
 
         var note = HintText("Settings_Storage_Note");
         // The line height is fixed at 17 so the wrapped note keeps even spacing at the small hint

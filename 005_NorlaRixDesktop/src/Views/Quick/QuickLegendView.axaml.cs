@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels.Pages;
-using NorlaRix.Graphs;
 
 namespace NorlaRix.Desktop.Views.Quick;
 

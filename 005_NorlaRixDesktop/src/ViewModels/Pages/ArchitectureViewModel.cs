@@ -1,0 +1,21 @@
+using NorlaRix.Core.Abstractions;
+using NorlaRix.Core.Models;
+
+namespace NorlaRix.Desktop.ViewModels.Pages;
+
+/// <summary>The Architecture sub-tab: one section per role, holding every file whose symbols carry it.</summary>
+public sealed class ArchitectureViewModel(IWorkspaceService workspace) : SectionedTabViewModel(workspace)
+{
+    protected override IReadOnlyList<PagedSectionViewModel> BuildSections(AppScopeFilter scope)
+    {
+        var root = Workspace.CurrentSourcePath ?? Workspace.CurrentRepositoryPath ?? string.Empty;
+        var roles = Workspace.GetRoles();
+        return AllFiles()
+            .Select(f => new ArchFileRowViewModel(f, root, roles.ForFile(f)))
+            .GroupBy(r => r.Role)
+            .OrderBy(g => g.Key == SymbolRole.Plain ? 1 : 0).ThenByDescending(g => g.Count())
+            .Select(g => new RoleGroupViewModel(g.Key, g.ToList(), scope))
+            .Where(g => g.HasRows)
+            .ToList<PagedSectionViewModel>();
+    }
+}

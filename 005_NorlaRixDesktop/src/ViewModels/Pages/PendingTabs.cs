@@ -1,0 +1,40 @@
+namespace NorlaRix.Desktop.ViewModels.Pages;
+
+// The project explorer's tabs and panels whose views are not in the build yet. Each is registered by
+// the composition root and holds only what is called so far; its page's issue fills it.
+
+/// <summary>The Overview tab.</summary>
+public sealed class OverviewTabViewModel : PageViewModelBase;
+
+/// <summary>The Symbols tab.</summary>
+public sealed class SymbolsTabViewModel : PageViewModelBase;
+
+/// <summary>The node panel beside the relationship diagram.</summary>
+public sealed class NodePanelViewModel : PageViewModelBase;
+
+/// <summary>The Relationships tab.</summary>
+public sealed class RelationshipsTabViewModel : PageViewModelBase;
+
+/// <summary>The Hotspots (pivots) tab.</summary>
+public sealed class PivotsTabViewModel : PageViewModelBase;
+
+/// <summary>The Dead code view of the Improve tab.</summary>
+public sealed class DeadCodeTabViewModel : PageViewModelBase;
+
+/// <summary>The Checks view of the Improve tab.</summary>
+public sealed class ChecksViewModel : PageViewModelBase;
+
+/// <summary>The Improve tab.</summary>
+public sealed class ImproveTabViewModel : PageViewModelBase;
+
+/// <summary>The Git tab.</summary>
+public sealed class GitTabViewModel : PageViewModelBase;
+
+/// <summary>The Terminal card.</summary>
+public sealed class TerminalPanelViewModel : PageViewModelBase;
+
+/// <summary>The Projects page.</summary>
+public sealed class ProjectsViewModel : PageViewModelBase;
+
+/// <summary>The License page.</summary>
+public sealed class LicenseViewModel : PageViewModelBase;
