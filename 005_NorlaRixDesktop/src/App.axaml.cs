@@ -101,7 +101,7 @@ namespace NorlaRix.Desktop
 
                 // File opens can also arrive as FileActivatedEventArgs, both
                 // while the app is running and on a cold start.
-                if (ApplicationLifetime is IActivatableLifetime activatable)
+                if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatable)
                 {
                     activatable.Activated += (_, e) =>
                     {

@@ -125,7 +125,7 @@ namespace NorlaRix.Desktop.Views {
                 Button openButton = new Button();
                 stackPanel.Children.Add(openButton);
                 openButton.Classes.Add("linkrow");
-                openButton.Bind(Button.CommandProperty, new Binding("OpenInMainWindowCommand"));
+                openButton.Bind(Button.CommandProperty, new Binding("PromoteCommand"));
                 openButton.HorizontalAlignment = HorizontalAlignment.Stretch;
                 openButton.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
 
