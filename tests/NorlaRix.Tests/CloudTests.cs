@@ -46,8 +46,11 @@ public class CloudTests
     {
         var work = Directory.CreateTempSubdirectory("norlarix-cloud-").FullName;
         var feedback = Path.Combine(work, "feedback.jsonl");
+        var updates = Directory.CreateDirectory(Path.Combine(work, "updates")).FullName;
+        File.WriteAllText(Path.Combine(updates, "NorlaRix-99.0.0-linux-x64.tar.gz"), "a release");
+        File.WriteAllText(Path.Combine(updates, "NorlaRix-99.0.0-linux-x64.tar.gz.sig"), Convert.ToBase64String(new byte[64]));
         var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in (string[])[Server, "--port", "0", "--feedback", feedback]) info.ArgumentList.Add(a);
+        foreach (var a in (string[])[Server, "--port", "0", "--feedback", feedback, "--updates", updates]) info.ArgumentList.Add(a);
         using var server = Process.Start(info)!;
         try
         {
@@ -67,6 +70,15 @@ public class CloudTests
                 Assert.Equal("$12", PriceFormat.Money(annual.PerMonthCents, pricing.Current.Currency, AppLanguage.English));
 
                 Assert.Equal(FeedbackFailure.NotSignedIn, (await services.GetRequiredService<IFeedbackService>().SendAsync(Report)).Failure);
+            }
+
+            // The desktop's updater finds the newer release in the feed and refuses its download: the signature does not check.
+            using (var desktop = NorlaRix.Desktop.App.BuildServiceProvider())
+            {
+                var updater = desktop.GetRequiredService<IUpdateService>();
+                var offer = await updater.CheckAsync();
+                Assert.Equal("99.0.0", offer?.Version);
+                Assert.False(await updater.DownloadAndInstallAsync(offer!));
             }
 
             using (var services = Services(withSession: true))
@@ -101,5 +113,8 @@ public class CloudTests
         await pricing.RefreshAsync();
         Assert.False(pricing.IsFromServer);
         Assert.False(services.GetRequiredService<ILicenseService>().IsPro);
+
+        using var desktop = NorlaRix.Desktop.App.BuildServiceProvider();
+        Assert.Null(await desktop.GetRequiredService<IUpdateService>().CheckAsync());
     }
 }
