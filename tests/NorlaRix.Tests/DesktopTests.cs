@@ -11,6 +11,11 @@ using NorlaRix.Desktop.Localization;
 using NorlaRix.Desktop.ViewModels;
 using NorlaRix.Desktop.Views;
 using NorlaRix.Desktop.Views.Pages;
+using NorlaRix.Desktop.Views.Dialogs;
+using NorlaRix.Desktop.ViewModels.Pages;
+using NorlaRix.Desktop.Services;
+using NorlaRix.Core.Demo;
+using Avalonia.Interactivity;
 
 [assembly: AvaloniaTestApplication(typeof(NorlaRix.Tests.DesktopTests))]
 
@@ -84,5 +89,106 @@ public class DesktopTests
         await shell.Explorer.OpenFromStartupAsync(other);
         Assert.DoesNotContain(projects.Projects, p => p.Path == other);
         Assert.Equal(root, shell.Explorer.Project!.Path);
+    }
+
+    /// <summary>Runs the UI until the window has a dialog of type <typeparamref name="T"/> open, and returns it.</summary>
+    private static T Dialog<T>(Window owner) where T : Window
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (owner.OwnedWindows.OfType<T>().FirstOrDefault() is { } dialog) return dialog;
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException(typeof(T).Name + " did not open");
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task<T> Settle<T>(Task<T> task)
+    {
+        while (!task.IsCompleted) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        return await task;
+    }
+
+    [AvaloniaFact]
+    public async Task AProjectIsAddedThroughTheDialogTheFreePlanRefusesASecondAndRemovalAsksItsName()
+    {
+        var folder = TestHost.Repo(new()
+        {
+            ["package.json"] = """{ "name": "shop", "dependencies": { "express": "^4.19.0" } }""",
+            ["server.js"] = "const express = require('express');\nconst app = express();\napp.get('/api/items', (req, res) => res.json([]));\n",
+        });
+        using var services = App.BuildServiceProvider(s => s.AddSingleton<IFolderPicker>(new PickedFolder(folder)));
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var window = new Window();
+        window.Show();
+        services.GetRequiredService<ProjectCreationService>().Owner = window;
+        services.GetRequiredService<ConfirmationService>().Owner = window;
+        var dashboard = services.GetRequiredService<DashboardViewModel>();
+        var page = services.GetRequiredService<ProjectsViewModel>();
+
+        // Add: browse picks the folder, its stack is detected, an empty name or a missing folder is refused, then it saves.
+        var adding = dashboard.AddProjectCommand.ExecuteAsync(null);
+        var editor = (ProjectEditorViewModel)Dialog<ProjectEditorDialog>(window).DataContext!;
+        await editor.BrowseCommand.ExecuteAsync(null);
+        Assert.Equal("JavaScript · Express", editor.DetectedSummary);
+        editor.Name = " ";
+        Assert.False(editor.SaveCommand.CanExecute(null));
+        editor.Name = "Shop";
+        editor.Path = Path.Combine(folder, "missing");
+        Assert.False(editor.SaveCommand.CanExecute(null));
+        editor.Path = folder;
+        editor.SaveCommand.Execute(null);
+        await Settle(adding.ContinueWith(_ => true));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(dashboard.Recent, c => c.Name == "Shop");
+        Assert.Contains(page.FilteredProjects, c => c.Name == "Shop");
+
+        // A second project on Free: the limit dialog, and nothing is added.
+        var second = dashboard.AddProjectCommand.ExecuteAsync(null);
+        var limit = Dialog<ConfirmDialog>(window);
+        Assert.Equal(Loc.Get("Limit_Title"), ((ConfirmPrompt)limit.DataContext!).Title);
+        limit.Close();
+        await Settle(second.ContinueWith(_ => true));
+        Assert.Single(projects.Projects, p => !p.IsDemo);
+
+        // Remove on Free: the button stays off until the project's name is typed.
+        var removing = dashboard.Recent.Single(c => c.Name == "Shop").RemoveCommand.ExecuteAsync(null);
+        var confirm = Dialog<ConfirmDialog>(window);
+        var remove = confirm.GetVisualDescendants().OfType<Button>().Last();
+        Assert.False(remove.IsEnabled);
+        confirm.GetVisualDescendants().OfType<TextBox>().Single().Text = "Shop";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(remove.IsEnabled);
+        Click(remove);
+        await Settle(removing.ContinueWith(_ => true));
+        Assert.DoesNotContain(projects.Projects, p => p.Name == "Shop");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheDemoIsUnpackedAsAGitRepositoryAndWithdrawnByTheSetting()
+    {
+        using var services = App.BuildServiceProvider();
+        var demo = services.GetRequiredService<DemoProjectService>();
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+
+        await demo.SetEnabledAsync(true);
+        Assert.True(await demo.EnsureAsync());
+        Assert.True(File.Exists(Path.Combine(DemoProject.Path, "apps", "api", ".env")));
+        Assert.True(Directory.Exists(Path.Combine(DemoProject.Path, ".git")));
+        Assert.Contains(projects.Projects, p => p.IsDemo && DemoProject.IsDemoPath(p.Path));
+
+        await demo.SetEnabledAsync(false);
+        Assert.False(Directory.Exists(DemoProject.Path));
+        Assert.DoesNotContain(projects.Projects, p => p.IsDemo);
+    }
+
+    /// <summary>The folder picker a user would click through, answering with one folder.</summary>
+    private sealed class PickedFolder(string path) : IFolderPicker
+    {
+        public Task<FolderPick> PickAsync(string title) => Task.FromResult(FolderPick.At(path));
     }
 }

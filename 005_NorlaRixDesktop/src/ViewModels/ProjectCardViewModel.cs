@@ -26,12 +26,12 @@ public sealed partial class ProjectCardViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(
-        nameof(HasTech), nameof(LanguageName), nameof(FrameworkName),
+        nameof(HasLanguage), nameof(LanguageName), nameof(FrameworkName),
         nameof(HasFramework), nameof(TechLabel),
         nameof(Frameworks), nameof(VisibleFrameworks),
         nameof(HiddenFrameworkCount), nameof(HasHiddenFrameworks),
         nameof(HiddenFrameworkLabel), nameof(HiddenFrameworkTip),
-        nameof(LanguageBrush), nameof(LanguageSoftBrush),
+        nameof(AccentBrush), nameof(AccentSoftBrush),
         nameof(HasAnySurface), nameof(HasDesktopUi), nameof(HasWebUi),
         nameof(HasApiServer), nameof(HasApiClient), nameof(HasDatabase), nameof(HasCli))]
     private StackReport _stack;
@@ -52,7 +52,7 @@ public sealed partial class ProjectCardViewModel : ObservableObject
         bool isLocked = false, Action<Project>? useProject = null, string? switchBlockedTip = null,
         string? domainName = null)
     {
-        DomainName = domainName;
+        Note = domainName;
         Project = project;
         _open = open;
         _remove = remove;
@@ -69,13 +69,13 @@ public sealed partial class ProjectCardViewModel : ObservableObject
     public Project Project { get; }
 
     /// <summary>The org/domain this workspace lives under. Null when none was given.</summary>
-    public string? DomainName { get; }
-    public bool HasDomainName => !string.IsNullOrWhiteSpace(DomainName);
+    public string? Note { get; }
+    public bool HasNote => !string.IsNullOrWhiteSpace(Note);
 
     public string Name => Project.Name;
 
     /// <summary>Full local path of the project — shown on the card as the source path.</summary>
-    public string? PathDisplay => Project.Path;
+    public string? Path => Project.Path;
 
     /// <summary>Compact single-line path — first and last segment with an ellipsis between when the path is deep.</summary>
     public string PathShort => ShortenPath(Project.Path);
@@ -93,7 +93,7 @@ public sealed partial class ProjectCardViewModel : ObservableObject
     }
 
     /// <summary>Single upper-case letter shown in the card's monogram tile.</summary>
-    public string Initial => string.IsNullOrEmpty(Project.Name) ? "?" : Project.Name[..1].ToUpperInvariant();
+    public string Initials => string.IsNullOrEmpty(Project.Name) ? "?" : Project.Name[..1].ToUpperInvariant();
 
     /// <summary>Symbol count formatted with thousands separators (e.g. "1,234").</summary>
     public string SymbolsText => Project.SymbolCount.ToString("N0");
@@ -107,7 +107,7 @@ public sealed partial class ProjectCardViewModel : ObservableObject
     /// <summary>
     /// True when either the stack report or the project record supplies a language.
     /// </summary>
-    public bool HasTech => !string.IsNullOrEmpty(Language);
+    public bool HasLanguage => !string.IsNullOrEmpty(Language);
 
     /// <summary>Bare language for the stack strip (e.g. "C#"); TechLabel keeps the framework suffix.</summary>
     public string? LanguageName => Language;
@@ -145,8 +145,8 @@ public sealed partial class ProjectCardViewModel : ObservableObject
     public string TechLabel => Stack.Frameworks.Count > 0 ? $"{Language} · {Stack.Frameworks[0]}" : (Language ?? string.Empty);
 
     /// <summary>Language-specific accent for the card.</summary>
-    public IBrush LanguageBrush => LanguagePalette.BrushFor(Language);
-    public IBrush LanguageSoftBrush => LanguagePalette.SoftBrushFor(Language);
+    public IBrush AccentBrush => LanguagePalette.BrushFor(Language);
+    public IBrush AccentSoftBrush => LanguagePalette.SoftBrushFor(Language);
 
     /// <summary>What kinds of program this project is, as set flags (a project can be several at once).</summary>
     private ProjectSurface Surfaces => Stack.Surfaces;

@@ -117,7 +117,7 @@ public sealed partial class DashboardViewModel : PageViewModelBase
         _ = RefreshStacksAsync();
     }
 
-    private ProjectCardViewModel Card(Project project)
+    internal ProjectCardViewModel Card(Project project)
         => new(project, OpenAsync, RemoveAsync, Reveal, OpenTerminal, _stacks.Analyze(project.Path), _access.IsLocked(project.Id), UseProject, SwitchBlockedTip(), _semantic.Load(project.Path).App?.Name);
 
     /// <summary>

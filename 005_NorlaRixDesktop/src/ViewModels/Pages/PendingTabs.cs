@@ -33,8 +33,5 @@ public sealed class GitTabViewModel : PageViewModelBase;
 /// <summary>The Terminal card.</summary>
 public sealed class TerminalPanelViewModel : PageViewModelBase;
 
-/// <summary>The Projects page.</summary>
-public sealed class ProjectsViewModel : PageViewModelBase;
-
 /// <summary>The License page.</summary>
 public sealed class LicenseViewModel : PageViewModelBase;

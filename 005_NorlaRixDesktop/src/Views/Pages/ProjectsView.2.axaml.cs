@@ -21,7 +21,9 @@ namespace NorlaRix.Desktop.Views.Pages
         /// "FilteredProjects" resolve against the DataContext the view has at runtime, so a
         /// misspelled path fails silently instead of failing to build.
         /// </summary>
-        private static unsafe void Populate(System.IServiceProvider serviceProvider, ProjectsView view)
+        private void InitializeComponent() => Populate(null!, this);
+
+        private static void Populate(System.IServiceProvider serviceProvider, ProjectsView view)
         {
             var root = new StackPanel
             {
@@ -183,17 +185,10 @@ namespace NorlaRix.Desktop.Views.Pages
             projectList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredProjects"));
             root.Children.Add(projectList);
 
-            // The card template is built through a function pointer handed to a deferred factory,
-            // so each card's controls are created only when the ItemsControl realises an item, not
-            // once here.
-            delegate*<System.IServiceProvider, object> buildProjectCard = &XamlClosure_30.Build_1;
-            // DataType limits this template to ProjectCardViewModel items; an item of any other
-            // type in FilteredProjects will not use it.
-            projectList.ItemTemplate = new DataTemplate
-            {
-                DataType = typeof(ProjectCardViewModel),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)buildProjectCard, serviceProvider)
-            };
+            // The card template builds each card's controls only when the ItemsControl realises an
+            // item, not once here. It applies to ProjectCardViewModel items only.
+            projectList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ProjectCardViewModel>(
+                (_, _) => (Control)XamlClosure_30.Build_1(serviceProvider));
 
             // No search results
             var noResultsCard = new Border { Padding = new Thickness(30, 30, 30, 30) };

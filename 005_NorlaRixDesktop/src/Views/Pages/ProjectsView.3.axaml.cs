@@ -1,6 +1,5 @@
 using System;
 using NorlaRix.Desktop.ViewModels.Pages;
-using NorlaRix.Desktop.ViewModels.Services;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -153,7 +152,7 @@ public partial class ProjectsView : UserControl
             var languageIcon = new Icon { Value = "fa-solid fa-code" };
             languageIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
             var languageText = new TextBlock();
-            languageText.Bind(TextBlock.TextProperty, new Binding("Language"));
+            languageText.Bind(TextBlock.TextProperty, new Binding("LanguageName"));
             languageText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
             languageTag.Child = TagContent(languageIcon, languageText);
             tags.Children.Add(languageTag);
@@ -168,7 +167,7 @@ public partial class ProjectsView : UserControl
             };
             // The frameworks list sits inside the tags WrapPanel as a single child, so its items
             // wrap by their own panel, not by the outer one.
-            frameworks.Bind(ItemsControl.ItemsSourceProperty, new Binding("Frameworks"));
+            frameworks.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleFrameworks"));
             tags.Children.Add(frameworks);
 
             // Tags appear in the order they are added. Each shows only when its flag on the item
@@ -186,13 +185,13 @@ public partial class ProjectsView : UserControl
             moreTag.Classes.Add("tag");
             // HasMoreTags, MoreTagsText and MoreTagsTooltip come from the item, while only its
             // colours come from theme resources.
-            moreTag.Bind(Visual.IsVisibleProperty, new Binding("HasMoreTags"));
+            moreTag.Bind(Visual.IsVisibleProperty, new Binding("HasHiddenFrameworks"));
             BindResource(moreTag, Border.BackgroundProperty, "TagMoreSoftBrush");
             BindResource(moreTag, Border.BorderBrushProperty, "TagMoreBrush");
-            moreTag.Bind(ToolTip.TipProperty, new Binding("MoreTagsTooltip"));
+            moreTag.Bind(ToolTip.TipProperty, new Binding("HiddenFrameworkTip"));
             var moreText = new TextBlock();
             moreText.Classes.Add("mono");
-            moreText.Bind(TextBlock.TextProperty, new Binding("MoreTagsText"));
+            moreText.Bind(TextBlock.TextProperty, new Binding("HiddenFrameworkLabel"));
             BindResource(moreText, TextBlock.ForegroundProperty, "TagMoreBrush");
             moreTag.Child = moreText;
             tags.Children.Add(moreTag);
@@ -216,7 +215,7 @@ public partial class ProjectsView : UserControl
             };
             openButton.Classes.Add("primary");
             openButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
-            openButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpen"));
+            openButton.Bind(Visual.IsVisibleProperty, new Binding("IsOpenable"));
             actions.Children.Add(openButton);
 
             var useButton = new Button
@@ -226,11 +225,11 @@ public partial class ProjectsView : UserControl
                 Content = ButtonContent("fa-solid fa-lock-open", "Card_UseThis")
             };
             useButton.Classes.Add("primary");
-            useButton.Bind(Button.CommandProperty, new Binding("UseCommand"));
-            useButton.Bind(Visual.IsVisibleProperty, new Binding("CanUse"));
+            useButton.Bind(Button.CommandProperty, new Binding("UseThisProjectCommand"));
+            useButton.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
             // The tooltip is bound to item text rather than a resource key, so it can vary per
             // project.
-            useButton.Bind(ToolTip.TipProperty, new Binding("UseTooltip"));
+            useButton.Bind(ToolTip.TipProperty, new Binding("UseThisTip"));
             actions.Children.Add(useButton);
 
             // Icon-only buttons carry their label as a localized tooltip, because they have no

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -12,7 +13,12 @@ namespace NorlaRix.Desktop.Views.Pages.Dashboard;
 public partial class ProjectsAndRecentGrid : UserControl
 {
     /// <summary>Initializes a new instance of the <see cref="ProjectsAndRecentGrid"/> class.</summary>
-    public ProjectsAndRecentGrid() => AvaloniaXamlLoader.Load(this);
+    public ProjectsAndRecentGrid()
+    {
+        AvaloniaXamlLoader.Load(this);
+        // Both card lists draw their projects with the card built below.
+        DataTemplates.Add(new FuncDataTemplate<ViewModels.ProjectCardViewModel>((_, _) => BuildProjectCard()));
+    }
 
     /// <summary>Builds the card shown for a single project entry.</summary>
     private static Control BuildProjectCard()
@@ -141,13 +147,13 @@ public partial class ProjectsAndRecentGrid : UserControl
         Grid.SetColumn(actions, 2);
         header.Children.Add(actions);
 
-        var openButton = CreatePrimaryButton("OpenCommand", "CanOpen", "fa-solid fa-arrow-right-to-bracket", "Card_Open");
+        var openButton = CreatePrimaryButton("OpenCommand", "IsOpenable", "fa-solid fa-arrow-right-to-bracket", "Card_Open");
         actions.Children.Add(openButton);
 
-        var useButton = CreatePrimaryButton("UseCommand", "CanUse", "fa-solid fa-lock-open", "Card_UseThis");
+        var useButton = CreatePrimaryButton("UseThisProjectCommand", "IsLocked", "fa-solid fa-lock-open", "Card_UseThis");
         // Only this primary button gets a tooltip, and it comes from the item rather than from a
         // resource.
-        BindPath(useButton, ToolTip.TipProperty, "UseTooltip");
+        BindPath(useButton, ToolTip.TipProperty, "UseThisTip");
         actions.Children.Add(useButton);
 
         // Each action shows only when its matching Can* property is true, so a card may show any
@@ -171,7 +177,7 @@ public partial class ProjectsAndRecentGrid : UserControl
         // of the footer.
         BindPath(languageChip, Visual.IsVisibleProperty, "HasLanguage");
         var language = new TextBlock { FontSize = 10.5, FontWeight = FontWeight.SemiBold };
-        BindPath(language, TextBlock.TextProperty, "Language");
+        BindPath(language, TextBlock.TextProperty, "LanguageName");
         BindPath(language, TextBlock.ForegroundProperty, "AccentBrush");
         languageChip.Child = language;
         footer.Children.Add(languageChip);
@@ -188,7 +194,7 @@ public partial class ProjectsAndRecentGrid : UserControl
         BindResource(clock, Icon.ForegroundProperty, "AccentBrush");
         timeContent.Children.Add(clock);
         var lastOpened = new TextBlock { FontSize = 10.5, VerticalAlignment = VerticalAlignment.Center };
-        BindPath(lastOpened, TextBlock.TextProperty, "LastOpened");
+        BindPath(lastOpened, TextBlock.TextProperty, "LastIndexedShort");
         lastOpened.Classes.Add("mono");
         BindResource(lastOpened, TextBlock.ForegroundProperty, "TextSecondaryBrush");
         timeContent.Children.Add(lastOpened);

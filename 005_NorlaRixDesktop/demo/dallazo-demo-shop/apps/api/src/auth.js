@@ -1,0 +1,17 @@
+const jwt = require('jsonwebtoken');
+
+function signToken(user) {
+  return jwt.sign({ sub: user.id }, process.env.JWT_SECRET, { expiresIn: '7d' });
+}
+
+function requireUser(req, res, next) {
+  const header = req.headers.authorization || '';
+  try {
+    req.userId = jwt.verify(header.replace('Bearer ', ''), process.env.JWT_SECRET).sub;
+    next();
+  } catch {
+    res.status(401).json({ error: 'Sign in first.' });
+  }
+}
+
+module.exports = { signToken, requireUser };
