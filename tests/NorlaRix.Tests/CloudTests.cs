@@ -5,10 +5,13 @@ using NorlaRix.Core.Feedback;
 using NorlaRix.Core.Licensing;
 using NorlaRix.Core.Models;
 using NorlaRix.Core.Settings;
+using NorlaRix.Desktop.Localization;
+using NorlaRix.Desktop.ViewModels.Pages;
 
 namespace NorlaRix.Tests;
 
 /// <summary>Sign-in, prices, feedback and refresh against stubs/cloud/server.py, and with nothing listening.</summary>
+[Collection("Project registry")]
 public class CloudTests
 {
     private static readonly string Server = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs", "cloud", "server.py");
@@ -17,7 +20,7 @@ public class CloudTests
         Directory.Exists(Path.Combine(from, "stubs", "cloud")) ? from : FindRoot(Path.GetDirectoryName(from)!);
 
     /// <summary>A session a test hands the auth service, as the OS token store would on restore.</summary>
-    private sealed class HandedSession : ITokenStore
+    internal sealed class HandedSession : ITokenStore
     {
         private StoredTokens? _tokens = new("access-from-test", "refresh-from-test", DateTimeOffset.UtcNow.AddHours(1), null,
             "", "account", "someone@example.org", Tier.Free, DateTimeOffset.UtcNow);
@@ -32,16 +35,22 @@ public class CloudTests
         if (withSession) collection.AddSingleton<ITokenStore, HandedSession>();
         var services = collection.BuildServiceProvider();
         var auth = (CloudAuthService)services.GetRequiredService<IAuthService>();
-        // The browser: follows the authorize page's redirect back to the loopback callback.
-        auth.OpenBrowser = url => { _ = Task.Run(async () => { try { await new HttpClient().GetAsync(url); } catch (HttpRequestException) { } }); return true; };
+        auth.OpenBrowser = Follow;
         auth.CallbackTimeout = TimeSpan.FromSeconds(2);
         auth.RestoreFromStoreAsync().GetAwaiter().GetResult();
         return services;
     }
 
+    /// <summary>The browser: follows the authorize page's redirect back to the loopback callback.</summary>
+    private static bool Follow(string url)
+    {
+        _ = Task.Run(async () => { try { await new HttpClient().GetAsync(url); } catch (HttpRequestException) { } });
+        return true;
+    }
+
     private static FeedbackReport Report => new(FeedbackKind.Idea, "Group the checks by folder", "1.0.0", "linux", "free");
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task AgainstTheStandInSignInIsRefusedPricesComeFromItAndFeedbackIsRecorded()
     {
         var work = Directory.CreateTempSubdirectory("norlarix-cloud-").FullName;
@@ -72,13 +81,27 @@ public class CloudTests
                 Assert.Equal(FeedbackFailure.NotSignedIn, (await services.GetRequiredService<IFeedbackService>().SendAsync(Report)).Failure);
             }
 
-            // The desktop's updater finds the newer release in the feed and refuses its download: the signature does not check.
+            // The desktop: the License page shows the prices and a refused sign-in; Settings finds the
+            // newer release in the feed and its download is refused (the signature does not check).
             using (var desktop = NorlaRix.Desktop.App.BuildServiceProvider())
             {
-                var updater = desktop.GetRequiredService<IUpdateService>();
-                var offer = await updater.CheckAsync();
-                Assert.Equal("99.0.0", offer?.Version);
-                Assert.False(await updater.DownloadAndInstallAsync(offer!));
+                LocalizationManager.SetLanguage(AppLanguage.English);
+                var projects = desktop.GetRequiredService<IProjectManager>();
+                foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+                var auth = (CloudAuthService)desktop.GetRequiredService<IAuthService>();
+                auth.OpenBrowser = Follow;
+                var license = desktop.GetRequiredService<LicenseViewModel>();
+                await license.RefreshPricesAsync();
+                Assert.Equal(("$15/month", "$144/year", "0 of 1 project"), (license.MonthlyPrice, license.AnnualPrice, license.UsageText));
+                await license.SignInCommand.ExecuteAsync(null);
+                Assert.Equal("This server does not sign anyone in.", license.Status);
+                Assert.False(license.IsPro);
+
+                var settings = desktop.GetRequiredService<SettingsViewModel>();
+                await settings.CheckForUpdatesCommand.ExecuteAsync(null);
+                Assert.Equal("Version 99.0.0 is available.", settings.UpdateStatus);
+                await settings.InstallUpdateCommand.ExecuteAsync(null);
+                Assert.Equal(Loc.Get("Settings_Update_Failed"), settings.UpdateStatus);
             }
 
             using (var services = Services(withSession: true))

@@ -75,11 +75,18 @@ public class DesktopTests
         Assert.True(shell.HasProject);
         Assert.Contains(projects.Projects, p => p.Path == root);
 
-        // With the project on screen a sidebar entry opens its quick card instead of leaving it.
+        // With the project on screen each sidebar entry opens its quick card instead of leaving it.
+        Type[] cards = [typeof(NorlaRix.Desktop.ViewModels.Quick.QuickDashboardViewModel), typeof(NorlaRix.Desktop.ViewModels.Quick.QuickProjectsViewModel),
+            typeof(NorlaRix.Desktop.ViewModels.Quick.QuickSettingsViewModel), typeof(NorlaRix.Desktop.ViewModels.Quick.QuickLegendViewModel)];
+        foreach (var (item, card) in shell.NavItems.Zip(cards))
+        {
+            item.NavigateCommand.Execute(null);
+            Assert.IsType(card, item.QuickPanel);
+            Assert.True(shell.IsQuickPanelOpen);
+            Assert.Same(shell.Explorer, shell.CurrentPage);
+        }
         var dashboard = shell.NavItems[0];
         dashboard.NavigateCommand.Execute(null);
-        Assert.True(shell.IsQuickPanelOpen);
-        Assert.Same(shell.Explorer, shell.CurrentPage);
         dashboard.QuickPanel!.PromoteCommand.Execute(null);
         Assert.False(shell.IsQuickPanelOpen);
         Assert.Same(dashboard.Target, shell.CurrentPage);
@@ -184,6 +191,41 @@ public class DesktopTests
         await demo.SetEnabledAsync(false);
         Assert.False(Directory.Exists(DemoProject.Path));
         Assert.DoesNotContain(projects.Projects, p => p.IsDemo);
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsAreKeptAfterARestartAndFeedbackNeedsASessionAndAMessage()
+    {
+        using (var services = App.BuildServiceProvider())
+        {
+            var settings = services.GetRequiredService<SettingsViewModel>();
+            settings.UseFrenchCommand.Execute(null);
+            settings.UseLightCommand.Execute(null);
+            settings.IsAutoReindex = false;
+            Assert.Equal("Paramètres", services.GetRequiredService<MainShellViewModel>().NavItems[2].Label);
+        }
+        using (var restarted = App.BuildServiceProvider())
+        {
+            var saved = restarted.GetRequiredService<NorlaRix.Core.Abstractions.ISettingsStore>().Load();
+            Assert.Equal((AppLanguage.French, AppTheme.Light, false), (saved.Language, saved.Theme, saved.AutoReindex));
+            var settings = restarted.GetRequiredService<SettingsViewModel>();
+            settings.UseEnglishCommand.Execute(null);
+            settings.UseDarkCommand.Execute(null);
+            settings.IsAutoReindex = true;
+
+            var signedOut = restarted.GetRequiredService<FeedbackViewModel>();
+            signedOut.Message = "The graph is slow";
+            Assert.True(signedOut.IsSignedOut);
+            Assert.False(signedOut.SendCommand.CanExecute(null));
+        }
+
+        using var session = App.BuildServiceProvider(s => s.AddSingleton<NorlaRix.Core.Abstractions.ITokenStore, CloudTests.HandedSession>());
+        await session.GetRequiredService<NorlaRix.Core.Abstractions.IAuthService>().RestoreFromStoreAsync();
+        var feedback = session.GetRequiredService<FeedbackViewModel>();
+        feedback.Message = "   ";
+        Assert.False(feedback.SendCommand.CanExecute(null));
+        feedback.Message = "The graph is slow";
+        Assert.True(feedback.SendCommand.CanExecute(null));
     }
 
     /// <summary>The folder picker a user would click through, answering with one folder.</summary>

@@ -32,6 +32,3 @@ public sealed class GitTabViewModel : PageViewModelBase;
 
 /// <summary>The Terminal card.</summary>
 public sealed class TerminalPanelViewModel : PageViewModelBase;
-
-/// <summary>The License page.</summary>
-public sealed class LicenseViewModel : PageViewModelBase;

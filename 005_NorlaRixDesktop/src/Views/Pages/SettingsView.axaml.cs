@@ -16,7 +16,12 @@ namespace NorlaRix.Desktop.Views.Pages;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView() => InitializeComponent();
+    public SettingsView()
+    {
+        InitializeComponent();
+        // The storage card measures the index cache each time the page is shown.
+        AttachedToVisualTree += (_, _) => (DataContext as ViewModels.Pages.SettingsViewModel)?.RefreshStorage();
+    }
 
     /// <summary>One shell in the terminal picker: its glyph and name.</summary>
     private static Control BuildShellItem()

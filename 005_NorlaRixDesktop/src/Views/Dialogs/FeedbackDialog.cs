@@ -1,0 +1,102 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using NorlaRix.Core.Feedback;
+using NorlaRix.Desktop.ViewModels;
+
+namespace NorlaRix.Desktop.Views.Dialogs;
+
+/// <summary>
+/// The Feedback dialog over a <see cref="FeedbackViewModel"/>: the kind, the message, what is sent
+/// along, and Send; signed out, the sign-in note and button instead. It closes with whether a
+/// report was sent.
+/// </summary>
+public sealed class FeedbackDialog : Window
+{
+    public FeedbackDialog()
+    {
+        Width = 480;
+        SizeToContent = SizeToContent.Height;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        this[!TitleProperty] = new DynamicResourceExtension("Feedback_Title");
+        this[!BackgroundProperty] = new DynamicResourceExtension("CardBackgroundBrush");
+        Content = Build();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is FeedbackViewModel vm) vm.CloseRequested += sent => Close(sent);
+        };
+    }
+
+    private static Control Build()
+    {
+        var body = new StackPanel { Margin = new Thickness(24), Spacing = 12 };
+        body.Children.Add(Text("Feedback_Title", "h2"));
+        body.Children.Add(Text("Feedback_Subtitle", "muted"));
+
+        var kinds = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        kinds.Children.Add(Kind("Feedback_Kind_Bug", FeedbackKind.Bug, "IsBug"));
+        kinds.Children.Add(Kind("Feedback_Kind_Idea", FeedbackKind.Idea, "IsIdea"));
+        kinds.Children.Add(Kind("Feedback_Kind_Other", FeedbackKind.Other, "IsOther"));
+        body.Children.Add(kinds);
+
+        var message = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 140 };
+        message.Bind(TextBox.TextProperty, new Binding("Message") { Mode = BindingMode.TwoWay });
+        message[!TextBox.WatermarkProperty] = new DynamicResourceExtension("Feedback_Placeholder");
+        body.Children.Add(message);
+
+        body.Children.Add(Bound("Diagnostics", "muted", null));
+        body.Children.Add(Bound("SentAs", "muted", "IsSignedIn"));
+        var signedOut = Text("Feedback_SignedOut", "muted");
+        signedOut.Bind(IsVisibleProperty, new Binding("IsSignedOut"));
+        body.Children.Add(signedOut);
+        var error = Bound("Error", null, "HasError");
+        error[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("ErrorBrush");
+        body.Children.Add(error);
+
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        buttons.Children.Add(Action("Dialog_Cancel", "CancelCommand", null, primary: false));
+        buttons.Children.Add(Action("Feedback_SignIn", "SignInCommand", "IsSignedOut", primary: true));
+        buttons.Children.Add(Action("Feedback_Send", "SendCommand", "IsSignedIn", primary: true));
+        body.Children.Add(buttons);
+        return body;
+    }
+
+    private static TextBlock Text(string key, string styleClass)
+    {
+        var text = new TextBlock { Classes = { styleClass }, TextWrapping = TextWrapping.Wrap };
+        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
+        return text;
+    }
+
+    private static TextBlock Bound(string path, string? styleClass, string? visiblePath)
+    {
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        if (styleClass is not null) text.Classes.Add(styleClass);
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        if (visiblePath is not null) text.Bind(IsVisibleProperty, new Binding(visiblePath));
+        return text;
+    }
+
+    private static Button Kind(string key, FeedbackKind kind, string activePath)
+    {
+        var button = new Button { Classes = { "lang" }, CommandParameter = kind };
+        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
+        button.Bind(Button.CommandProperty, new Binding("UseKindCommand"));
+        button.BindClass("active", new Binding(activePath), null);
+        return button;
+    }
+
+    private static Button Action(string key, string command, string? visiblePath, bool primary)
+    {
+        var button = new Button { MinWidth = 88 };
+        if (primary) button.Classes.Add("primary");
+        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
+        button.Bind(Button.CommandProperty, new Binding(command));
+        if (visiblePath is not null) button.Bind(IsVisibleProperty, new Binding(visiblePath));
+        return button;
+    }
+}
