@@ -5,7 +5,7 @@ namespace NorlaRix.Desktop;
 
 /// <summary>
 /// Shows a view model through the view of the same name in the app's views ("DashboardViewModel"
-/// → "DashboardView"); a view model without a view shows its name.
+/// → "DashboardView", "OverviewTabViewModel" → "OverviewTab"); a view model without a view shows its name.
 /// </summary>
 public sealed class ViewLocator : IDataTemplate
 {
@@ -22,9 +22,10 @@ public sealed class ViewLocator : IDataTemplate
         {
             if (!Views.TryGetValue(type, out view))
             {
-                var name = type.Name.Replace("ViewModel", "View", StringComparison.Ordinal);
+                // "DashboardViewModel" is shown by "DashboardView", "OverviewTabViewModel" by "OverviewTab".
+                string[] names = [type.Name.Replace("ViewModel", "View", StringComparison.Ordinal), type.Name.Replace("ViewModel", "", StringComparison.Ordinal)];
                 view = Views[type] = typeof(ViewLocator).Assembly.GetTypes()
-                    .FirstOrDefault(t => t.Name == name && typeof(Control).IsAssignableFrom(t) && t.Namespace?.StartsWith("NorlaRix.Desktop.Views", StringComparison.Ordinal) == true);
+                    .FirstOrDefault(t => names.Contains(t.Name) && typeof(Control).IsAssignableFrom(t) && t.Namespace?.StartsWith("NorlaRix.Desktop.Views", StringComparison.Ordinal) == true);
             }
         }
         return view is null ? new TextBlock { Text = type.Name } : (Control)Activator.CreateInstance(view)!;

@@ -228,6 +228,60 @@ public class DesktopTests
         Assert.True(feedback.SendCommand.CanExecute(null));
     }
 
+    [AvaloniaFact]
+    public async Task AnOpenedProjectShowsItsOverviewAndSymbolsAndDallazoHandsFoldersToTheWindow()
+    {
+        using var services = App.BuildServiceProvider();
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var root = TestHost.Repo(new()
+        {
+            ["Shop/OrderService.cs"] = "namespace Shop;\npublic class OrderService\n{\n    public int Total() => new PriceList().Sum();\n}\n",
+            ["Shop/PriceList.cs"] = "namespace Shop;\npublic class PriceList\n{\n    public int Sum() => 3;\n}\n",
+        });
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        var bridge = services.GetRequiredService<NorlaRix.Desktop.Services.Live.LiveBridge>();
+        bridge.Start();
+        try
+        {
+            // dallazo: no window holds the folder, this one holds nothing, so it is handed here.
+            var output = new StringWriter();
+            Assert.Equal(0, await Settle(Task.Run(() => NorlaRix.Core.CommandLine.OpenCommand.Run([root], output, TextWriter.Null))));
+            Assert.StartsWith("Opening " + root, output.ToString());
+            while (!explorer.HasProject || explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            Assert.Equal(Path.GetFileName(root), explorer.ProjectName);
+
+            var again = new StringWriter();
+            Assert.Equal(0, await Settle(Task.Run(() => NorlaRix.Core.CommandLine.OpenCommand.Run([root], again, TextWriter.Null))));
+            Assert.Contains("is open", again.ToString());
+            var missing = new StringWriter();
+            Assert.Equal(1, NorlaRix.Core.CommandLine.OpenCommand.Run([Path.Combine(root, "missing")], TextWriter.Null, missing));
+            Assert.Contains("no such file or directory", missing.ToString());
+            using var http = new HttpClient();
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync($"http://127.0.0.1:{bridge.Port}/state")).StatusCode);
+        }
+        finally
+        {
+            bridge.Stop();
+        }
+
+        var overview = (OverviewTabViewModel)explorer.Tabs[0].Content;
+        await overview.EnsureLoadedAsync();
+        Assert.Equal(["2", "6"], overview.Overview!.Metrics.Take(2).Select(m => m.Value));
+        Assert.Equal("C#", overview.Overview.Languages.Single().Language);
+
+        var symbols = (SymbolsTabViewModel)explorer.Tabs[1].Content;
+        symbols.Query = "Sum";
+        await symbols.SearchCommand.ExecuteAsync(null);
+        symbols.Selected = symbols.Results.Single(r => r.FullName == "Shop.PriceList.Sum");
+        Assert.Equal("Shop/PriceList.cs:4", symbols.Definition.Replace('\\', '/'));
+        Assert.Contains(symbols.References, r => r.From == "Shop.OrderService.Total");
+        symbols.Query = "Nowhere";
+        await symbols.SearchCommand.ExecuteAsync(null);
+        Assert.True(symbols.ShowNoResults);
+    }
+
     /// <summary>The folder picker a user would click through, answering with one folder.</summary>
     private sealed class PickedFolder(string path) : IFolderPicker
     {

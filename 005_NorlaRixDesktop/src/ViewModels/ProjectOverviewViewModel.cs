@@ -200,8 +200,8 @@ public sealed class ProjectOverviewViewModel
     public bool HasFirst { get; private set; }
     public string CommitCountText { get; private set; } = string.Empty;
     public string ContributorsText { get; private set; } = string.Empty;
-    public IReadOnlyList<GitCommitRowViewModel> RecentCommits { get; private set; } =
-        System.Array.Empty<GitCommitRowViewModel>();
+    public IReadOnlyList<Dialogs.GitCommitRow> RecentCommits { get; private set; } =
+        System.Array.Empty<Dialogs.GitCommitRow>();
 
     /// <summary>
     /// Without a summary, every git text stays empty and RecentCommits stays an empty array.
@@ -246,6 +246,6 @@ public sealed class ProjectOverviewViewModel
 
         // Commits keep the order given by git.Recent.
         RecentCommits =
-            [.. System.Linq.Enumerable.Select(git.Recent, c => new GitCommitRowViewModel(c))];
+            [.. System.Linq.Enumerable.Select(git.Recent, c => new Dialogs.GitCommitRow(c))];
     }
 }

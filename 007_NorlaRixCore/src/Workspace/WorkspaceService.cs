@@ -656,7 +656,7 @@ public sealed class WorkspaceService : IWorkspaceService, IDisposable
         var mount = Current;
         // This asks for a repository summary of 6 items from the mounted repository, scoped to the
         // pinned branch when there is one.
-        overview.Git = mount is null
+        overview.Git = mount is null || !_git.IsRepository(mount.RepositoryPath)
             ? null
             : _git.GetRepoSummary(mount.RepositoryPath, 6, mount.PinnedBranch);
         // This reuses and, if needed, fills the shared call-graph cache.

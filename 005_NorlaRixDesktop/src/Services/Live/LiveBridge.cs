@@ -345,10 +345,10 @@ public sealed class LiveBridge : IDisposable
             string.IsNullOrWhiteSpace(body) ? "{}" : body);
 
         // Unlike reveal there is no root: the path names the project folder itself.
-        var path = document.RootElement.TryGetProperty("path", out var p) ? p.GetString() : null;
+        var path = document.RootElement.TryGetProperty("project_path", out var p) ? p.GetString() : null;
         if (string.IsNullOrWhiteSpace(path))
         {
-            await WriteJson(context, 400, new { error = "open requires a 'path'." });
+            await WriteJson(context, 400, new { error = "open requires a 'project_path'." });
             return;
         }
 

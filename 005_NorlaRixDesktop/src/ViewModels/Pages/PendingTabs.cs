@@ -3,12 +3,6 @@ namespace NorlaRix.Desktop.ViewModels.Pages;
 // The project explorer's tabs and panels whose views are not in the build yet. Each is registered by
 // the composition root and holds only what is called so far; its page's issue fills it.
 
-/// <summary>The Overview tab.</summary>
-public sealed class OverviewTabViewModel : PageViewModelBase;
-
-/// <summary>The Symbols tab.</summary>
-public sealed class SymbolsTabViewModel : PageViewModelBase;
-
 /// <summary>The node panel beside the relationship diagram.</summary>
 public sealed class NodePanelViewModel : PageViewModelBase;
 

@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorlaRix.Core.Abstractions;
@@ -7,12 +8,28 @@ using NorlaRix.Core.Projects;
 using NorlaRix.Core.Watching;
 using NorlaRix.Desktop.Localization;
 using NorlaRix.Desktop.Services;
+using NorlaRix.Desktop.Services.Live;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
 
+/// <summary>One tab of the project explorer: its label, its glyph and the view model it shows.</summary>
+public sealed partial class ExplorerTab(string labelKey, string icon, object content) : ObservableObject
+{
+    public string LabelKey { get; } = labelKey;
+    public string Label => Loc.Get(LabelKey);
+    public string Icon { get; } = icon;
+    public object Content { get; } = content;
+
+    [ObservableProperty]
+    private bool _isSelected;
+
+    internal void RefreshLabel() => OnPropertyChanged(nameof(Label));
+}
+
 /// <summary>
-/// The project explorer: the one project the window holds, opened (and indexed when it has no
-/// index yet) through the workspace, and the tabs that read it.
+/// The project explorer: the one project the window holds — opened (and indexed, with progress and
+/// cancel) through the workspace, watched and reindexed on change while auto-reindex is on — and
+/// the tabs that read it. It answers the live bridge for the window.
 /// </summary>
 public sealed partial class ProjectExplorerViewModel : PageViewModelBase
 {
@@ -22,6 +39,8 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     private readonly INavigationService _navigation;
     private readonly IProjectCreationService _creation;
     private readonly IFileWatcher _watcher;
+    private readonly LiveBridge _live;
+    private CancellationTokenSource? _indexing;
 
     public ProjectExplorerViewModel(
         IWorkspaceService workspace,
@@ -30,7 +49,15 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         INavigationService navigation,
         IProjectCreationService creation,
         IFileWatcher watcher,
-        FilesTabViewModel files)
+        LiveBridge live,
+        OverviewTabViewModel overview,
+        SymbolsTabViewModel symbols,
+        FilesTabViewModel files,
+        RelationshipsTabViewModel relationships,
+        PivotsTabViewModel pivots,
+        ImproveTabViewModel improve,
+        GitTabViewModel git,
+        TerminalPanelViewModel terminal)
     {
         _workspace = workspace;
         _projects = projects;
@@ -38,13 +65,45 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _navigation = navigation;
         _creation = creation;
         _watcher = watcher;
+        _live = live;
         Files = files;
+        Tabs =
+        [
+            new("Tab_Overview", "fa-solid fa-chart-pie", overview),
+            new("Tab_Symbols", "fa-solid fa-tags", symbols),
+            new("Tab_Files", "fa-solid fa-folder-tree", files),
+            new("Tab_Relationships", "fa-solid fa-diagram-project", relationships),
+            new("Tab_Pivots", "fa-solid fa-fire", pivots),
+            new("Tab_Improve", "fa-solid fa-wand-magic-sparkles", improve),
+            new("Tab_Git", "fa-solid fa-code-branch", git),
+            new("Tab_Terminal", "fa-solid fa-terminal", terminal),
+        ];
+        _selectedTab = Tabs[0];
+        _selectedTab.IsSelected = true;
+
+        _watcher.ChangesDetected += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            if (HasProject && !IsBusy) ReindexCommand.Execute(null);
+        });
+        _watcher.EnabledChanged += (_, _) => Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsWatching)));
+        _projects.Changed += (_, _) => Dispatcher.UIThread.Post(CloseIfRemoved);
+        LocalizationManager.LanguageChanged += () => { foreach (var tab in Tabs) tab.RefreshLabel(); };
+
+        _live.StateProvider = State;
+        _live.OpenHandler = Open;
+        _live.RevealHandler = Reveal;
     }
 
     public FilesTabViewModel Files { get; }
 
+    public IReadOnlyList<ExplorerTab> Tabs { get; }
+
+    [ObservableProperty]
+    private ExplorerTab _selectedTab;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ProjectName), nameof(HasProject), nameof(IsWatching))]
+    [NotifyCanExecuteChangedFor(nameof(ReindexCommand))]
     private Project? _project;
 
     public string ProjectName => Project?.Name ?? string.Empty;
@@ -58,28 +117,50 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     [NotifyCanExecuteChangedFor(nameof(ReindexCommand))]
     private bool _isBusy;
 
+    /// <summary>Indexing progress, 0–100; the bar is indeterminate while nothing is counted yet.</summary>
+    [ObservableProperty]
+    private double _progress;
+
     [ObservableProperty]
     private string _statusText = Loc.Get("Status_OpenToStart");
 
-    /// <summary>Opens a registered project: it becomes the window's project and is indexed.</summary>
+    [RelayCommand]
+    private void SelectTab(ExplorerTab tab) => SelectedTab = tab;
+
+    partial void OnSelectedTabChanged(ExplorerTab? oldValue, ExplorerTab newValue)
+    {
+        if (oldValue is not null) oldValue.IsSelected = false;
+        newValue.IsSelected = true;
+        LoadSelected();
+        _live.NotifyStateChanged();
+    }
+
+    /// <summary>Opens a registered project: it becomes the window's project, is indexed, then watched.</summary>
     public async Task OpenAsync(Project project)
     {
         _projects.MarkOpened(project.Id);
         _navigation.NavigateTo(this);
         Project = project;
-        Files.Reset();
-        await RunAsync(async () => (await _workspace.OpenAsync(project.Path)).Summary);
+        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        _watcher.Stop();
+        await RunAsync(progress => _workspace.OpenAsync(project.Path, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
+        if (Project?.Id == project.Id && _workspace.HasRepository)
+        {
+            _watcher.Watch(project.Path);
+            // A tab shown while indexing read a partial index; it loads again now.
+            foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+            LoadSelected();
+        }
     }
 
     /// <summary>
-    /// A folder handed over at start (or by the OS): its registered project, or the folder added as
-    /// one when the plan has room.
+    /// A folder handed over at start (or by the OS, or by <c>dallazo</c>): its registered project, or
+    /// the folder added as one when the plan has room.
     /// </summary>
     public async Task OpenFromStartupAsync(string path)
     {
         var folder = File.Exists(path) ? Path.GetDirectoryName(path) ?? path : path;
-        var key = PathPolicy.Normalize(folder);
-        var project = _projects.Projects.FirstOrDefault(p => string.Equals(PathPolicy.Normalize(p.Path), key, PathPolicy.Comparison));
+        var project = Find(folder);
         if (project is null)
         {
             if (!_access.CanAddProject().IsAllowed)
@@ -101,19 +182,41 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     }
 
     [RelayCommand(CanExecute = nameof(CanReindex))]
-    private Task ReindexAsync() => RunAsync(() => _workspace.ReindexAsync());
+    private async Task ReindexAsync()
+    {
+        await RunAsync(progress => _workspace.ReindexAsync(progress, _indexing!.Token));
+        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        LoadSelected();
+        _live.NotifyReindexed();
+    }
 
     private bool CanReindex() => HasProject && !IsBusy;
 
-    private async Task RunAsync(Func<Task<IndexSummary>> index)
+    /// <summary>Stops the indexing that is running; what was indexed so far stays.</summary>
+    [RelayCommand]
+    private void CancelIndexing() => _indexing?.Cancel();
+
+    private async Task RunAsync(Func<IProgress<IndexProgress>, Task<IndexSummary>> index)
     {
         IsBusy = true;
+        Progress = 0;
         StatusText = Loc.Get("Status_Indexing");
+        _indexing = new CancellationTokenSource();
+        _live.NotifyStateChanged();
+        var progress = new Progress<IndexProgress>(p =>
+        {
+            Progress = p.FilesTotal == 0 ? 0 : 100.0 * p.FilesDone / p.FilesTotal;
+            StatusText = $"{Loc.Get("Status_Indexing")} {p.FilesDone}/{p.FilesTotal}";
+        });
         try
         {
-            var summary = await index();
+            var summary = await index(progress);
             if (Project is { } project) _projects.UpdateStats(project.Id, summary);
             StatusText = Loc.Format("Status_Indexed", summary.Files, summary.Symbols, summary.References);
+        }
+        catch (OperationCanceledException)
+        {
+            StatusText = Loc.Format("Status_Failed", Loc.Get("Clone_Error_Cancelled"));
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
@@ -122,6 +225,63 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         finally
         {
             IsBusy = false;
+            _indexing.Dispose();
+            _indexing = null;
+            _live.NotifyStateChanged();
         }
+    }
+
+    private void LoadSelected()
+    {
+        if (HasProject && !IsBusy && SelectedTab.Content is ExplorerTabViewModel tab) _ = tab.EnsureLoadedAsync();
+    }
+
+    private Project? Find(string folder)
+    {
+        var key = PathPolicy.Normalize(folder);
+        return _projects.Projects.FirstOrDefault(p => string.Equals(PathPolicy.Normalize(p.Path), key, PathPolicy.Comparison));
+    }
+
+    /// <summary>When the open project is removed from the list, the window lets it go.</summary>
+    private void CloseIfRemoved()
+    {
+        if (Project is null || _projects.Get(Project.Id) is not null) return;
+        _indexing?.Cancel();
+        _watcher.Stop();
+        Project = null;
+        StatusText = Loc.Get("Status_OpenToStart");
+        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        _live.NotifyStateChanged();
+    }
+
+    private LiveState State() => new(
+        HasProject, Project?.Path ?? string.Empty, ProjectName, IsBusy, Project?.PinnedBranch,
+        HasFlow: false, SelectedTab.LabelKey, Focus: null, App: null);
+
+    private RevealResult Open(string path)
+    {
+        if (!Directory.Exists(path) && !File.Exists(path)) return new RevealResult(false, "No such folder: " + path);
+        var target = Find(File.Exists(path) ? Path.GetDirectoryName(path) ?? path : path);
+        if (Project is { } current)
+        {
+            // One window holds one project: the same one is brought forward, another is refused.
+            return target?.Id == current.Id
+                ? new RevealResult(true, current.Name + " is open.")
+                : new RevealResult(false, "This window already holds " + current.Name + ".");
+        }
+        _ = OpenFromStartupAsync(path);
+        return new RevealResult(true, "Opening " + path);
+    }
+
+    private RevealResult Reveal(RevealRequest request)
+    {
+        if (Project is null) return new RevealResult(false, "No project is open.");
+        var full = Path.GetFullPath(Path.Combine(request.Root, request.File));
+        var relative = Path.GetRelativePath(Project.Path, full);
+        if (relative.StartsWith("..", StringComparison.Ordinal)) return new RevealResult(false, request.File + " is not in " + Project.Name + ".");
+        _navigation.NavigateTo(this);
+        SelectedTab = Tabs.First(t => ReferenceEquals(t.Content, Files));
+        Files.Explorer.RevealAndShow(relative);
+        return new RevealResult(true, "Showing " + relative);
     }
 }

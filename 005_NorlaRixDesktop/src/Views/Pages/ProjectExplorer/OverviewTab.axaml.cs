@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using NorlaRix.Desktop.Converters;
-using NorlaRix.Desktop.ViewModels.Windows.ProjectExplorer;
+using NorlaRix.Desktop.ViewModels.Pages;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
@@ -17,10 +17,9 @@ public partial class OverviewTab : UserControl
     protected override void OnDataContextChanged(System.EventArgs e)
     {
         base.OnDataContextChanged(e);
-        // Reloads only when the file list is empty, so switching back to a view model that already
-        // holds data keeps it instead of fetching again. Reload runs on every such DataContext
-        // change while the list stays empty.
-        if (DataContext is OverviewVm vm && !vm.Files.Files.Any())
+        // Reloads only while no overview is held, so switching back to a view model that already
+        // holds data keeps it instead of fetching again.
+        if (DataContext is OverviewTabViewModel { Overview: null } vm)
             vm.Reload();
     }
 
