@@ -7,6 +7,8 @@ using Avalonia.Media;
 using NorlaRix.Desktop.Services;
 using Projektanker.Icons.Avalonia;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Dialogs;
 
 /// <summary>
@@ -18,11 +20,7 @@ public sealed class ConfirmDialog : Window
 {
     public ConfirmDialog()
     {
-        Width = 460;
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        this[!BackgroundProperty] = new DynamicResourceExtension("CardBackgroundBrush");
+        Frame(this, 460, null);
         DataContextChanged += (_, _) => Content = DataContext is ConfirmPrompt prompt ? Build(prompt) : null;
     }
 

@@ -7,6 +7,8 @@ using Avalonia.Media;
 using NorlaRix.Core.Feedback;
 using NorlaRix.Desktop.ViewModels;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Dialogs;
 
 /// <summary>
@@ -18,12 +20,7 @@ public sealed class FeedbackDialog : Window
 {
     public FeedbackDialog()
     {
-        Width = 480;
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        this[!TitleProperty] = new DynamicResourceExtension("Feedback_Title");
-        this[!BackgroundProperty] = new DynamicResourceExtension("CardBackgroundBrush");
+        Frame(this, 480, "Feedback_Title");
         Content = Build();
         DataContextChanged += (_, _) =>
         {
@@ -48,37 +45,21 @@ public sealed class FeedbackDialog : Window
         message[!TextBox.WatermarkProperty] = new DynamicResourceExtension("Feedback_Placeholder");
         body.Children.Add(message);
 
-        body.Children.Add(Bound("Diagnostics", "muted", null));
-        body.Children.Add(Bound("SentAs", "muted", "IsSignedIn"));
+        body.Children.Add(Bound("Diagnostics", "muted"));
+        body.Children.Add(Visible(Bound("SentAs", "muted"), "IsSignedIn"));
         var signedOut = Text("Feedback_SignedOut", "muted");
         signedOut.Bind(IsVisibleProperty, new Binding("IsSignedOut"));
         body.Children.Add(signedOut);
-        var error = Bound("Error", null, "HasError");
+        var error = Visible(Bound("Error"), "HasError");
         error[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("ErrorBrush");
         body.Children.Add(error);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        buttons.Children.Add(Action("Dialog_Cancel", "CancelCommand", null, primary: false));
-        buttons.Children.Add(Action("Feedback_SignIn", "SignInCommand", "IsSignedOut", primary: true));
-        buttons.Children.Add(Action("Feedback_Send", "SendCommand", "IsSignedIn", primary: true));
+        buttons.Children.Add(Action("Dialog_Cancel", "CancelCommand"));
+        buttons.Children.Add(Visible(Action("Feedback_SignIn", "SignInCommand", primary: true), "IsSignedOut"));
+        buttons.Children.Add(Visible(Action("Feedback_Send", "SendCommand", primary: true), "IsSignedIn"));
         body.Children.Add(buttons);
         return body;
-    }
-
-    private static TextBlock Text(string key, string styleClass)
-    {
-        var text = new TextBlock { Classes = { styleClass }, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
-        return text;
-    }
-
-    private static TextBlock Bound(string path, string? styleClass, string? visiblePath)
-    {
-        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        if (styleClass is not null) text.Classes.Add(styleClass);
-        text.Bind(TextBlock.TextProperty, new Binding(path));
-        if (visiblePath is not null) text.Bind(IsVisibleProperty, new Binding(visiblePath));
-        return text;
     }
 
     private static Button Kind(string key, FeedbackKind kind, string activePath)
@@ -90,13 +71,4 @@ public sealed class FeedbackDialog : Window
         return button;
     }
 
-    private static Button Action(string key, string command, string? visiblePath, bool primary)
-    {
-        var button = new Button { MinWidth = 88 };
-        if (primary) button.Classes.Add("primary");
-        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
-        button.Bind(Button.CommandProperty, new Binding(command));
-        if (visiblePath is not null) button.Bind(IsVisibleProperty, new Binding(visiblePath));
-        return button;
-    }
 }

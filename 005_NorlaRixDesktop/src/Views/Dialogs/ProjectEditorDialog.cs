@@ -7,6 +7,8 @@ using Avalonia.Media;
 using NorlaRix.Desktop.Services;
 using NorlaRix.Desktop.ViewModels;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Dialogs;
 
 /// <summary>
@@ -18,12 +20,7 @@ public sealed class ProjectEditorDialog : Window
 {
     public ProjectEditorDialog()
     {
-        Width = 520;
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        this[!TitleProperty] = new DynamicResourceExtension("Dialog_AddProject_Title");
-        this[!BackgroundProperty] = new DynamicResourceExtension("CardBackgroundBrush");
+        Frame(this, 520, "Dialog_AddProject_Title");
         Content = Build();
         DataContextChanged += (_, _) =>
         {
@@ -93,28 +90,12 @@ public sealed class ProjectEditorDialog : Window
         return body;
     }
 
-    private static TextBlock Text(string key, string styleClass)
-    {
-        var text = new TextBlock { Classes = { styleClass }, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
-        return text;
-    }
-
     private static TextBox Input(string path, string watermarkKey)
     {
         var box = new TextBox();
         box.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         box[!TextBox.WatermarkProperty] = new DynamicResourceExtension(watermarkKey);
         return box;
-    }
-
-    private static Button Action(string key, string command, bool primary = false)
-    {
-        var button = new Button { MinWidth = 88 };
-        if (primary) button.Classes.Add("primary");
-        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
-        button.Bind(Button.CommandProperty, new Binding(command));
-        return button;
     }
 
     private static Button Segment(string key, string activePath, string command)

@@ -8,6 +8,8 @@ using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels.Pages;
 using Projektanker.Icons.Avalonia;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Pages;
 
 /// <summary>The License page, built in code: the account card, the three plans and the notes.</summary>
@@ -112,34 +114,4 @@ public partial class LicenseView
 
     private static Border Card(Control body) => new() { Classes = { "card" }, Child = body };
 
-    private static TextBlock Text(string key, string? styleClass)
-    {
-        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        if (styleClass is not null) text.Classes.Add(styleClass);
-        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
-        return text;
-    }
-
-    private static TextBlock Bound(string path, string? styleClass)
-    {
-        var text = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-        if (styleClass is not null) text.Classes.Add(styleClass);
-        text.Bind(TextBlock.TextProperty, new Binding(path));
-        return text;
-    }
-
-    private static Button Action(string key, string command, bool primary)
-    {
-        var button = new Button();
-        if (primary) button.Classes.Add("primary");
-        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
-        button.Bind(Button.CommandProperty, new Binding(command));
-        return button;
-    }
-
-    private static T Visible<T>(T control, string path) where T : Control
-    {
-        control.Bind(IsVisibleProperty, new Binding(path));
-        return control;
-    }
 }

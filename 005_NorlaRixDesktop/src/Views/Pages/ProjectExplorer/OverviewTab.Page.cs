@@ -9,6 +9,8 @@ using NorlaRix.Desktop.ViewModels;
 using NorlaRix.Desktop.ViewModels.Pages;
 using Projektanker.Icons.Avalonia;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 /// <summary>The Overview tab, built in code: the project header, its counts, languages, git history, role evidence and AI actions.</summary>
@@ -78,8 +80,8 @@ public partial class OverviewTab
         evidence.Bind(ItemsControl.ItemsSourceProperty, new Binding("RoleEvidence"));
         root.Children.Add(Card(Text("Overview_RoleEvidence", "label"), evidence));
 
-        var identify = Action("Identify_Action", "IdentifyCommand");
-        var features = Action("Features_Create", "GroupFeaturesCommand");
+        var identify = Action("Identify_Action", "IdentifyCommand", primary: true);
+        var features = Action("Features_Create", "GroupFeaturesCommand", primary: true);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { identify, features } };
         actions.Bind(IsVisibleProperty, new Binding("CanAskAgent"));
         var noAgent = Text("Identify_NoAgentHint", "muted");
@@ -96,26 +98,4 @@ public partial class OverviewTab
         return new Border { Classes = { "card" }, Child = body };
     }
 
-    private static TextBlock Text(string key, string styleClass)
-    {
-        var text = new TextBlock { Classes = { styleClass }, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
-        return text;
-    }
-
-    private static TextBlock Bound(string path, string? styleClass)
-    {
-        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        if (styleClass is not null) text.Classes.Add(styleClass);
-        text.Bind(TextBlock.TextProperty, new Binding(path));
-        return text;
-    }
-
-    private static Button Action(string key, string command)
-    {
-        var button = new Button { Classes = { "primary" } };
-        button[!ContentControl.ContentProperty] = new DynamicResourceExtension(key);
-        button.Bind(Button.CommandProperty, new Binding(command));
-        return button;
-    }
 }

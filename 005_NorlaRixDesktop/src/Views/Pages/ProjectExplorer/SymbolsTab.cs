@@ -7,6 +7,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 /// <summary>The Symbols tab over <see cref="ViewModels.Pages.SymbolsTabViewModel"/>: the search, the matches, the chosen symbol's definition and references.</summary>
@@ -75,10 +77,4 @@ public sealed class SymbolsTab : UserControl
         return text;
     }
 
-    private static TextBlock Text(string key, string styleClass)
-    {
-        var text = new TextBlock { Classes = { styleClass }, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.TextProperty] = new DynamicResourceExtension(key);
-        return text;
-    }
 }
