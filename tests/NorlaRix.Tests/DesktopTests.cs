@@ -282,6 +282,86 @@ public class DesktopTests
         Assert.True(symbols.ShowNoResults);
     }
 
+    [AvaloniaFact]
+    public async Task TheFilesTabFindsAFileShowsItsCodeGroupsByRoleLinksRoutesToFilesAndOffersProForASecondApp()
+    {
+        var offers = new List<string>();
+        using var services = App.BuildServiceProvider(s => s.AddSingleton<IUpgradePrompt>(new RecordedOffers(offers)));
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var root = TestHost.Repo(new()
+        {
+            ["api/package.json"] = """{ "name": "shop-api", "scripts": { "start": "node src/server.js" }, "dependencies": { "express": "^4.19.0" } }""",
+            ["api/src/server.js"] = "const express = require('express');\nconst { listOrders } = require('./orders');\nconst app = express();\napp.get('/api/orders', (req, res) => res.json(listOrders()));\n",
+            ["api/src/orders.js"] = "function listOrders() { return []; }\nmodule.exports = { listOrders };\n",
+            ["web/package.json"] = """{ "name": "shop-web", "scripts": { "dev": "vite" }, "dependencies": { "react": "^18.2.0", "react-router-dom": "^6.22.0" } }""",
+            ["web/src/App.jsx"] = "import { Routes, Route } from 'react-router-dom';\nimport OrdersPage from './OrdersPage';\nexport default function App() {\n  return <Routes><Route path=\"/orders\" element={<OrdersPage />} /></Routes>;\n}\n",
+            ["web/src/OrdersPage.jsx"] = "export default function OrdersPage() {\n  return <ul></ul>;\n}\n",
+        });
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        await explorer.OpenFromStartupAsync(root);
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var files = explorer.Files;
+        var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.FilesTab { DataContext = files } };
+        window.Show();
+        await Settle(files.EnsureLoadedAsync().ContinueWith(_ => true));
+
+        // Explorer: the search narrows the tree and offers the matching files; one opens on its details, then its code.
+        files.Explorer.SearchQuery = "orders";
+        Assert.Equal(["orders.js", "OrdersPage.jsx"], files.Explorer.SearchHits.Select(h => h.Name));
+        files.Explorer.GoToHitCommand.Execute(files.Explorer.SearchHits[0]);
+        Assert.Equal("api/src/orders.js", files.Explorer.Detail.Details!.RelativePath.Replace('\\', '/'));
+        Assert.Contains(files.Explorer.Detail.NeededBy, l => l.Name == "server.js");
+        files.Explorer.Detail.SetLensCommand.Execute("1");
+        Assert.Contains("function listOrders()", files.Explorer.Detail.Code);
+        files.Explorer.SearchQuery = "nowhere";
+        Assert.True(files.Explorer.HasNoMatch);
+        Assert.Empty(files.Explorer.VisibleRoots);
+
+        // By role: the two React files are the UI.
+        await files.SelectSubTabCommand.ExecuteAsync("1");
+        var ui = files.Architecture.Sections.Single(s => s.Title == "UI");
+        Assert.Equal(["App.jsx", "OrdersPage.jsx"], ui.VisibleRows.Cast<ArchFileRowViewModel>().Select(r => r.Name).Order());
+
+        // By feature: nothing is grouped yet, so every file waits outside a feature.
+        await files.SelectSubTabCommand.ExecuteAsync("2");
+        Assert.True(files.Features.HasUngroupedFiles);
+        Assert.Equal(4, files.Features.Sections.Single().TotalCount);
+
+        // Endpoints: the page route names its file, and revealing it lands on the Explorer.
+        await files.SelectSubTabCommand.ExecuteAsync("3");
+        var route = files.Surfaces.Sections.Single(s => s.Key == "routes").VisibleRows.Cast<SurfaceRowViewModel>().Single();
+        Assert.Equal(("/orders", "web/src/App.jsx"), (route.Path, route.FilePath));
+        Assert.Contains(files.Surfaces.Sections, s => s.Key == "endpoints");
+        files.Surfaces.SearchQuery = "nowhere";
+        Assert.True(files.Surfaces.HasNoMatch);
+        files.Surfaces.RevealCommand.Execute(route);
+        Assert.True(files.IsExplorerSubTab);
+        Assert.Equal("web/src/App.jsx", files.Explorer.Detail.Details!.RelativePath.Replace('\\', '/'));
+
+        // Two apps on Free: picking one offers Pro and keeps the whole project.
+        await files.SelectSubTabCommand.ExecuteAsync("1");
+        Assert.True(files.ShowAppPicker);
+        var picker = files.AppScope.Picker;
+        picker.SelectedChoice = picker.Choices.Last();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(offers);
+        Assert.True(picker.SelectedApp!.IsWholeProject);
+        Assert.Null(files.AppScope.ScopeKey);
+        window.Close();
+    }
+
+    /// <summary>The upgrade offer a user would see, answered "not now" and recorded.</summary>
+    private sealed class RecordedOffers(List<string> offers) : IUpgradePrompt
+    {
+        public Task<bool> OfferAsync(string title, string message, string? confirmText = null)
+        {
+            offers.Add(title);
+            return Task.FromResult(false);
+        }
+    }
+
     /// <summary>The folder picker a user would click through, answering with one folder.</summary>
     private sealed class PickedFolder(string path) : IFolderPicker
     {

@@ -2,20 +2,47 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorlaRix.Core.Abstractions;
-using NorlaRix.Core.Files;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
 
-/// <summary>The Files tab's Explorer: the project's folder tree, the file picked in it, and that file's details.</summary>
-public sealed partial class FileExplorerViewModel(IWorkspaceService workspace) : ExplorerTabViewModel(workspace)
+/// <summary>
+/// The Files tab's Explorer: the project's folder tree (narrowed by the search box), the file
+/// picked in it, and that file's details or code.
+/// </summary>
+public sealed partial class FileExplorerViewModel : ExplorerTabViewModel
 {
+    /// <summary>How many matching files the search box offers at most.</summary>
+    private const int MaxHits = 50;
+
+    public FileExplorerViewModel(IWorkspaceService workspace) : base(workspace)
+    {
+        Detail = new FileDetailViewModel(workspace);
+        Detail.RevealRequested += (path, _) => RevealAndShow(path);
+        Detail.MapRequested += path => RelationshipsRequested?.Invoke(path);
+    }
+
     public ObservableCollection<FileTreeNodeViewModel> Roots { get; } = new();
+
+    /// <summary>The top of the tree that the search leaves showing.</summary>
+    public ObservableCollection<FileTreeNodeViewModel> VisibleRoots { get; } = new();
+
+    public FileDetailViewModel Detail { get; }
 
     [ObservableProperty]
     private FileTreeNodeViewModel? _selectedFileNode;
 
     [ObservableProperty]
-    private FileDetails? _selectedDetails;
+    private string _searchQuery = string.Empty;
+
+    [ObservableProperty]
+    private IReadOnlyList<FileTreeNodeViewModel> _searchHits = [];
+
+    [ObservableProperty]
+    private bool _searchOpen;
+
+    /// <summary>A search is on and no file or folder matches it.</summary>
+    [ObservableProperty]
+    private bool _hasNoMatch;
 
     /// <summary>A file (relative path) should be shown on the relationship diagram.</summary>
     public event Action<string>? RelationshipsRequested;
@@ -25,22 +52,54 @@ public sealed partial class FileExplorerViewModel(IWorkspaceService workspace) :
         var tree = await Task.Run(Workspace.GetFileTree);
         Roots.Clear();
         foreach (var node in tree.Children) Roots.Add(new FileTreeNodeViewModel(node));
+        ApplySearch(SearchQuery);
     }
 
     protected override void Clear()
     {
         Roots.Clear();
+        VisibleRoots.Clear();
         SelectedFileNode = null;
-        SelectedDetails = null;
+        Detail.Show(null);
+    }
+
+    partial void OnSearchQueryChanged(string value) => ApplySearch(value);
+
+    private void ApplySearch(string query)
+    {
+        var q = query.Trim();
+        var kept = Roots.Where(r => r.ApplyFilter(q)).ToList();
+        VisibleRoots.Clear();
+        foreach (var root in kept) VisibleRoots.Add(root);
+        SearchHits = q.Length == 0 ? [] : kept.SelectMany(r => r.VisibleFiles()).Take(MaxHits).ToList();
+        SearchOpen = SearchHits.Count > 0;
+        HasNoMatch = q.Length > 0 && kept.Count == 0;
+    }
+
+    [RelayCommand]
+    private void ClearSearch() => SearchQuery = string.Empty;
+
+    [RelayCommand]
+    private void GoToHit(FileTreeNodeViewModel? hit)
+    {
+        if (hit is null) return;
+        SearchOpen = false;
+        RevealAndShow(hit.RelativePath);
+    }
+
+    [RelayCommand]
+    private void RevealInTree(string? relativePath)
+    {
+        if (relativePath is not null) RevealAndShow(relativePath);
     }
 
     /// <summary>Shows one file's details beside the tree.</summary>
     public void ShowFileDetails(FileTreeNodeViewModel node)
     {
         SelectedFileNode = node;
-        SelectedDetails = node.IsFile && Workspace.CurrentSourcePath is { } root
+        Detail.Show(node.IsFile && Workspace.CurrentSourcePath is { } root
             ? Workspace.GetFileDetails(Path.Combine(root, node.RelativePath))
-            : null;
+            : null);
     }
 
     /// <summary>Opens the folders down to a file and selects it.</summary>

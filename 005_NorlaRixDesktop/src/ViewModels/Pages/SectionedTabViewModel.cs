@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using NorlaRix.Core.Abstractions;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
@@ -18,6 +19,25 @@ public abstract partial class SectionedTabViewModel : ExplorerTabViewModel
 
     [ObservableProperty]
     private PagedSectionViewModel? _selectedSection;
+
+    /// <summary>What the search box holds; every section is filtered on it.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNoMatch))]
+    private string _searchQuery = string.Empty;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HeaderToggleIcon))]
+    private bool _isHeaderVisible = true;
+
+    public string HeaderToggleIcon => IsHeaderVisible ? "fa-solid fa-chevron-up" : "fa-solid fa-chevron-down";
+
+    public bool HasSections => Sections.Count > 0;
+
+    /// <summary>A search is on and no section has a row that matches it.</summary>
+    public bool HasNoMatch => SearchQuery.Trim().Length > 0 && HasSections && Sections.All(s => !s.HasMatches);
+
+    /// <summary>The scope the sections were last built for, with what it dropped and kept as shared.</summary>
+    protected AppScopeFilter LastScope { get; private set; } = AppScopeFilter.Whole();
 
     /// <summary>The section to select on the next load or refresh; kept across reloads.</summary>
     public string? SelectedSectionKey { get; set; }
@@ -48,6 +68,36 @@ public abstract partial class SectionedTabViewModel : ExplorerTabViewModel
     public void RefreshSelection() =>
         SelectedSection = Sections.FirstOrDefault(s => s.Key == SelectedSectionKey) ?? Sections.FirstOrDefault();
 
+    partial void OnSearchQueryChanged(string value)
+    {
+        foreach (var section in Sections) section.Filter(value);
+    }
+
+    [RelayCommand]
+    private void ClearSearch() => SearchQuery = string.Empty;
+
+    [RelayCommand]
+    private void ToggleHeader() => IsHeaderVisible = !IsHeaderVisible;
+
+    /// <summary>Shows a row's file on the Explorer.</summary>
+    [RelayCommand]
+    private void Reveal(IAppAttributed? row)
+    {
+        if (RelativeOf(row) is { } path) RequestReveal(path);
+    }
+
+    /// <summary>Shows a row's file on the relationship diagram.</summary>
+    [RelayCommand]
+    private void OpenGraph(IAppAttributed? row)
+    {
+        if (RelativeOf(row) is { } path) RequestRelationships(path);
+    }
+
+    private string? RelativeOf(IAppAttributed? row) =>
+        row is { AbsolutePath.Length: > 0 } && Workspace.CurrentSourcePath is { } root
+            ? Path.GetRelativePath(root, row.AbsolutePath).Replace('\\', '/')
+            : null;
+
     partial void OnSelectedSectionChanged(PagedSectionViewModel? value)
     {
         if (value is not null) SelectedSectionKey = value.Key;
@@ -58,15 +108,24 @@ public abstract partial class SectionedTabViewModel : ExplorerTabViewModel
         var containers = await Task.Run(Workspace.GetContainers);
         var scope = AppScopeFilter.For(containers.Set, ScopeKey);
         var sections = await Task.Run(() => BuildSections(scope));
+        LastScope = scope;
         Sections.Clear();
-        foreach (var section in sections) Sections.Add(section);
+        foreach (var section in sections)
+        {
+            if (SearchQuery.Length > 0) section.Filter(SearchQuery);
+            Sections.Add(section);
+        }
         RefreshSelection();
+        // The headings and notes every sub-tab derives from its sections.
+        OnPropertyChanged(string.Empty);
     }
 
     protected override void Clear()
     {
         Sections.Clear();
         SelectedSection = null;
+        LastScope = AppScopeFilter.Whole();
+        OnPropertyChanged(string.Empty);
     }
 
     /// <summary>The tab's sections for one scope, built off the UI thread.</summary>

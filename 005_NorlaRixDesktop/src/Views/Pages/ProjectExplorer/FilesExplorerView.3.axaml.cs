@@ -7,11 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Projektanker.Icons.Avalonia;
-using NorlaRix.Core.Utilities;
-using NorlaRix.Core.Models.Explorer;
-using NorlaRix.Desktop.Utilities;
-using NorlaRix.Desktop.ViewModels.Pages.ExplorerPage;
-using NorlaRix.Desktop.Views.Pages.Explorer;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 

@@ -9,11 +9,6 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 public partial class FilesExplorerView : UserControl
 {
-    public FilesExplorerView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     // Row layout for a single file entry in the list.
     internal static Control BuildFileRow()
     {

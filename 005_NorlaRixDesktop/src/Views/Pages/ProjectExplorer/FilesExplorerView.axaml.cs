@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using NorlaRix.Desktop.ViewModels;
 using NorlaRix.Desktop.ViewModels.Pages;
@@ -10,6 +11,8 @@ public partial class FilesExplorerView : UserControl
     public FilesExplorerView()
     {
         InitializeComponent();
+        Metrics.ItemTemplate = new FuncDataTemplate<FileMetric>((_, _) => BuildMetricCard());
+        DependsOn.ItemTemplate = NeededBy.ItemTemplate = new FuncDataTemplate<FileLinkRow>((_, _) => BuildRevealLinkRow());
     }
 
     // Double-click opens the relationships dialog
