@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using NorlaRix.Core.Models;
 using NorlaRix.Core.Settings;
 using NorlaRix.Desktop;
 using NorlaRix.Desktop.Localization;
@@ -349,6 +350,60 @@ public class DesktopTests
         Assert.Single(offers);
         Assert.True(picker.SelectedApp!.IsWholeProject);
         Assert.Null(files.AppScope.ScopeKey);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheDiagramDrawsTheLayersShowsANodeAndHotspotsOpenTheMostCalledOnIt()
+    {
+        using var services = App.BuildServiceProvider();
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var root = TestHost.Repo(new()
+        {
+            ["Shop.csproj"] = """<Project Sdk="Microsoft.NET.Sdk.Web"><ItemGroup><PackageReference Include="Microsoft.EntityFrameworkCore" Version="8.0.0" /></ItemGroup></Project>""",
+            ["Controllers/OrdersController.cs"] = "using Microsoft.AspNetCore.Mvc;\nnamespace Shop;\n[ApiController]\npublic class OrdersController : ControllerBase\n{\n    private readonly OrderService _orders = new();\n    [HttpPost] public IActionResult Create(Order order) => Ok(_orders.PlaceOrder(order));\n    [HttpGet] public IActionResult Quote(Order order) => Ok(_orders.ComputeTotal(order));\n}\n",
+            ["Services/OrderService.cs"] = "namespace Shop;\npublic class OrderService\n{\n    private readonly OrderRepository _repository = new();\n    public Order PlaceOrder(Order order)\n    {\n        order.Total = ComputeTotal(order);\n        return _repository.SaveOrder(order);\n    }\n    public decimal ComputeTotal(Order order) => order.Total * 2;\n}\n",
+            ["Data/OrderRepository.cs"] = "using Microsoft.EntityFrameworkCore;\nnamespace Shop;\npublic class ShopDb : DbContext { public DbSet<Order> Orders => Set<Order>(); }\npublic class OrderRepository\n{\n    public Order SaveOrder(Order order) => order;\n}\n",
+            ["Models/Order.cs"] = "namespace Shop;\npublic class Order\n{\n    public decimal Total { get; set; }\n}\n",
+        });
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        await explorer.OpenFromStartupAsync(root);
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var relationships = (RelationshipsTabViewModel)explorer.Tabs[3].Content;
+        var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.RelationshipsTab { DataContext = relationships } };
+        window.Show();
+
+        // The whole project: the four layers, and a node's details and code in the panel.
+        await Settle(relationships.EnsureLoadedAsync().ContinueWith(_ => true));
+        var nodes = relationships.Graph!.Nodes;
+        Assert.Superset(new HashSet<SymbolRole> { SymbolRole.Controller, SymbolRole.Service, SymbolRole.Repository, SymbolRole.Entity }, nodes.Select(n => n.Role).ToHashSet());
+        Assert.False(relationships.ShowEmpty);
+        relationships.SelectNode(nodes.Single(n => n.Role == SymbolRole.Service).Id);
+        Assert.Equal("OrderService.cs", relationships.NodePanel.Details!.Title);
+        Assert.Contains("public class OrderService", relationships.NodePanel.Code);
+
+        // Hotspots: the most called function comes first and opens, focused, on the diagram.
+        var pivots = (PivotsTabViewModel)explorer.Tabs[4].Content;
+        await Settle(pivots.EnsureLoadedAsync().ContinueWith(_ => true));
+        Assert.Equal("ComputeTotal", pivots.Pivots[0].Name);
+        pivots.OpenRelationshipsCommand.Execute(pivots.Pivots[0]);
+        while (relationships.FocusTitle != "ComputeTotal") { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        Assert.Same(explorer.Tabs[3], explorer.SelectedTab);
+        Assert.Contains(relationships.Graph!.Nodes, n => n.Name == "PlaceOrder");
+        Assert.Equal(["PlaceOrder", "Quote"], relationships.NodePanel.Details!.Callers.Select(c => c.Name).Order());
+
+        // Focusing a caller narrows the diagram to it; a project with no connections shows the empty state.
+        await relationships.FocusNodeAsync(relationships.Graph.Nodes.Single(n => n.Name == "PlaceOrder").Id);
+        Assert.Equal("PlaceOrder", relationships.FocusTitle);
+        Assert.Contains(relationships.Graph!.Nodes, n => n.Name == "SaveOrder");
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        Dispatcher.UIThread.RunJobs();
+        await explorer.OpenFromStartupAsync(TestHost.Repo(new() { ["Lonely.cs"] = "namespace Solo;\npublic class Lonely { }\n" }));
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await Settle(relationships.EnsureLoadedAsync().ContinueWith(_ => true));
+        Assert.True(relationships.ShowEmpty);
         window.Close();
     }
 

@@ -74,11 +74,11 @@ public sealed class RelationshipCanvas : Control
     private static readonly ImmutableSolidColorBrush LabelBgActive = new(Color.Parse("#FFFBEB"));
     private static readonly Pen LabelPenActive = new(new ImmutableSolidColorBrush(Color.Parse("#D6B656")), 1.4),
         LabelLeaderPen = new(new ImmutableSolidColorBrush(Color.Parse("#C9CED6")), 1) { DashStyle = new DashStyle(new double[] { 2, 2 }, 0) };
-    private static readonly Pen CallPen = new(EdgePalette.Solid(RelationKind.Call), 1.5),
-        InheritPen = new(EdgePalette.Solid(RelationKind.Inherit), 1.7),
-        ContainPen = new(EdgePalette.Solid(RelationKind.Contain), 1.4) { DashStyle = new DashStyle(new double[] { 4, 3 }, 0) },
-        UsesPen = new(EdgePalette.Solid(RelationKind.Use), 1.4) { DashStyle = new DashStyle(new double[] { 1.5, 3 }, 0) },
-        InfraPen = new(EdgePalette.Solid(RelationKind.Infra), 1.9);
+    private static readonly Pen CallPen = new(EdgePalette.Solid(RelationKind.Calls), 1.5),
+        InheritPen = new(EdgePalette.Solid(RelationKind.InheritsFrom), 1.7),
+        ContainPen = new(EdgePalette.Solid(RelationKind.Contains), 1.4) { DashStyle = new DashStyle(new double[] { 4, 3 }, 0) },
+        UsesPen = new(EdgePalette.Solid(RelationKind.UsesType), 1.4) { DashStyle = new DashStyle(new double[] { 1.5, 3 }, 0) },
+        InfraPen = new(EdgePalette.Solid(RelationKind.Touches), 1.9);
     private static readonly DashStyle RemovedDash = new(new double[] { 4, 3 }, 0);
     private static readonly ImmutableSolidColorBrush BadgeText = new(Colors.White),
         NameCapNoteBg = new(Color.Parse("#B0334155"));    // cover note fill
@@ -404,10 +404,10 @@ public sealed class RelationshipCanvas : Control
     private static Pen EdgePen(RelationKind kind)
         => kind switch
         {
-            RelationKind.Infra => InfraPen,
-            RelationKind.Inherit => InheritPen,
-            RelationKind.Contain => ContainPen,
-            RelationKind.Use => UsesPen,
+            RelationKind.Touches => InfraPen,
+            RelationKind.InheritsFrom => InheritPen,
+            RelationKind.Contains => ContainPen,
+            RelationKind.UsesType => UsesPen,
             _ => CallPen,
         };
 
@@ -448,7 +448,7 @@ public sealed class RelationshipCanvas : Control
         // including landmarks.
         var hw = NodeW * _scale / 2; var hh = NodeH * _scale / 2;
         // A change mark draws in red/green/amber; a plain edge keeps its usual key colour.
-        var pen = e.Change != ChangeStatus.Unchanged ? ChangePen(e.Change) : EdgePen(e.Kind);
+        var pen = e.Change != ChangeStatus.None ? ChangePen(e.Change) : EdgePen(e.Kind);
 
         var a = ClipToBox(tc, sc, hw, hh);
         var b = ClipToBox(sc, tc, hw, hh);
@@ -610,7 +610,7 @@ public sealed class RelationshipCanvas : Control
     }
     private void DrawCurvedEdge(DrawingContext ctx, Point a, Point b, RelEdge e)
     {
-        var pen = e.Change != ChangeStatus.Unchanged ? ChangePen(e.Change) : EdgePen(e.Kind);
+        var pen = e.Change != ChangeStatus.None ? ChangePen(e.Change) : EdgePen(e.Kind);
 
         var dx = b.X - a.X; var dy = b.Y - a.Y;
         var len = Math.Sqrt(dx * dx + dy * dy);
@@ -947,10 +947,10 @@ public sealed class RelationshipCanvas : Control
             var other = isOut ? e.TargetId : e.SourceId;
             switch (e.Kind)
             {
-                case RelationKind.Inherit: Bucket(other, isOut ? parents : children); break;
-                case RelationKind.Contain: Bucket(other, isOut ? callees : parents); break;
-                case RelationKind.Call: Bucket(other, isOut ? callees : callers); break;
-                case RelationKind.Use: Bucket(other, isOut ? children : callers); break;
+                case RelationKind.InheritsFrom: Bucket(other, isOut ? parents : children); break;
+                case RelationKind.Contains: Bucket(other, isOut ? callees : parents); break;
+                case RelationKind.Calls: Bucket(other, isOut ? callees : callers); break;
+                case RelationKind.UsesType: Bucket(other, isOut ? children : callers); break;
                 // Infrastructure and anything else sits with the callers.
                 default: Bucket(other, callers); break;
             }
@@ -1360,15 +1360,13 @@ public sealed class RelationshipCanvas : Control
 
         return n.Role switch
         {
-            SymbolRole.EntryPoint => 0,
-            SymbolRole.PageUi => 0,
-            SymbolRole.Ui or SymbolRole.Service or SymbolRole.InterfaceDef => 1,
-            SymbolRole.Model => 2,
-            SymbolRole.LayoutContainer => 3,
-            SymbolRole.Repo => 4,
-            SymbolRole.RouteTable => 5,
-            SymbolRole.Job => 7,
-            SymbolRole.VersionVessel => 8,
+            SymbolRole.Entry => 0,
+            SymbolRole.Template => 0,
+            SymbolRole.Component or SymbolRole.Service => 1,
+            SymbolRole.Entity => 2,
+            SymbolRole.Repository => 4,
+            SymbolRole.Routing => 5,
+            SymbolRole.Lifecycle => 7,
             _ => 6,
         };
     }
@@ -1803,7 +1801,7 @@ public sealed class RelationshipCanvas : Control
         var rect = new Rect(center.X - w / 2, center.Y - h / 2, w, h);
         // A changed node takes its change colour over its kind colour, so the header tint, icon
         // and kind word all follow it.
-        var annotated = n.Change != ChangeStatus.Unchanged;
+        var annotated = n.Change != ChangeStatus.None;
         var baseColor = annotated ? ChangeColor(n.Change) : KindColor(kind);   // red/green/amber when changed
         // The gold focus ring wins over the change colour for the stroke, but a changed focus
         // keeps the thicker, possibly dashed change pen.
@@ -1904,7 +1902,7 @@ public sealed class RelationshipCanvas : Control
             case NodeSilhouette.Circle:
                 ctx.DrawEllipse(fill, pen, center, h / 2, h / 2);
                 break;
-            case NodeSilhouette.Pill:
+            case NodeSilhouette.Stadium:
                 ctx.DrawRectangle(fill, pen, new RoundedRect(bounds, h / 2));
                 break;
             case NodeSilhouette.Cylinder:
@@ -1918,7 +1916,7 @@ public sealed class RelationshipCanvas : Control
             case NodeSilhouette.Shield:
                 ctx.DrawGeometry(fill, pen, Shield(round));
                 break;
-            case NodeSilhouette.Dashed:
+            case NodeSilhouette.External:
                 var dashed = new Pen(new ImmutableSolidColorBrush(color), 2 * Math.Max(0.55, _scale)) { DashStyle = new DashStyle(new double[] { 4, 3 }, 0) };
                 ctx.DrawRectangle(fill, dashed, new RoundedRect(bounds, 14 * _scale));
                 break;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels.Pages;
+using PathSegment = NorlaRix.Desktop.ViewModels.Pages.PathSegment;
 
 namespace NorlaRix.Desktop.ViewModels;
 

@@ -56,7 +56,7 @@ public sealed class NodeDetailsViewModel
         {
             var icon = FileIconCatalog.For(file.Name);
             FileName = file.Name;
-            FileIcon = icon.Glyph;
+            FileIcon = icon.Icon;
             FileIconBrush = new SolidColorBrush(icon.Color);
             HasFile = true;
             if (file.Git is { } git)

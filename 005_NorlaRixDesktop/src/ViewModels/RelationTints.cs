@@ -39,10 +39,10 @@ internal static class RelationTints
         // Kinds not listed rank 5, below every named kind.
         return site.Kind switch
         {
-            RelationKind.ResolvedInvocation => 1,
-            RelationKind.PossibleInvocation => 2,
+            RelationKind.Calls => 1,
+            RelationKind.UsesType => 2,
             RelationKind.Contains => 3,
-            RelationKind.CrossProject => 4,
+            RelationKind.Touches => 4,
             _ => 5,
         };
     }

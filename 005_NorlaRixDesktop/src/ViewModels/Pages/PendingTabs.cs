@@ -3,15 +3,6 @@ namespace NorlaRix.Desktop.ViewModels.Pages;
 // The project explorer's tabs and panels whose views are not in the build yet. Each is registered by
 // the composition root and holds only what is called so far; its page's issue fills it.
 
-/// <summary>The node panel beside the relationship diagram.</summary>
-public sealed class NodePanelViewModel : PageViewModelBase;
-
-/// <summary>The Relationships tab.</summary>
-public sealed class RelationshipsTabViewModel : PageViewModelBase;
-
-/// <summary>The Hotspots (pivots) tab.</summary>
-public sealed class PivotsTabViewModel : PageViewModelBase;
-
 /// <summary>The Dead code view of the Improve tab.</summary>
 public sealed class DeadCodeTabViewModel : PageViewModelBase;
 

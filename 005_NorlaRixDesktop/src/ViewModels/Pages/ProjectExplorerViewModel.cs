@@ -81,6 +81,13 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _selectedTab = Tabs[0];
         _selectedTab.IsSelected = true;
 
+        // A file or symbol asked for on the diagram lands on the Relationships tab, and a file the
+        // node panel opens lands on the Files tab.
+        files.RelationshipsRequested += path => { SelectedTab = Tabs[3]; _ = relationships.FocusFileAsync(path); };
+        pivots.RelationshipsRequested += symbol => { SelectedTab = Tabs[3]; _ = relationships.FocusSymbolAsync(symbol); };
+        pivots.FileRelationshipsRequested += path => { SelectedTab = Tabs[3]; _ = relationships.FocusFileAsync(path); };
+        relationships.NodePanel.FileRequested += path => { SelectedTab = Tabs[2]; files.Explorer.RevealAndShow(path); };
+
         _watcher.ChangesDetected += (_, _) => Dispatcher.UIThread.Post(() =>
         {
             if (HasProject && !IsBusy) ReindexCommand.Execute(null);

@@ -13,6 +13,10 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 public partial class PivotsTab : UserControl
 {
 /* ---------- metric cards ---------- */
+private static Panel BuildMetricTilesPanel() => MetricsItemsPanel.Build()!;
+
+private static Control BuildMetricTile() => MetricCardTemplate.Build(null)!;
+
 private static readonly ITemplate<Panel?> MetricsItemsPanel = new FuncTemplate<Panel?>(() =>
 {
     var panel = new ResponsiveWrapPanel();

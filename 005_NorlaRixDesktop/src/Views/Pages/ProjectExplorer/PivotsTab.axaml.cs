@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels;
+using NorlaRix.Desktop.ViewModels.Pages;
 using Projektanker.Icons.Avalonia;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
@@ -274,12 +275,12 @@ public partial class PivotsTab : UserControl
             Padding = new Thickness(6, 2, 6, 2),
             VerticalAlignment = VerticalAlignment.Center
         };
-        kindBadge.Bind(Border.BackgroundProperty, new Binding("KindBackground"));
+        kindBadge.Bind(Border.BackgroundProperty, new Binding("KindSoft"));
         kindBadge.Bind(Visual.IsVisibleProperty, new Binding("HasKind"));
         var kindLabel = new TextBlock { FontSize = 9.5, FontWeight = FontWeight.Bold };
         kindLabel.Classes.Add("mono");
-        kindLabel.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
-        kindLabel.Bind(TextBlock.ForegroundProperty, new Binding("KindForeground"));
+        kindLabel.Bind(TextBlock.TextProperty, new Binding("KindText"));
+        kindLabel.Bind(TextBlock.ForegroundProperty, new Binding("KindBrush"));
         kindBadge.Child = kindLabel;
         nameRow.Children.Add(kindBadge);
         stack.Children.Add(nameRow);
@@ -287,21 +288,21 @@ public partial class PivotsTab : UserControl
         var qualifiedName = new TextBlock { FontSize = 11.5, TextWrapping = TextWrapping.Wrap };
         qualifiedName.Classes.Add("mono");
         qualifiedName.Classes.Add("muted");
-        qualifiedName.Bind(TextBlock.TextProperty, new Binding("QualifiedName"));
+        qualifiedName.Bind(TextBlock.TextProperty, new Binding("FullName"));
         stack.Children.Add(qualifiedName);
 
         var filePath = new TextBlock { FontSize = 11 };
         filePath.Classes.Add("mono");
         filePath.Classes.Add("muted");
-        filePath.Bind(TextBlock.TextProperty, new Binding("FilePath"));
+        filePath.Bind(TextBlock.TextProperty, new Binding("Location"));
         filePath.Bind(Visual.IsVisibleProperty, new Binding("FilePath") { Converter = StringConverters.IsNotNullOrEmpty });
         stack.Children.Add(filePath);
 
         var counts = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
         // Colors are parsed from fixed hex strings and do not follow the theme resources, unlike
         // the surrounding brushes.
-        counts.Children.Add(CreateCountMetric(0, new Thickness(0, 0, 6, 0), "fa-solid fa-arrow-right-to-bracket", "#3B82F6", "UsedByCount", "Pivots_UsedBy"));
-        counts.Children.Add(CreateCountMetric(1, new Thickness(6, 0, 0, 0), "fa-solid fa-arrow-right-from-bracket", "#F59E0B", "UsesCount", "Pivots_Uses"));
+        counts.Children.Add(CreateCountMetric(0, new Thickness(0, 0, 6, 0), "fa-solid fa-arrow-right-to-bracket", "#3B82F6", "FanInText", "Pivots_UsedBy"));
+        counts.Children.Add(CreateCountMetric(1, new Thickness(6, 0, 0, 0), "fa-solid fa-arrow-right-from-bracket", "#F59E0B", "FanOutText", "Pivots_Uses"));
         stack.Children.Add(counts);
 
         var openGraph = new Button

@@ -13,6 +13,10 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 {
     public partial class PivotsTab : UserControl
     {
+        private static Control BuildPivotRow() => (Control)XamlClosure_25.Build_1(null!);
+
+        private static Control BuildFilePivotRow() => (Control)XamlClosure_25.Build_1(null!);
+
         private partial class XamlClosure_25
         {
             /// <summary>
@@ -40,7 +44,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     TextAlignment = TextAlignment.Right,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                indent.Bind(TextBlock.TextProperty, new Binding("CodeIndent"));
+                indent.Bind(TextBlock.TextProperty, new Binding("Rank"));
                 Grid.SetColumn(indent, 0);
                 row.Children.Add(indent);
 
@@ -66,14 +70,14 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+                name.Bind(TextBlock.TextProperty, new Binding("Name"));
                 name.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimaryBrush"));
                 header.Children.Add(name);
 
-                // The same counts are shown again in the right-hand counters. These inline badges
-                // only add per-item colour and disappear when the matching flag is false.
-                header.Children.Add(CreateInlineBadge("HasUsedBy", "UsedByBadgeBackground", "UsedByCount", "UsedByBadgeForeground"));
-                header.Children.Add(CreateInlineBadge("HasUses", "UsesBadgeBackground", "UsesCount", "UsesBadgeForeground"));
+                // The kind and role badges add per-item colour and disappear when the matching flag
+                // is false.
+                header.Children.Add(CreateInlineBadge("HasKind", "KindSoft", "KindText", "KindBrush"));
+                header.Children.Add(CreateInlineBadge("HasRole", "RoleSoft", "RoleText", "RoleBrush"));
 
                 var snippet = new TextBlock
                 {
@@ -81,7 +85,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     FontSize = 10.5,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                snippet.Bind(TextBlock.TextProperty, new Binding("Snippet"));
+                snippet.Bind(TextBlock.TextProperty, new Binding("Location"));
                 details.Children.Add(snippet);
 
                 var counters = new StackPanel
@@ -93,8 +97,8 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                 Grid.SetColumn(counters, 2);
                 row.Children.Add(counters);
 
-                counters.Children.Add(CreateCountBadge("Pivots_UsedBy", "fa-solid fa-arrow-right-to-bracket", "UsedByCount"));
-                counters.Children.Add(CreateCountBadge("Pivots_Uses", "fa-solid fa-arrow-right-from-bracket", "UsesCount"));
+                counters.Children.Add(CreateCountBadge("Pivots_UsedBy", "fa-solid fa-arrow-right-to-bracket", "FanInText"));
+                counters.Children.Add(CreateCountBadge("Pivots_Uses", "fa-solid fa-arrow-right-from-bracket", "FanOutText"));
 
                 return row;
             }

@@ -6,11 +6,6 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 public partial class PivotsTab : UserControl
 {
-    public PivotsTab()
-    {
-        InitializeComponent();
-    }
-
     private void OnPivotDoubleTapped(object? sender, RoutedEventArgs e)
     {
         // Double-tap does nothing unless this view model is attached and the command's CanExecute

@@ -8,7 +8,7 @@ using Avalonia.Media;
 using Projektanker.Icons.Avalonia;
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 {
-    public class RelationshipsTab : UserControl
+    public partial class RelationshipsTab : UserControl
     {
         /// <summary>
         /// Built in code and shared as one static template; each item gets a fresh row from
@@ -16,11 +16,6 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
         /// </summary>
         internal static readonly FuncDataTemplate<object> LinkRowTemplate =
             new FuncDataTemplate<object>((_, _) => BuildLinkRow());
-
-        public RelationshipsTab()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
 
         private static Control BuildLinkRow()
         {

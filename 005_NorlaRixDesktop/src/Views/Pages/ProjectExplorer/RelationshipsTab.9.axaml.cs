@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -9,7 +10,6 @@ using Avalonia.Media;
 using Projektanker.Icons.Avalonia;
 using NorlaRix.Core.Models;
 using NorlaRix.Semantic;
-using NorlaRix.Semantic.Models;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
