@@ -407,6 +407,91 @@ public class DesktopTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ChecksListTheFindingsKeepADismissalAfterARestartExplainIsProAndDeadCodeListsTheUnusedMethod()
+    {
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(SemanticTests.Stubs))
+            Environment.SetEnvironmentVariable("PATH", SemanticTests.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var files = new Dictionary<string, string>
+        {
+            [".env"] = "API_SECRET=s3cr3t\n",
+            ["src/Cart.cs"] = "namespace Shop;\npublic class Cart\n{\n    public decimal Total() => 3m;\n    private decimal LegacyDiscount(decimal amount) => amount * 0.9m;\n}\n",
+        };
+        for (var i = 1; i <= 20; i++) files[$"src/Part{i}.cs"] = $"namespace Shop;\npublic class Part{i} {{ public int Weight() => {i}; }}\n";
+        var root = TestHost.Repo(files);
+        GitTests.Run(root, "init", "-q");
+        GitTests.Run(root, "add", "-A");
+        GitTests.Run(root, "commit", "-q", "-m", "shop");
+
+        async Task<(ProjectExplorerViewModel, ImproveTabViewModel)> Open(ServiceProvider services)
+        {
+            var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+            await explorer.OpenFromStartupAsync(root);
+            while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            var improve = (ImproveTabViewModel)explorer.Tabs[5].Content;
+            await Settle(improve.EnsureLoadedAsync().ContinueWith(_ => true));
+            await improve.Checks.RunCommand.ExecuteAsync(null);
+            return (explorer, improve);
+        }
+
+        var offers = new List<string>();
+        using (var services = App.BuildServiceProvider(s => s.AddSingleton<IUpgradePrompt>(new RecordedOffers(offers))))
+        {
+            LocalizationManager.SetLanguage(AppLanguage.English);
+            var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+            foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+            var (_, improve) = await Open(services);
+            var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.ImproveTab { DataContext = improve } };
+            window.Show();
+            var checks = improve.Checks;
+
+            // The committed .env, the missing tests and the unused method are reported; the .env with its file.
+            Assert.Superset(new HashSet<string> { "security.secret-file-tracked", "tests.none", "maint.dead-code" }, checks.Findings.Select(f => f.CheckId).ToHashSet());
+            var secret = checks.Findings.Single(f => f.CheckId == "security.secret-file-tracked");
+            Assert.Equal(".env", secret.EvidenceGroups.Single().Evidence.Single().Element);
+            await checks.DismissCommand.ExecuteAsync(secret);
+            Assert.DoesNotContain(checks.Findings, f => f.CheckId == secret.CheckId);
+
+            // Explain on Free, outside the demo: the upgrade offer, and no explanation.
+            Assert.True(checks.IsExplainLocked);
+            await checks.ExplainCommand.ExecuteAsync(null);
+            Assert.Single(offers);
+            Assert.False(checks.HasGuidance);
+
+            // Dead code: the private method nothing calls, with high confidence and its file.
+            await improve.SelectSubTabCommand.ExecuteAsync("1");
+            var legacy = improve.DeadCode.DeadCodeRows.Single(r => r.Name == "LegacyDiscount");
+            Assert.Equal("HIGH", legacy.Severity);
+            improve.DeadCode.SelectedDeadCodeRow = legacy;
+            Assert.Equal("Cart.cs", improve.DeadCode.DeadCodeFile!.FileName);
+            window.Close();
+        }
+
+        // After a restart the dismissal holds, and restoring brings the finding back.
+        using (var restarted = App.BuildServiceProvider())
+        {
+            var (_, improve) = await Open(restarted);
+            var checks = improve.Checks;
+            Assert.DoesNotContain(checks.Findings, f => f.CheckId == "security.secret-file-tracked");
+            await checks.RestoreCommand.ExecuteAsync(checks.Dismissals.Single());
+            Assert.Contains(checks.Findings, f => f.CheckId == "security.secret-file-tracked");
+
+            // A project with nothing to report says so on both views.
+            var projects = restarted.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+            foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+            Dispatcher.UIThread.RunJobs();
+            root = TestHost.Repo(new()
+            {
+                ["Program.cs"] = "namespace Hello;\npublic static class Program\n{\n    public static void Main() => new Greeter().Greet();\n}\n",
+                ["Greeter.cs"] = "namespace Hello;\npublic class Greeter\n{\n    public void Greet() => System.Console.WriteLine(1);\n}\n",
+            });
+            (_, improve) = await Open(restarted);
+            Assert.True(improve.Checks.ShowNothingFound, string.Join(", ", improve.Checks.Findings.Select(f => f.CheckId)));
+            await improve.SelectSubTabCommand.ExecuteAsync("1");
+            Assert.Empty(improve.DeadCode.DeadCodeRows);
+        }
+    }
+
     /// <summary>The upgrade offer a user would see, answered "not now" and recorded.</summary>
     private sealed class RecordedOffers(List<string> offers) : IUpgradePrompt
     {

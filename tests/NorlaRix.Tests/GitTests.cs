@@ -11,7 +11,7 @@ public class GitTests
     private static readonly ServiceProvider Services = TestHost.Services();
     private static readonly IGitService Git = Services.GetRequiredService<IGitService>();
 
-    private static string Run(string repo, params string[] args)
+    internal static string Run(string repo, params string[] args)
     {
         var info = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = repo };
         foreach (var a in (string[])["-c", "user.name=Ann", "-c", "user.email=ann@example.org", .. args]) info.ArgumentList.Add(a);

@@ -16,7 +16,7 @@ namespace NorlaRix.Tests;
 public class SemanticTests
 {
     /// <summary>The repository's stubs/ folder, whose <c>claude</c> stands in for Claude Code.</summary>
-    private static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
+    internal static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
 
     private static string FindStubs(string from) =>
         File.Exists(Path.Combine(from, "stubs", "claude")) ? Path.Combine(from, "stubs") : FindStubs(Path.GetDirectoryName(from)!);

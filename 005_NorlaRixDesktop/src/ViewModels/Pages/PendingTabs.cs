@@ -3,15 +3,6 @@ namespace NorlaRix.Desktop.ViewModels.Pages;
 // The project explorer's tabs and panels whose views are not in the build yet. Each is registered by
 // the composition root and holds only what is called so far; its page's issue fills it.
 
-/// <summary>The Dead code view of the Improve tab.</summary>
-public sealed class DeadCodeTabViewModel : PageViewModelBase;
-
-/// <summary>The Checks view of the Improve tab.</summary>
-public sealed class ChecksViewModel : PageViewModelBase;
-
-/// <summary>The Improve tab.</summary>
-public sealed class ImproveTabViewModel : PageViewModelBase;
-
 /// <summary>The Git tab.</summary>
 public sealed class GitTabViewModel : PageViewModelBase;
 

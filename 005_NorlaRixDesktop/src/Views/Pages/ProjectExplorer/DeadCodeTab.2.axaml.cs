@@ -10,13 +10,13 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Projektanker.Icons.Avalonia;
 using NorlaRix.Desktop.ViewModels;
-using NorlaRix.Desktop.ViewModels.Pages.ProjectExplorer;
+using NorlaRix.Desktop.ViewModels.Pages;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 public partial class DeadCodeTab : UserControl
 {
-    private ProjectOverviewViewModel? _vm;
+    private DeadCodeTabViewModel? _vm;
     private DeadCodeReportViewModel? _deadCode;
     private ScrollViewer DeadDetailScroll = null!;
 
@@ -83,7 +83,7 @@ public partial class DeadCodeTab : UserControl
                         [!ListBox.ItemsSourceProperty] = Bound("DeadCodeRows"),
                         [!ListBox.SelectedItemProperty] = Bound("SelectedDeadCodeRow"),
                         Background = Brushes.Transparent,
-                        ItemTemplate = new FuncDataTemplate<DeadCodeRowViewModel>((_, _) => BuildFileRow()),
+                        ItemTemplate = new FuncDataTemplate<DeadCodeRowViewModel>((_, _) => BuildDeadCodeItem()),
                     },
                 }
             }
@@ -318,18 +318,18 @@ public partial class DeadCodeTab : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = Bound("Metrics"),
-                        ItemsPanel = new FuncTemplate<Panel?>(BuildMetricsPanel),
-                        ItemTemplate = new FuncDataTemplate<MetricTileViewModel>((_, _) => BuildMetricTile()),
+                        ItemsPanel = new FuncTemplate<Panel?>(PivotsTab.BuildMetricTilesPanel),
+                        ItemTemplate = new FuncDataTemplate<MetricTileViewModel>((_, _) => PivotsTab.BuildMetricTile()),
                     },
                     new Border
                     {
                         Classes = { "divider" },
-                        [!IsVisibleProperty] = Bound("HasGitInfo"),
+                        [!IsVisibleProperty] = Bound("HasGit"),
                     },
                     new StackPanel
                     {
                         Spacing = 10,
-                        [!IsVisibleProperty] = Bound("HasGitInfo"),
+                        [!IsVisibleProperty] = Bound("HasGit"),
                         Children =
                         {
                             new StackPanel
@@ -379,7 +379,7 @@ public partial class DeadCodeTab : UserControl
                                             {
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = Bound("FirstAdded"),
+                                                    [!TextBlock.TextProperty] = Bound("FirstAddedDate"),
                                                     FontSize = 12.5,
                                                     [!TextBlock.ForegroundProperty] = Res("TextPrimaryBrush"),
                                                     [!ToolTip.TipProperty] = Bound("FirstAddedTooltip"),
@@ -405,7 +405,7 @@ public partial class DeadCodeTab : UserControl
                                             {
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = Bound("LastTouched"),
+                                                    [!TextBlock.TextProperty] = Bound("LastTouchedDate"),
                                                     FontSize = 12.5,
                                                     [!TextBlock.ForegroundProperty] = Res("TextPrimaryBrush"),
                                                 },
@@ -452,7 +452,7 @@ public partial class DeadCodeTab : UserControl
                                         {
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = Bound("AuthorName"),
+                                                [!TextBlock.TextProperty] = Bound("LastAuthor"),
                                                 [!TextBlock.ForegroundProperty] = Res("TextPrimaryBrush"),
                                                 FontSize = 12.5,
                                                 TextTrimming = TextTrimming.CharacterEllipsis,
@@ -465,14 +465,14 @@ public partial class DeadCodeTab : UserControl
                                                 {
                                                     new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = Bound("AuthorCommits"),
+                                                        [!TextBlock.TextProperty] = Bound("LastCommitSummary"),
                                                         Classes = { "muted" },
                                                         FontSize = 10.5,
                                                     },
                                                     new TextBlock { Text = "·", Classes = { "muted" }, FontSize = 10.5 },
                                                     new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = Bound("LastTouched"),
+                                                        [!TextBlock.TextProperty] = Bound("LastTouchedDate"),
                                                         Classes = { "muted" },
                                                         FontSize = 10.5,
                                                     },
@@ -531,11 +531,11 @@ public partial class DeadCodeTab : UserControl
     protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLoaded(e);
-        if (DataContext is ProjectOverviewViewModel vm && ReferenceEquals(vm, _vm)) return;
+        if (DataContext is DeadCodeTabViewModel vm && ReferenceEquals(vm, _vm)) return;
         // Drop the handler on the previous report before switching, so an old report no longer
         // calls into this control.
         Unsubscribe();
-        _vm = DataContext as ProjectOverviewViewModel;
+        _vm = DataContext as DeadCodeTabViewModel;
         _deadCode = _vm?.DeadCode;
         Subscribe();
     }

@@ -4,13 +4,10 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Data.Core;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels.Pages;
-using CompiledAvaloniaXaml;
 using Projektanker.Icons.Avalonia;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
@@ -20,17 +17,14 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
         private partial class XamlClosure_23
         {
             /// <summary>
-            /// This is a one-step path read through the INotifyPropertyChanged accessor, so the
-            /// target updates when the item raises PropertyChanged for that property.
+            /// A one-step path on the item, so the target updates when the item raises
+            /// PropertyChanged for that property.
             /// </summary>
-            private static CompiledBindingExtension Bound(IPropertyInfo property) =>
-                new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
-                    .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                    .Build());
+            private static Binding Bound(string path) => new(path);
 
-            private static CompiledBindingExtension BoundVisibility(IPropertyInfo property)
+            private static Binding BoundVisibility(string path)
             {
-                CompiledBindingExtension binding = Bound(property);
+                Binding binding = Bound(path);
                 // The fallback matters because IsVisible otherwise defaults to true. If the path
                 // cannot be resolved, for example while DataContext is null or of another type,
                 // the element stays hidden instead of showing empty.
@@ -51,7 +45,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
             public static object Build_5(IServiceProvider serviceProvider)
             {
                 // The card's DataContext is the item, so the command is looked up on the nearest
-                // UserControl's DataContext. The empty CompiledBindingExtension passes the item
+                // UserControl's DataContext. The empty binding passes the item
                 // itself as the parameter, telling the command which entry to dismiss.
                 var dismissButton = new Button
                 {
@@ -67,7 +61,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             AncestorType = typeof(UserControl)
                         }
                     },
-                    [!Button.CommandParameterProperty] = new CompiledBindingExtension(),
+                    [!Button.CommandParameterProperty] = new Binding(),
                     Content = new Icon
                     {
                         Value = "fa-solid fa-eye-slash",
@@ -88,7 +82,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             // The tile is a fixed 36 by 36 so titles of any length line up. Its
                             // right margin is the gap to the title.
                             [Grid.ColumnProperty] = 0,
-                            [!Border.BackgroundProperty] = Bound(XamlIlHelpers.fii()),
+                            [!Border.BackgroundProperty] = Bound("AccentSoft"),
                             CornerRadius = new CornerRadius(9d),
                             Width = 36d,
                             Height = 36d,
@@ -96,9 +90,9 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             VerticalAlignment = VerticalAlignment.Top,
                             Child = new Icon
                             {
-                                [!Icon.ValueProperty] = Bound(XamlIlHelpers.fik()),
+                                [!Icon.ValueProperty] = Bound("Icon"),
                                 FontSize = 15d,
-                                [!Icon.ForegroundProperty] = Bound(XamlIlHelpers.fim()),
+                                [!Icon.ForegroundProperty] = Bound("Accent"),
                                 HorizontalAlignment = HorizontalAlignment.Center,
                                 VerticalAlignment = VerticalAlignment.Center
                             }
@@ -115,7 +109,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                                     // The title wraps rather than trimming, so long titles grow
                                     // the header's height. The chip and the dismiss button are
                                     // top-aligned to stay on the first line.
-                                    [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fio()),
+                                    [!TextBlock.TextProperty] = Bound("Title"),
                                     FontWeight = FontWeight.SemiBold,
                                     FontSize = 15d,
                                     TextWrapping = TextWrapping.Wrap,
@@ -124,17 +118,17 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                                 },
                                 new Border
                                 {
-                                    [!Border.BackgroundProperty] = Bound(XamlIlHelpers.fiq()),
+                                    [!Border.BackgroundProperty] = Bound("PrioritySoft"),
                                     CornerRadius = new CornerRadius(4d),
                                     Padding = new Thickness(6d, 2d, 6d, 2d),
                                     HorizontalAlignment = HorizontalAlignment.Left,
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fis()),
+                                        [!TextBlock.TextProperty] = Bound("PriorityText"),
                                         FontSize = 9d,
                                         FontWeight = FontWeight.Bold,
                                         Classes = { "mono" },
-                                        [!TextBlock.ForegroundProperty] = Bound(XamlIlHelpers.fiu())
+                                        [!TextBlock.ForegroundProperty] = Bound("PriorityBrush")
                                     }
                                 }
                             }
@@ -149,7 +143,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             Margin = new Thickness(10d, 2d, 6d, 0d),
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fiw()),
+                                [!TextBlock.TextProperty] = Bound("CountText"),
                                 Classes = { "mono" },
                                 FontSize = 11d,
                                 [!TextBlock.ForegroundProperty] = Resource("TextSecondaryBrush")
@@ -164,13 +158,13 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                 // the left corners are square so the 3 px stripe runs straight.
                 var nextStep = new Border
                 {
-                    [!Border.BackgroundProperty] = Bound(XamlIlHelpers.fii()),
-                    [!Border.BorderBrushProperty] = Bound(XamlIlHelpers.fim()),
+                    [!Border.BackgroundProperty] = Bound("AccentSoft"),
+                    [!Border.BorderBrushProperty] = Bound("Accent"),
                     BorderThickness = new Thickness(3d, 0d, 0d, 0d),
                     CornerRadius = new CornerRadius(0d, 7d, 7d, 0d),
                     Padding = new Thickness(11d, 9d, 11d, 9d),
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fja()),
+                    [!Visual.IsVisibleProperty] = BoundVisibility("HasNextStep"),
                     Child = new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -186,12 +180,12 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                                 FontSize = 12d,
                                 Margin = new Thickness(0d, 2d, 9d, 0d),
                                 VerticalAlignment = VerticalAlignment.Top,
-                                [!Icon.ForegroundProperty] = Bound(XamlIlHelpers.fim())
+                                [!Icon.ForegroundProperty] = Bound("Accent")
                             },
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fjc()),
+                                [!TextBlock.TextProperty] = Bound("NextStep"),
                                 FontSize = 13d,
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxWidth = 600d,
@@ -208,8 +202,8 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                 // AdviceEvidenceGroupViewModel items.
                 var evidenceGroups = new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = Bound(XamlIlHelpers.fji()),
-                    [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fjk()),
+                    [!ItemsControl.ItemsSourceProperty] = Bound("EvidenceGroups"),
+                    [!Visual.IsVisibleProperty] = BoundVisibility("HasEvidenceGroups"),
                     ItemTemplate = new FuncDataTemplate<AdviceEvidenceGroupViewModel>(
                         (_, _) => (Control)Build_6(serviceProvider))
                 };
@@ -220,8 +214,8 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                 {
                     Classes = { "navchip" },
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    [!Button.CommandProperty] = Bound(XamlIlHelpers.fke()),
-                    [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fkg()),
+                    [!Button.CommandProperty] = Bound("NavigateCommand"),
+                    [!Visual.IsVisibleProperty] = BoundVisibility("CanNavigate"),
                     Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -232,13 +226,13 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             {
                                 // The chip's icon is bound, unlike the fixed icons elsewhere, so
                                 // each item can choose its own glyph.
-                                [!Icon.ValueProperty] = Bound(XamlIlHelpers.fki()),
+                                [!Icon.ValueProperty] = Bound("NavigateIcon"),
                                 FontSize = 9d,
                                 VerticalAlignment = VerticalAlignment.Center
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fkk()),
+                                [!TextBlock.TextProperty] = Bound("NavigateLabel"),
                                 VerticalAlignment = VerticalAlignment.Center
                             }
                         }
@@ -254,7 +248,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     BorderThickness = new Thickness(1d),
                     CornerRadius = new CornerRadius(7d),
                     Padding = new Thickness(11d, 9d, 11d, 9d),
-                    [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fkq()),
+                    [!Visual.IsVisibleProperty] = BoundVisibility("HasGuidance"),
                     Child = new StackPanel
                     {
                         Spacing = 6d,
@@ -289,7 +283,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fks()),
+                                [!TextBlock.TextProperty] = Bound("Guidance"),
                                 FontSize = 12d,
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxWidth = 620d,
@@ -312,7 +306,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                         header,
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fiy()),
+                            [!TextBlock.TextProperty] = Bound("Summary"),
                             FontSize = 12.5,
                             TextWrapping = TextWrapping.Wrap,
                             MaxWidth = 620d,
@@ -322,20 +316,20 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                         nextStep,
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fje()),
+                            [!TextBlock.TextProperty] = Bound("CheckId"),
                             Classes = { "muted", "mono" },
                             FontSize = 10d,
                             TextWrapping = TextWrapping.Wrap,
-                            [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fjg())
+                            [!Visual.IsVisibleProperty] = BoundVisibility("HasCheckId")
                         },
                         evidenceGroups,
                         navigateButton,
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fkm()),
+                            [!TextBlock.TextProperty] = Bound("HiddenText"),
                             Classes = { "muted" },
                             FontSize = 10.5,
-                            [!Visual.IsVisibleProperty] = BoundVisibility(XamlIlHelpers.fko())
+                            [!Visual.IsVisibleProperty] = BoundVisibility("HasHidden")
                         },
                         guidance
                     }
@@ -370,7 +364,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBlock.TextProperty] = Bound(XamlIlHelpers.fku()),
+                                [!TextBlock.TextProperty] = Bound("Limits"),
                                 FontSize = 10.5,
                                 TextWrapping = TextWrapping.Wrap,
                                 MaxWidth = 600d,

@@ -19,11 +19,6 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 /// </summary>
 public partial class ImproveChecksView : UserControl
 {
-    public ImproveChecksView()
-    {
-        InitializeComponent();
-    }
-
     internal static Control BuildAdviceDetails()
     {
         var panel = new StackPanel

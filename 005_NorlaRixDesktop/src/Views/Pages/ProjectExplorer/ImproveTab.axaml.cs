@@ -6,16 +6,11 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
     /// <summary>
     /// Compiled bindings in the markup expect an ImproveViewModel as DataContext.
     /// </summary>
-    public class ImproveTab : UserControl
+    public partial class ImproveTab : UserControl
     {
         public ImproveTab()
         {
             InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }

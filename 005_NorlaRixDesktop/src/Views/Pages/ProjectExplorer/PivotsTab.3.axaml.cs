@@ -13,9 +13,9 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 public partial class PivotsTab : UserControl
 {
 /* ---------- metric cards ---------- */
-private static Panel BuildMetricTilesPanel() => MetricsItemsPanel.Build()!;
+internal static Panel BuildMetricTilesPanel() => MetricsItemsPanel.Build()!;
 
-private static Control BuildMetricTile() => MetricCardTemplate.Build(null)!;
+internal static Control BuildMetricTile() => MetricCardTemplate.Build(null)!;
 
 private static readonly ITemplate<Panel?> MetricsItemsPanel = new FuncTemplate<Panel?>(() =>
 {

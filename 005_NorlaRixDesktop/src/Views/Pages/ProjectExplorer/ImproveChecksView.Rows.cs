@@ -1,0 +1,42 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using NorlaRix.Core.Advice;
+using NorlaRix.Desktop.ViewModels.Pages;
+
+namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
+
+/// <summary>The Checks page's item panels and rows, each handed to the part that builds it.</summary>
+public partial class ImproveChecksView
+{
+    private static Panel CreateCategoryItemsPanel() => (Panel)XamlClosure_23.Build_1(null!);
+
+    private static Control CreateCategoryItem(AdviceCategoryViewModel category) => (Control)XamlClosure_23.Build_2(null!);
+
+    private static Control CreateGuidanceStepItem(string step) => (Control)XamlClosure_23.Build_3(null!);
+
+    private static Panel CreateFindingsItemsPanel() => (Panel)XamlClosure_23.Build_4(null!);
+
+    private static Control CreateFindingItem(AdviceFindingViewModel finding) => (Control)XamlClosure_23.Build_5(null!);
+
+    private static Control CreateSkipItem(AdviceSkipViewModel skip) => (Control)XamlClosure_23.Build_8(null!);
+
+    private static Control CreateDismissalItem(AdviceDismissalViewModel dismissal) => (Control)XamlClosure_23.Build_9(null!);
+
+    /// <summary>Something no check looks at: its title, and why.</summary>
+    private static Control CreateBlindSpotItem(AdviceBlindSpot blindSpot) => new StackPanel
+    {
+        Spacing = 2,
+        Margin = new Avalonia.Thickness(0, 0, 0, 8),
+        Children =
+        {
+            new TextBlock { Text = blindSpot.Title, FontSize = 12, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
+            new TextBlock { Text = blindSpot.Reason, Classes = { "muted" }, FontSize = 11, TextWrapping = TextWrapping.Wrap },
+        },
+    };
+
+    private partial class XamlClosure_23
+    {
+        /// <summary>One evidence group of a finding card.</summary>
+        public static object Build_6(System.IServiceProvider serviceProvider) => BuildAdviceDetails();
+    }
+}
