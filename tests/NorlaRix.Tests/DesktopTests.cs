@@ -492,6 +492,73 @@ public class DesktopTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task TheGitTabComparesTwoCommitsFindsTheConflictingBranchesAndTheBranchPickerIsPro()
+    {
+        var root = TestHost.Repo(new() { ["src/Prices.cs"] = "namespace Shop;\npublic class Prices\n{\n    public decimal Tax(decimal amount) => amount * 0.2m;\n}\n" });
+        void Commit(string message, string? file = null, string? text = null)
+        {
+            if (file is not null) File.WriteAllText(Path.Combine(root, file), text);
+            GitTests.Run(root, "add", "-A");
+            GitTests.Run(root, "commit", "-q", "-m", message);
+        }
+        GitTests.Run(root, "init", "-q", "-b", "main");
+        Commit("prices");
+        Commit("discount", "src/Prices.cs", "namespace Shop;\npublic class Prices\n{\n    public decimal Tax(decimal amount) => amount * 0.2m;\n    public decimal Discount(decimal amount) => 10;\n}\n");
+        GitTests.Run(root, "checkout", "-q", "-b", "feature");
+        Commit("tax 25", "src/Prices.cs", "namespace Shop;\npublic class Prices\n{\n    public decimal Tax(decimal amount) => amount * 0.25m;\n    public decimal Discount(decimal amount) => 10;\n}\n");
+        GitTests.Run(root, "checkout", "-q", "main");
+        Commit("tax 19", "src/Prices.cs", "namespace Shop;\npublic class Prices\n{\n    public decimal Tax(decimal amount) => amount * 0.19m;\n    public decimal Discount(decimal amount) => 10;\n}\n");
+
+        var offers = new List<string>();
+        using var services = App.BuildServiceProvider(s => s.AddSingleton<IUpgradePrompt>(new RecordedOffers(offers)));
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        await explorer.OpenFromStartupAsync(root);
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var git = (GitTabViewModel)explorer.Tabs[6].Content;
+        var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.GitTab { DataContext = git } };
+        window.Show();
+        await Settle(git.EnsureLoadedAsync().ContinueWith(_ => true));
+
+        // Two commits picked: what changed between them, and a before/after diff of the changed function.
+        Assert.Equal(["tax 19", "discount", "prices"], git.Commits.Select(c => c.Message));
+        await git.ToggleCommitCommand.ExecuteAsync(git.Commits[2]);
+        await git.ToggleCommitCommand.ExecuteAsync(git.Commits[0]);
+        Assert.Contains(git.Changes, c => c.Change.Kind == NorlaRix.Core.GitDiff.ChangeKind.FunctionAdded && c.Title.EndsWith("Discount"));
+        git.SelectChangeCommand.Execute(git.Changes.Single(c => c.Change.Kind == NorlaRix.Core.GitDiff.ChangeKind.FunctionModified));
+        Assert.Contains(git.DiffLines, l => l.Marker == "−" && l.Text.Contains("0.2m"));
+        Assert.Contains(git.DiffLines, l => l.Marker == "+" && l.Text.Contains("0.19m"));
+
+        // The conflict scan finds the pair, and opening it lists the conflicting file.
+        await git.ScanConflictsCommand.ExecuteAsync(null);
+        var pair = git.BranchConflicts.Single();
+        Assert.True(pair.HasConflict);
+        await git.OpenConflictPairCommand.ExecuteAsync(pair);
+        Assert.Equal("src/Prices.cs", git.Conflicts.Single().FilePath.Replace('\\', '/'));
+
+        // On Free the title bar's picker offers Pro and stays on the checkout.
+        Assert.True(explorer.Branch.IsAvailable);
+        explorer.Branch.SelectedChoice = explorer.Branch.Choices.Single(c => c.Name == "feature");
+        while (offers.Count == 0) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(explorer.Branch.SelectedChoice!.IsWorkingTree);
+        Assert.False(explorer.IsViewingOtherBranch);
+
+        // A folder that is no repository: the tab says so and there is no branch to pick.
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        Dispatcher.UIThread.RunJobs();
+        await explorer.OpenFromStartupAsync(TestHost.Repo(new() { ["a.cs"] = "class A { }\n" }));
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await Settle(git.EnsureLoadedAsync().ContinueWith(_ => true));
+        Assert.True(git.IsUnavailable);
+        Assert.Equal(Loc.Get("Git_NotARepo"), git.UnavailableText);
+        Assert.False(explorer.Branch.IsAvailable);
+        window.Close();
+    }
+
     /// <summary>The upgrade offer a user would see, answered "not now" and recorded.</summary>
     private sealed class RecordedOffers(List<string> offers) : IUpgradePrompt
     {

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using NorlaRix.Core.Git;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
@@ -26,5 +27,38 @@ public static class BranchPicker
                 branch.IsCurrent ? $"{branch.Name} · {currentLabel}" : branch.Name,
                 branch.IsRemote ? "fa-solid fa-cloud" : "fa-solid fa-code-branch",
                 lockNonCurrent);
+    }
+}
+
+/// <summary>The title bar's branch chooser: its rows, the chosen one, and the user's picks.</summary>
+public sealed partial class BranchSelection : ObservableObject
+{
+    private bool _quiet;
+
+    [ObservableProperty]
+    private IReadOnlyList<BranchChoice> _choices = [];
+
+    [ObservableProperty]
+    private BranchChoice? _selectedChoice;
+
+    /// <summary>The project is a git repository, so there are branches to choose.</summary>
+    [ObservableProperty]
+    private bool _isAvailable;
+
+    /// <summary>The user chose a row (not a change made by the program).</summary>
+    public event Action<BranchChoice>? Picked;
+
+    /// <summary>Sets the rows and the chosen one without raising <see cref="Picked"/>.</summary>
+    public void Show(IReadOnlyList<BranchChoice> choices, BranchChoice? selected)
+    {
+        _quiet = true;
+        Choices = choices;
+        SelectedChoice = selected;
+        _quiet = false;
+    }
+
+    partial void OnSelectedChoiceChanged(BranchChoice? value)
+    {
+        if (!_quiet && value is not null) Picked?.Invoke(value);
     }
 }

@@ -57,9 +57,16 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         PivotsTabViewModel pivots,
         ImproveTabViewModel improve,
         GitTabViewModel git,
-        TerminalPanelViewModel terminal)
+        TerminalPanelViewModel terminal,
+        IGitService gitService,
+        IBranchMountService mounts,
+        BranchScopeGate branchGate)
     {
         _workspace = workspace;
+        _git = gitService;
+        _mounts = mounts;
+        _branchGate = branchGate;
+        Branch.Picked += choice => _ = PickBranchAsync(choice);
         _projects = projects;
         _access = access;
         _navigation = navigation;
@@ -153,6 +160,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         await RunAsync(progress => _workspace.OpenAsync(project.Path, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
         if (Project?.Id == project.Id && _workspace.HasRepository)
         {
+            RefreshBranches();
             _watcher.Watch(project.Path);
             // A tab shown while indexing read a partial index; it loads again now.
             foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 
+using NorlaRix.Desktop.ViewModels.Dialogs;
 using NorlaRix.Desktop.ViewModels.Pages;
 
 namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
