@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using NorlaRix.Core.Models;
+using PipeTerminal;
 using NorlaRix.Core.Settings;
 using NorlaRix.Desktop;
 using NorlaRix.Desktop.Localization;
@@ -556,6 +557,79 @@ public class DesktopTests
         Assert.True(git.IsUnavailable);
         Assert.Equal(Loc.Get("Git_NotARepo"), git.UnavailableText);
         Assert.False(explorer.Branch.IsAvailable);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ATerminalRunsInTheProjectFolderAndStartsTheAgentWiredToTheMcpServer()
+    {
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(SemanticTests.Stubs))
+            Environment.SetEnvironmentVariable("PATH", SemanticTests.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        static string Text(NorlaRix.Core.Terminal.TerminalScreen screen)
+        {
+            lock (screen.SyncRoot)
+                return string.Join("\n", Enumerable.Range(0, screen.Rows).Select(r => string.Concat(screen.Line(r).Select(c => char.ConvertFromUtf32(Math.Max(c.Rune, 32))))));
+        }
+        async Task Until(Func<bool> done)
+        {
+            for (var i = 0; i < 500 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        }
+        var root = TestHost.Repo(new() { ["a.cs"] = "class A { }\n" });
+
+        // What the program registers on Linux: no pseudo-terminal, and the tab says so.
+        using (var linux = App.BuildServiceProvider())
+        {
+            var panel = linux.GetRequiredService<TerminalPanelViewModel>();
+            panel.NewTerminalCommand.Execute(null);
+            Assert.Empty(panel.Terminals);
+            Assert.Equal(Loc.Get("Terminal_Unsupported"), panel.StatusText);
+        }
+
+        using var services = App.BuildServiceProvider(s => s.AddPipeTerminal());
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        await explorer.OpenFromStartupAsync(root);
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var terminals = (TerminalPanelViewModel)explorer.Tabs[7].Content;
+        var window = new Window { Width = 900, Height = 600, Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.TerminalPanelView { DataContext = terminals } };
+        window.Show();
+
+        // A terminal opens in the project's folder and shows what its shell prints.
+        terminals.NewTerminalCommand.Execute(null);
+        var terminal = terminals.Terminals.Single();
+        terminal.Send(System.Text.Encoding.UTF8.GetBytes("echo hello; pwd; echo pid=$$\r"));
+        await Until(() => Text(terminal.Screen).Contains("pid="));
+        Assert.Contains("hello", Text(terminal.Screen));
+        Assert.Contains(root, Text(terminal.Screen));
+
+        // Start Claude Code: mcp.json names the MCP server beside the app, and the agent runs in the terminal.
+        terminal.LaunchAgentCommand.Execute(null);
+        await Until(() => Text(terminal.Screen).Contains("stand-in"));
+        var config = Directory.GetFiles(Path.Combine(NorlaRix.Core.Common.AppPaths.DataRoot, "agent"), "mcp.json", SearchOption.AllDirectories).Single();
+        Assert.Contains(Path.Combine(AppContext.BaseDirectory, "dallazo-mcp"), File.ReadAllText(config).Replace("\\\\", "\\"));
+        Assert.Contains(" guard --repo ", File.ReadAllText(Path.Combine(Path.GetDirectoryName(config)!, "settings.json")));
+
+        // Without the MCP server, the terminal says so and nothing is run.
+        var server = Path.Combine(AppContext.BaseDirectory, "dallazo-mcp");
+        File.Move(server, server + ".away");
+        try
+        {
+            terminal.LaunchAgentCommand.Execute(null);
+            Assert.Contains(Loc.Get("Terminal_AgentNoServer"), Text(terminal.Screen));
+        }
+        finally
+        {
+            File.Move(server + ".away", server);
+        }
+
+        // Closing it ends the shell.
+        var shell = System.Diagnostics.Process.GetProcessById(int.Parse(System.Text.RegularExpressions.Regex.Match(Text(terminal.Screen), @"pid=(\d+)").Groups[1].Value));
+        terminals.CloseTerminalCommand.Execute(terminal);
+        Assert.Empty(terminals.Terminals);
+        Assert.True(shell.HasExited);
+        Assert.False(terminal.IsRunning);
         window.Close();
     }
 
