@@ -284,14 +284,24 @@ public class DesktopTests
         Assert.True(symbols.ShowNoResults);
     }
 
+    /// <summary>Opens a folder as the window's only project, in English, and waits for its index.</summary>
+    private static async Task<ProjectExplorerViewModel> OpenAlone(ServiceProvider services, string root)
+    {
+        LocalizationManager.SetLanguage(AppLanguage.English);
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
+        Dispatcher.UIThread.RunJobs();
+        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
+        await explorer.OpenFromStartupAsync(root);
+        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        return explorer;
+    }
+
     [AvaloniaFact]
     public async Task TheFilesTabFindsAFileShowsItsCodeGroupsByRoleLinksRoutesToFilesAndOffersProForASecondApp()
     {
         var offers = new List<string>();
         using var services = App.BuildServiceProvider(s => s.AddSingleton<IUpgradePrompt>(new RecordedOffers(offers)));
-        LocalizationManager.SetLanguage(AppLanguage.English);
-        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
         var root = TestHost.Repo(new()
         {
             ["api/package.json"] = """{ "name": "shop-api", "scripts": { "start": "node src/server.js" }, "dependencies": { "express": "^4.19.0" } }""",
@@ -301,9 +311,7 @@ public class DesktopTests
             ["web/src/App.jsx"] = "import { Routes, Route } from 'react-router-dom';\nimport OrdersPage from './OrdersPage';\nexport default function App() {\n  return <Routes><Route path=\"/orders\" element={<OrdersPage />} /></Routes>;\n}\n",
             ["web/src/OrdersPage.jsx"] = "export default function OrdersPage() {\n  return <ul></ul>;\n}\n",
         });
-        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
-        await explorer.OpenFromStartupAsync(root);
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var explorer = await OpenAlone(services, root);
         var files = explorer.Files;
         var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.FilesTab { DataContext = files } };
         window.Show();
@@ -358,9 +366,6 @@ public class DesktopTests
     public async Task TheDiagramDrawsTheLayersShowsANodeAndHotspotsOpenTheMostCalledOnIt()
     {
         using var services = App.BuildServiceProvider();
-        LocalizationManager.SetLanguage(AppLanguage.English);
-        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
         var root = TestHost.Repo(new()
         {
             ["Shop.csproj"] = """<Project Sdk="Microsoft.NET.Sdk.Web"><ItemGroup><PackageReference Include="Microsoft.EntityFrameworkCore" Version="8.0.0" /></ItemGroup></Project>""",
@@ -369,9 +374,7 @@ public class DesktopTests
             ["Data/OrderRepository.cs"] = "using Microsoft.EntityFrameworkCore;\nnamespace Shop;\npublic class ShopDb : DbContext { public DbSet<Order> Orders => Set<Order>(); }\npublic class OrderRepository\n{\n    public Order SaveOrder(Order order) => order;\n}\n",
             ["Models/Order.cs"] = "namespace Shop;\npublic class Order\n{\n    public decimal Total { get; set; }\n}\n",
         });
-        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
-        await explorer.OpenFromStartupAsync(root);
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var explorer = await OpenAlone(services, root);
         var relationships = (RelationshipsTabViewModel)explorer.Tabs[3].Content;
         var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.RelationshipsTab { DataContext = relationships } };
         window.Show();
@@ -399,10 +402,7 @@ public class DesktopTests
         await relationships.FocusNodeAsync(relationships.Graph.Nodes.Single(n => n.Name == "PlaceOrder").Id);
         Assert.Equal("PlaceOrder", relationships.FocusTitle);
         Assert.Contains(relationships.Graph!.Nodes, n => n.Name == "SaveOrder");
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        Dispatcher.UIThread.RunJobs();
-        await explorer.OpenFromStartupAsync(TestHost.Repo(new() { ["Lonely.cs"] = "namespace Solo;\npublic class Lonely { }\n" }));
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await OpenAlone(services, TestHost.Repo(new() { ["Lonely.cs"] = "namespace Solo;\npublic class Lonely { }\n" }));
         await Settle(relationships.EnsureLoadedAsync().ContinueWith(_ => true));
         Assert.True(relationships.ShowEmpty);
         window.Close();
@@ -513,12 +513,7 @@ public class DesktopTests
 
         var offers = new List<string>();
         using var services = App.BuildServiceProvider(s => s.AddSingleton<IUpgradePrompt>(new RecordedOffers(offers)));
-        LocalizationManager.SetLanguage(AppLanguage.English);
-        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
-        await explorer.OpenFromStartupAsync(root);
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var explorer = await OpenAlone(services, root);
         var git = (GitTabViewModel)explorer.Tabs[6].Content;
         var window = new Window { Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.GitTab { DataContext = git } };
         window.Show();
@@ -549,10 +544,7 @@ public class DesktopTests
         Assert.False(explorer.IsViewingOtherBranch);
 
         // A folder that is no repository: the tab says so and there is no branch to pick.
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        Dispatcher.UIThread.RunJobs();
-        await explorer.OpenFromStartupAsync(TestHost.Repo(new() { ["a.cs"] = "class A { }\n" }));
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await OpenAlone(services, TestHost.Repo(new() { ["a.cs"] = "class A { }\n" }));
         await Settle(git.EnsureLoadedAsync().ContinueWith(_ => true));
         Assert.True(git.IsUnavailable);
         Assert.Equal(Loc.Get("Git_NotARepo"), git.UnavailableText);
@@ -586,12 +578,7 @@ public class DesktopTests
         }
 
         using var services = App.BuildServiceProvider(s => s.AddPipeTerminal());
-        LocalizationManager.SetLanguage(AppLanguage.English);
-        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
-        foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        var explorer = services.GetRequiredService<ProjectExplorerViewModel>();
-        await explorer.OpenFromStartupAsync(root);
-        while (explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var explorer = await OpenAlone(services, root);
         var terminals = (TerminalPanelViewModel)explorer.Tabs[7].Content;
         var window = new Window { Width = 900, Height = 600, Content = new NorlaRix.Desktop.Views.Pages.ProjectExplorer.TerminalPanelView { DataContext = terminals } };
         window.Show();
