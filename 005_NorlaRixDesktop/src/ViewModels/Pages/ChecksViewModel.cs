@@ -131,7 +131,8 @@ public sealed partial class ChecksViewModel(IWorkspaceService workspace, ISemant
         Findings = [];
         Categories = [];
         Guidance = null;
-        Refresh();
+        // Everything the page shows derives from the report and the guidance.
+        OnPropertyChanged(string.Empty);
     }
 
     [RelayCommand]
@@ -152,7 +153,8 @@ public sealed partial class ChecksViewModel(IWorkspaceService workspace, ISemant
         {
             HasRun = true;
             IsRunning = false;
-            Refresh();
+            // Everything the page shows derives from the report and the guidance.
+        OnPropertyChanged(string.Empty);
         }
     }
 
@@ -166,22 +168,15 @@ public sealed partial class ChecksViewModel(IWorkspaceService workspace, ISemant
 
         var all = _report.InPriorityOrder.Select(f => new AdviceFindingViewModel(f, root, Guidance?.For(f.CheckId))).ToList();
         Findings = all.Where(f => selected is null || f.Category == selected).ToList();
-        Categories = new AdviceCategoryViewModel?[] { null }
-            .Concat(Enum.GetValues<AdviceCategory>().Where(c => all.Any(f => f.Category == c)).Select(c => new AdviceCategoryViewModel(c, 0)))
-            .Select(c => new AdviceCategoryViewModel(c?.Category, all.Count(f => c is null || f.Category == c.Category)) { IsSelected = c?.Category == selected })
+        Categories = new AdviceCategory?[] { null }
+            .Concat(Enum.GetValues<AdviceCategory>().Where(c => all.Any(f => f.Category == c)).Cast<AdviceCategory?>())
+            .Select(c => new AdviceCategoryViewModel(c, all.Count(f => c is null || f.Category == c)) { IsSelected = c == selected })
             .ToList();
         Skips = _report.CouldNotRun.Select(s => new AdviceSkipViewModel(s)).ToList();
         Dismissals = _report.Dismissed.Select(d => new AdviceDismissalViewModel(d)).ToList();
         BlindSpots = AdviceCatalog.NotChecked;
-        Refresh();
-    }
-
-    private void Refresh()
-    {
-        foreach (var name in new[] { nameof(HasResults), nameof(ShowNothingFound), nameof(PassedSummary), nameof(HasSkips), nameof(HasDismissals),
-                     nameof(IsExplainLocked), nameof(ShowExplainButton), nameof(ShowNoAgentHint), nameof(HasGuidance), nameof(GuidanceSteps),
-                     nameof(GuidanceSummary), nameof(HasGuidanceNote), nameof(GuidanceNote), nameof(HasGuidanceWarning) })
-            OnPropertyChanged(name);
+        // Everything the page shows derives from the report and the guidance.
+        OnPropertyChanged(string.Empty);
     }
 
     [RelayCommand]

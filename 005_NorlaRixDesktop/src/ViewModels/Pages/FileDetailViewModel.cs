@@ -41,12 +41,12 @@ public sealed partial class FileDetailViewModel(IWorkspaceService workspace) : O
 
     public bool IsCodeLens => Lens == 1;
 
-    public IReadOnlyList<FileMetric> Metrics => Details is not { } d ? [] :
+    public IReadOnlyList<MetricTileViewModel> Metrics => Details is not { } d ? [] :
     [
-        new("fa-solid fa-align-left", "#2563EB", d.Lines, "Files_Metric_Lines"),
-        new("fa-solid fa-cube", "#7C3AED", d.Symbols, "Files_Metric_Symbols"),
-        new("fa-solid fa-shapes", "#0891B2", d.Classes, "Files_Metric_Classes"),
-        new("fa-solid fa-code", "#16A34A", d.Functions, "Files_Metric_Functions"),
+        new("fa-solid fa-align-left", d.Lines.ToString("N0"), Loc.Get("Files_Metric_Lines"), Color.Parse("#2563EB")),
+        new("fa-solid fa-cube", d.Symbols.ToString("N0"), Loc.Get("Files_Metric_Symbols"), Color.Parse("#7C3AED")),
+        new("fa-solid fa-shapes", d.Classes.ToString("N0"), Loc.Get("Files_Metric_Classes"), Color.Parse("#0891B2")),
+        new("fa-solid fa-code", d.Functions.ToString("N0"), Loc.Get("Files_Metric_Functions"), Color.Parse("#16A34A")),
     ];
 
     public IReadOnlyList<FileLinkRow> DependsOn => Details?.Dependencies.Select(l => new FileLinkRow(l.File)).ToList() ?? [];
@@ -108,16 +108,6 @@ public sealed partial class FileDetailViewModel(IWorkspaceService workspace) : O
         Definitions = [];
         RevealRequested?.Invoke(Path.GetRelativePath(root, row.Symbol.FilePath).Replace('\\', '/'), row.Symbol.StartLine);
     }
-}
-
-/// <summary>One count of the picked file, as its metric card shows it.</summary>
-public sealed class FileMetric(string icon, string color, int value, string labelKey)
-{
-    public string Icon { get; } = icon;
-    public IBrush IconForeground { get; } = SolidColorBrush.Parse(color);
-    public IBrush IconBackground { get; } = new SolidColorBrush(Color.Parse(color), 0.14);
-    public string Value { get; } = value.ToString("N0");
-    public string Label { get; } = Loc.Get(labelKey);
 }
 
 /// <summary>A file the picked one depends on or is needed by, as a link that reveals it.</summary>

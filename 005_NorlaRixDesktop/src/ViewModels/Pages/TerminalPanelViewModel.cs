@@ -22,25 +22,23 @@ public sealed partial class TerminalPanelViewModel(
     public ObservableCollection<TerminalInstanceViewModel> Terminals { get; } = new();
 
     /// <summary>Why no terminal can open, or empty when one can.</summary>
-    public string StatusText =>
+    public string StatusText => Why(shells.Resolve(settings.Load().DefaultShell));
+
+    private string Why(InstalledShell? shell) =>
         !terminals.IsSupported ? Loc.Get("Terminal_Unsupported")
         : workspace.CurrentSourcePath is null ? Loc.Get("Terminal_NoProject")
-        : Shell is null ? Loc.Get("Terminal_NoShell")
+        : shell is null ? Loc.Get("Terminal_NoShell")
         : string.Empty;
-
-    public bool CanOpen => StatusText.Length == 0;
-
-    private InstalledShell? Shell => shells.Resolve(settings.Load().DefaultShell);
 
     /// <summary>Opens a terminal in the project's folder and brings it to the front.</summary>
     [RelayCommand]
     private void NewTerminal()
     {
+        var saved = settings.Load();
+        var shell = shells.Resolve(saved.DefaultShell);
         OnPropertyChanged(nameof(StatusText));
-        OnPropertyChanged(nameof(CanOpen));
-        if (!CanOpen) return;
-        var terminal = new TerminalInstanceViewModel(terminals, Shell!, workspace.CurrentSourcePath!, settings.Load().TerminalFontSize, agent);
-        Terminals.Insert(0, terminal);
+        if (Why(shell).Length > 0) return;
+        Terminals.Insert(0, new TerminalInstanceViewModel(terminals, shell, workspace.CurrentSourcePath!, saved.TerminalFontSize, agent));
     }
 
     [RelayCommand]

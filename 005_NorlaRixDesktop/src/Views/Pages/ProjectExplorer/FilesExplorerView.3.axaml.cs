@@ -14,7 +14,7 @@ public partial class FilesExplorerView : UserControl
 {
     /// <summary>
     /// Builds one summary card from code alone; every shown value comes from bindings on the
-    /// DataContext (Icon, IconBackground, IconForeground, Value, Label), so the card takes whatever
+    /// DataContext (Icon, AccentSoft, Accent, Value, Label), so the card takes whatever
     /// item it is placed on.
     /// </summary>
     private static Control BuildMetricCard()
@@ -46,7 +46,7 @@ public partial class FilesExplorerView : UserControl
             Height = 28,
             CornerRadius = new CornerRadius(7)
         };
-        iconTile.Bind(Border.BackgroundProperty, new Binding("IconBackground"));
+        iconTile.Bind(Border.BackgroundProperty, new Binding("AccentSoft"));
         header.Children.Add(iconTile);
 
         var icon = new Icon
@@ -56,7 +56,7 @@ public partial class FilesExplorerView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         icon.Bind(Icon.ValueProperty, new Binding("Icon"));
-        icon.Bind(Icon.ForegroundProperty, new Binding("IconForeground"));
+        icon.Bind(Icon.ForegroundProperty, new Binding("Accent"));
         iconTile.Child = icon;
 
         var valueText = new TextBlock

@@ -11,7 +11,7 @@ public partial class FilesExplorerView : UserControl
     public FilesExplorerView()
     {
         InitializeComponent();
-        Metrics.ItemTemplate = new FuncDataTemplate<FileMetric>((_, _) => BuildMetricCard());
+        Metrics.ItemTemplate = new FuncDataTemplate<MetricTileViewModel>((_, _) => BuildMetricCard());
         DependsOn.ItemTemplate = NeededBy.ItemTemplate = new FuncDataTemplate<FileLinkRow>((_, _) => BuildRevealLinkRow());
     }
 
