@@ -388,6 +388,12 @@ public class DesktopTests
         Assert.Equal("OrderService.cs", relationships.NodePanel.Details!.Title);
         Assert.Contains("public class OrderService", relationships.NodePanel.Code);
 
+        // Focusing the database boundary narrows the diagram to the files that use it.
+        await relationships.FocusNodeAsync("infra:database");
+        Assert.Equal("Database", relationships.FocusTitle);
+        Assert.Contains(relationships.Graph!.Nodes, n => n.Name == "OrderRepository.cs");
+        Assert.DoesNotContain(relationships.Graph.Nodes, n => n.Role == SymbolRole.Controller);
+
         // Hotspots: the most called function comes first and opens, focused, on the diagram.
         var pivots = (PivotsTabViewModel)explorer.Tabs[4].Content;
         await Settle(pivots.EnsureLoadedAsync().ContinueWith(_ => true));

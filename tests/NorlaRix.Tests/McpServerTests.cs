@@ -35,10 +35,15 @@ public class McpServerTests
             ["Services/OrderService.cs"] = "namespace Shop;\npublic class OrderService\n{\n    public int All() => new OrderRepository().Load();\n}\n",
             ["Data/OrderRepository.cs"] = "namespace Shop;\npublic class OrderRepository\n{\n    public int Load() => 1;\n}\n",
         });
+        return Registered(root, "Shop");
+    }
+
+    private static string Registered(string root, string name)
+    {
         using var services = TestHost.Services();
         var projects = services.GetRequiredService<IProjectManager>();
         foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        projects.Add(root, "Shop");
+        projects.Add(root, name);
         return root;
     }
 
@@ -59,12 +64,13 @@ public class McpServerTests
             + Call(9, "git_log", new { path = root })
             + Call(10, "detect_stack", new { path = root })
             + Call(11, "no_such_tool", new { })
-            + Call(12, "search_symbols", new { path = stranger, query = "A" });
+            + Call(12, "search_symbols", new { path = stranger, query = "A" })
+            + Call(13, "get_source", new { path = root, symbol = "NoSuchThing" });
         var (stdout, exit) = Start(input);
         Assert.Equal(0, exit);
 
         var replies = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToDictionary(r => (int)r["id"]!);
-        Assert.Equal(12, replies.Count);   // the notification got none
+        Assert.Equal(13, replies.Count);   // the notification got none
         Assert.Equal("norlarix", (string?)replies[1]["result"]!["serverInfo"]!["name"]);
         Assert.Equal(28, replies[2]["result"]!["tools"]!.AsArray().Count);
 
@@ -78,6 +84,7 @@ public class McpServerTests
         Assert.True(IsError(11));
         Assert.True(IsError(12));
         Assert.Contains("not registered", Text(12));
+        Assert.True(IsError(13), Text(13));   // a not-found reply with no list of what is available
     }
 
     [Fact]
@@ -98,5 +105,21 @@ public class McpServerTests
         Assert.Contains("OrderRepository", Grep("OrderRepository"));
         Assert.Equal(string.Empty, Grep("no symbol is called this"));
         Assert.Equal(string.Empty, Grep("   "));
+    }
+
+    [Fact]
+    public void TheDemoShopsApiFilesAreLinkedAndItsPrismaClientUsesTheDatabase()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "005_NorlaRixDesktop"))) dir = dir.Parent!;
+        var root = Registered(Path.Combine(dir.FullName, "005_NorlaRixDesktop", "demo", "dallazo-demo-shop"), "Demo shop");
+        var (stdout, _) = Start(Call(1, "find_boundary_users", new { path = root, boundary = "database" })
+            + Call(2, "get_file_relationships", new { path = root, file = "apps/api/src/server.js" }));
+
+        var texts = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => (string)JsonNode.Parse(l)!["result"]!["content"]![0]!["text"]!).ToList();
+        Assert.Contains("apps/api/src/db.js", texts[0]);
+        foreach (var route in (string[])["products", "cart", "orders", "auth"])
+            Assert.Contains($"src/routes/{route}.js", texts[1]);   // named from the indexed files' common folder
     }
 }

@@ -110,12 +110,16 @@ internal static class ToolError
     private static string Reply(string message, object? available)
         => ToolJson.Json(new { message, available });
 
-    /// <summary>Whether a tool's text is one of these replies: exactly a message and what is available.</summary>
+    /// <summary>
+    /// Whether a tool's text is one of these replies: a message and, unless the serializer left
+    /// a null out, what is available.
+    /// </summary>
     internal static bool Is(string text)
     {
         try
         {
-            return JsonNode.Parse(text) is JsonObject o && o.Count == 2 && o.ContainsKey("message") && o.ContainsKey("available");
+            return JsonNode.Parse(text) is JsonObject o && o.ContainsKey("message")
+                && o.Count == (o.ContainsKey("available") ? 2 : 1);
         }
         catch (System.Text.Json.JsonException) { return false; }
     }

@@ -125,18 +125,18 @@ public sealed class DemoProjectService
         // other than the current one.
         var needsExtract = !Directory.Exists(destination)
             || !File.Exists(markerPath)
-            || File.ReadAllText(markerPath).Trim() != "1";
+            || File.ReadAllText(markerPath).Trim() != DemoProject.Version;
 
         if (needsExtract)
         {
             Extract(destination);
             // Written only after the swap succeeded; a failed extraction throws first and leaves
             // the old marker, so the next run tries again.
-            File.WriteAllText(markerPath, "1");
+            File.WriteAllText(markerPath, DemoProject.Version);
             _log.LogInformation(
                 "Demo project extracted to {Path} (payload v{Version})",
                 destination,
-                "1");
+                DemoProject.Version);
         }
 
         // Registered on every provision, so a demo dropped from the project list comes back even

@@ -20,7 +20,7 @@ public static class DemoProject
     /// A const is copied into callers at compile time, so they only pick up a change to it when
     /// they are rebuilt.
     /// </summary>
-    public const string Version = "1";
+    public const string Version = "2";
 
     /// <summary>Where to read the bundled application from.</summary>
     public static string Path => System.IO.Path.Combine(AppPaths.DemoRoot, FolderName);

@@ -59,12 +59,21 @@ public sealed partial class RelationshipsTabViewModel : ExplorerTabViewModel
     /// <summary>Shows one node of the diagram in the panel.</summary>
     public void SelectNode(string id) => NodePanel.Show(Graph?.Nodes.FirstOrDefault(n => n.Id == id));
 
-    /// <summary>Narrows the diagram to one node: its symbol's neighbourhood, else its file's.</summary>
+    /// <summary>
+    /// Narrows the diagram to one node: its symbol's neighbourhood, else its file's, else (a
+    /// boundary such as the database) the node with what it is linked to on the diagram.
+    /// </summary>
     public async Task FocusNodeAsync(string id)
     {
         if (Graph?.Nodes.FirstOrDefault(n => n.Id == id) is not { } node) return;
         if (NodePanel.SymbolOf(node) is { } symbol) await FocusSymbolAsync(symbol);
         else if (node.File is { Length: > 0 } file) await FocusFileAsync(file);
+        else
+        {
+            var edges = Graph.Edges.Where(e => e.SourceId == id || e.TargetId == id).ToList();
+            var linked = edges.SelectMany(e => (string[])[e.SourceId, e.TargetId]).Append(id).ToHashSet();
+            Show(Graph with { Focus = node, Nodes = Graph.Nodes.Where(n => linked.Contains(n.Id)).ToList(), Edges = edges, WholeProject = false, TotalNodes = 0 }, node.Name);
+        }
     }
 
     /// <summary>Draws what one symbol uses and what uses it.</summary>

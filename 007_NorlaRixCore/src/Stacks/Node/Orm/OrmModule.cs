@@ -41,6 +41,19 @@ internal sealed class OrmModule : INodeModule
 
     private static readonly Regex MongooseModel = new(@"\bmodel\s*(?:<[^>]*>)?\s*\(\s*['""](\w+)['""]", RegexOptions.Compiled);
 
+    public InfraSeams Seams { get; } = new()
+    {
+        DbTypes =
+        [
+            // Prisma
+            "PrismaClient",
+            // TypeORM — the data source and what it hands out.
+            "DataSource", "EntityManager", "Repository",
+            // Mongoose
+            "Model", "Connection",
+        ],
+    };
+
     public bool Matches(NodeContext ctx) => Signals.Any(s => ctx.PackageJson.Contains(s.Needle, StringComparison.OrdinalIgnoreCase));
 
     public void Contribute(NodeContext ctx, NodeModuleResult r)

@@ -1,10 +1,10 @@
-const jwt = require('jsonwebtoken');
+import jwt from 'jsonwebtoken';
 
-function signToken(user) {
+export function signToken(user) {
   return jwt.sign({ sub: user.id }, process.env.JWT_SECRET, { expiresIn: '7d' });
 }
 
-function requireUser(req, res, next) {
+export function requireUser(req, res, next) {
   const header = req.headers.authorization || '';
   try {
     req.userId = jwt.verify(header.replace('Bearer ', ''), process.env.JWT_SECRET).sub;
@@ -13,5 +13,3 @@ function requireUser(req, res, next) {
     res.status(401).json({ error: 'Sign in first.' });
   }
 }
-
-module.exports = { signToken, requireUser };

@@ -1,5 +1,3 @@
-const { PrismaClient } = require('@prisma/client');
+import { PrismaClient } from '@prisma/client';
 
-const prisma = new PrismaClient();
-
-module.exports = { prisma };
+export const prisma = new PrismaClient();

@@ -1,9 +1,9 @@
-require('dotenv').config();
-const express = require('express');
-const products = require('./routes/products');
-const cart = require('./routes/cart');
-const orders = require('./routes/orders');
-const auth = require('./routes/auth');
+import 'dotenv/config';
+import express from 'express';
+import products from './routes/products.js';
+import * as cart from './routes/cart.js';
+import orders from './routes/orders.js';
+import auth from './routes/auth.js';
 
 const app = express();
 app.use(express.json());

@@ -1,6 +1,6 @@
-const express = require('express');
-const { prisma } = require('../db');
-const { signToken, requireUser } = require('../auth');
+import express from 'express';
+import { prisma } from '../db.js';
+import { signToken, requireUser } from '../auth.js';
 
 const router = express.Router();
 
@@ -15,4 +15,4 @@ router.get('/api/auth/me', requireUser, async (req, res) => {
   res.json({ id: user.id, email: user.email, name: user.name });
 });
 
-module.exports = router;
+export default router;

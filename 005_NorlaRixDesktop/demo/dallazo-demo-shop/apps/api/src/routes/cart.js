@@ -1,10 +1,10 @@
-const express = require('express');
-const { prisma } = require('../db');
-const { requireUser } = require('../auth');
+import express from 'express';
+import { prisma } from '../db.js';
+import { requireUser } from '../auth.js';
 
-const router = express.Router();
+export const router = express.Router();
 
-async function cartOf(userId) {
+export async function cartOf(userId) {
   return prisma.cart.upsert({
     where: { userId },
     update: {},
@@ -29,5 +29,3 @@ router.delete('/api/cart/items/:itemId', requireUser, async (req, res) => {
   await prisma.cartItem.delete({ where: { id: Number(req.params.itemId) } });
   res.status(204).end();
 });
-
-module.exports = { router, cartOf };

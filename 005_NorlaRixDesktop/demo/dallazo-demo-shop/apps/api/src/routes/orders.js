@@ -1,7 +1,7 @@
-const express = require('express');
-const { prisma } = require('../db');
-const { requireUser } = require('../auth');
-const { cartOf } = require('./cart');
+import express from 'express';
+import { prisma } from '../db.js';
+import { requireUser } from '../auth.js';
+import { cartOf } from './cart.js';
 
 const router = express.Router();
 
@@ -14,4 +14,4 @@ router.post('/api/orders', requireUser, async (req, res) => {
   res.status(201).json(order);
 });
 
-module.exports = router;
+export default router;

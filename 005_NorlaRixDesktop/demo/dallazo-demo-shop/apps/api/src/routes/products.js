@@ -1,5 +1,5 @@
-const express = require('express');
-const { prisma } = require('../db');
+import express from 'express';
+import { prisma } from '../db.js';
 
 const router = express.Router();
 
@@ -13,4 +13,4 @@ router.get('/api/products/:id', async (req, res) => {
   res.json(product);
 });
 
-module.exports = router;
+export default router;
