@@ -254,14 +254,33 @@ public class DesktopTests
             while (!explorer.HasProject || explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
             Assert.Equal(Path.GetFileName(root), explorer.ProjectName);
 
-            var again = new StringWriter();
-            Assert.Equal(0, await Settle(Task.Run(() => NorlaRix.Core.CommandLine.OpenCommand.Run([root], again, TextWriter.Null))));
-            Assert.Contains("is open", again.ToString());
+            // The bridge: a reveal right after opening selects the file; one that isn't there is refused.
+            using var http = new HttpClient();
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync($"http://127.0.0.1:{bridge.Port}/state")).StatusCode);
+            http.DefaultRequestHeaders.Add("X-Dallazo-Token", NorlaRix.Core.Common.AppSessions.All().Single(s => s.Pid == Environment.ProcessId).Token);
+            Task<HttpResponseMessage> Post(string endpoint, string json) =>
+                Settle(http.PostAsync($"http://127.0.0.1:{bridge.Port}/{endpoint}", new StringContent(json)));
+            Assert.True((await Post("reveal", """{"file":"Shop/PriceList.cs"}""")).IsSuccessStatusCode);
+            while (explorer.Files.Explorer.SelectedFileNode?.RelativePath.Replace('\\', '/') != "Shop/PriceList.cs") { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            Assert.False((await Post("reveal", """{"file":"Shop/Nowhere.cs"}""")).IsSuccessStatusCode);
+
+            // The flow is served once the diagram has been drawn.
+            Task<HttpResponseMessage> Get(string endpoint) => Settle(http.GetAsync($"http://127.0.0.1:{bridge.Port}/{endpoint}"));
+            Assert.Equal(System.Net.HttpStatusCode.Conflict, (await Get("flow")).StatusCode);
+            await Settle(((RelationshipsTabViewModel)explorer.Tabs[3].Content).EnsureLoadedAsync().ContinueWith(_ => true));
+            Assert.True((await Get("flow")).IsSuccessStatusCode);
+            Assert.Contains("\"has_flow\":true", await (await Get("state")).Content.ReadAsStringAsync());
+
+            // dallazo again, for the folder or a folder inside it: this window holds it.
+            foreach (var again in (string[])[root, Path.Combine(root, "Shop")])
+            {
+                var said = new StringWriter();
+                Assert.Equal(0, await Settle(Task.Run(() => NorlaRix.Core.CommandLine.OpenCommand.Run([again], said, TextWriter.Null))));
+                Assert.Contains("is open", said.ToString());
+            }
             var missing = new StringWriter();
             Assert.Equal(1, NorlaRix.Core.CommandLine.OpenCommand.Run([Path.Combine(root, "missing")], TextWriter.Null, missing));
             Assert.Contains("no such file or directory", missing.ToString());
-            using var http = new HttpClient();
-            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync($"http://127.0.0.1:{bridge.Port}/state")).StatusCode);
         }
         finally
         {
@@ -548,6 +567,19 @@ public class DesktopTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(explorer.Branch.SelectedChoice!.IsWorkingTree);
         Assert.False(explorer.IsViewingOtherBranch);
+
+        // A project pinned to the branch when it was added (which Free may do once) opens on it, and goes back to the checkout.
+        var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
+        projects.Remove(explorer.Project!.Id);
+        await Settle(explorer.OpenAsync(projects.Add(root, pinnedBranch: "feature")).ContinueWith(_ => true));
+        Assert.Equal("feature", explorer.Branch.SelectedChoice!.Name);
+        var overview = (OverviewTabViewModel)explorer.Tabs[0].Content;
+        await Settle(overview.EnsureLoadedAsync().ContinueWith(_ => true));
+        Assert.Equal("feature", overview.Overview!.Branch);
+        Assert.Equal("tax 25", overview.Overview.RecentCommits[0].Message);
+        await Settle(explorer.BackToCheckoutCommand.ExecuteAsync(null).ContinueWith(_ => true));
+        Assert.False(explorer.IsViewingOtherBranch);
+        Assert.Single(offers);
 
         // A folder that is no repository: the tab says so and there is no branch to pick.
         await OpenAlone(services, TestHost.Repo(new() { ["a.cs"] = "class A { }\n" }));

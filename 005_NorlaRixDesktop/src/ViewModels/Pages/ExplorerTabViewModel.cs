@@ -11,6 +11,9 @@ public abstract partial class ExplorerTabViewModel : PageViewModelBase
 {
     private Task? _loading;
 
+    /// <summary>The last load started, which the next one waits for.</summary>
+    private Task _lastLoad = Task.CompletedTask;
+
     protected ExplorerTabViewModel(IWorkspaceService workspace) => Workspace = workspace;
 
     protected IWorkspaceService Workspace { get; }
@@ -21,7 +24,7 @@ public abstract partial class ExplorerTabViewModel : PageViewModelBase
     public bool IsLoaded { get; private set; }
 
     /// <summary>Loads the tab the first time it is asked for; later calls share that load.</summary>
-    public Task EnsureLoadedAsync() => _loading ??= RunLoadAsync();
+    public Task EnsureLoadedAsync() => _loading ??= _lastLoad = RunLoadAsync(_lastLoad);
 
     /// <summary>Drops what was loaded, so the next show loads the open project afresh.</summary>
     public void Reset()
@@ -31,8 +34,11 @@ public abstract partial class ExplorerTabViewModel : PageViewModelBase
         Clear();
     }
 
-    private async Task RunLoadAsync()
+    private async Task RunLoadAsync(Task replaced)
     {
+        // A load that Reset replaced may still be running: it finishes first, so it never
+        // overwrites what this newer one shows.
+        try { await replaced; } catch { }
         if (!Workspace.HasRepository) return;
         IsLoading = true;
         try

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorlaRix.Core.Abstractions;
+using NorlaRix.Core.Files;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
 
@@ -47,13 +48,27 @@ public sealed partial class FileExplorerViewModel : ExplorerTabViewModel
     /// <summary>A file (relative path) should be shown on the relationship diagram.</summary>
     public event Action<string>? RelationshipsRequested;
 
+    /// <summary>A file asked for before the tree was there, shown once it is loaded.</summary>
+    private string? _pendingReveal;
+
     protected override async Task LoadAsync()
     {
         var tree = await Task.Run(Workspace.GetFileTree);
         Roots.Clear();
-        foreach (var node in tree.Children) Roots.Add(new FileTreeNodeViewModel(node));
+        // The tree starts at the indexed files' common folder; its paths are made the project's own.
+        var prefix = tree is { Root.Length: > 0 } && Workspace.CurrentSourcePath is { } source
+            ? Path.GetRelativePath(source, tree.Root).Replace('\\', '/') + "/" : "./";
+        foreach (var node in tree.Children) Roots.Add(new FileTreeNodeViewModel(prefix == "./" ? node : Rebased(node, prefix)));
         ApplySearch(SearchQuery);
+        if (_pendingReveal is { } pending)
+        {
+            _pendingReveal = null;
+            RevealAndShow(pending);
+        }
     }
+
+    private static FileTreeNode Rebased(FileTreeNode node, string prefix) =>
+        node with { RelativePath = prefix + node.RelativePath, Children = node.Children.Select(c => Rebased(c, prefix)).ToList() };
 
     protected override void Clear()
     {
@@ -106,6 +121,11 @@ public sealed partial class FileExplorerViewModel : ExplorerTabViewModel
     public void RevealAndShow(string relativePath)
     {
         var wanted = relativePath.Replace('\\', '/');
+        if (Roots.Count == 0)
+        {
+            _pendingReveal = wanted;
+            return;
+        }
         IEnumerable<FileTreeNodeViewModel> level = Roots;
         while (level.FirstOrDefault(n => wanted == n.RelativePath.Replace('\\', '/')
                    || wanted.StartsWith(n.RelativePath.Replace('\\', '/') + "/", StringComparison.Ordinal)) is { } node)

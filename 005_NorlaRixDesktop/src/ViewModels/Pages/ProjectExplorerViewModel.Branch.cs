@@ -76,11 +76,20 @@ public sealed partial class ProjectExplorerViewModel
             await _branchGate.OfferAsync(choice.Name!);
             return;
         }
-        var mount = await _mounts.MountAsync(project.Path, choice.Name!);
+        await OpenBranchAsync(project, choice.Name!);
+    }
+
+    /// <summary>
+    /// Analyses a branch from its own checkout (the checkout itself when that branch is the one
+    /// checked out); false when it can't be had, and the notice says why.
+    /// </summary>
+    private async Task<bool> OpenBranchAsync(Core.Models.Project project, string branch)
+    {
+        var mount = await _mounts.MountAsync(project.Path, branch);
         if (mount.Outcome is BranchMountOutcome.FollowingCheckout or BranchMountOutcome.PinnedAndCheckedOut)
         {
             await BackToCheckoutAsync();
-            return;
+            return true;
         }
         if (!mount.IsMounted)
         {
@@ -88,15 +97,16 @@ public sealed partial class ProjectExplorerViewModel
             {
                 BranchMountOutcome.GitUnavailable => Loc.Get("Branch_Notice_NoGit"),
                 BranchMountOutcome.NotARepository => Loc.Get("Branch_Notice_NotARepo"),
-                BranchMountOutcome.BranchGone => Loc.Format("Branch_Notice_Gone", choice.Name!),
-                _ => Loc.Format("Branch_Notice_MountFailed", choice.Name!),
+                BranchMountOutcome.BranchGone => Loc.Format("Branch_Notice_Gone", branch),
+                _ => Loc.Format("Branch_Notice_MountFailed", branch),
             };
             RefreshBranches();
-            return;
+            return false;
         }
         BranchNoticeText = string.Empty;
-        ViewedBranch = choice.Name;
-        await ReopenAsync(new WorkspaceTarget(project.Path, mount.SourcePath, choice.Name, mount.Tip));
+        ViewedBranch = branch;
+        await ReopenAsync(new WorkspaceTarget(project.Path, mount.SourcePath, branch, mount.Tip));
+        return true;
     }
 
     [RelayCommand]

@@ -5,6 +5,8 @@ using NorlaRix.Core.Abstractions;
 using NorlaRix.Core.Common;
 using NorlaRix.Core.Models;
 using NorlaRix.Core.Projects;
+using NorlaRix.Core.Relationships;
+using NorlaRix.Core.Relationships.Flow;
 using NorlaRix.Core.Watching;
 using NorlaRix.Desktop.Localization;
 using NorlaRix.Desktop.Services;
@@ -40,6 +42,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     private readonly IProjectCreationService _creation;
     private readonly IFileWatcher _watcher;
     private readonly LiveBridge _live;
+    private readonly RelationshipsTabViewModel _relationships;
     private CancellationTokenSource? _indexing;
 
     public ProjectExplorerViewModel(
@@ -73,6 +76,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _creation = creation;
         _watcher = watcher;
         _live = live;
+        _relationships = relationships;
         Files = files;
         Tabs =
         [
@@ -106,6 +110,8 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _live.StateProvider = State;
         _live.OpenHandler = Open;
         _live.RevealHandler = Reveal;
+        _live.FlowProvider = Flow;
+        _live.AppLabelProvider = app => relationships.Apps?.Real.FirstOrDefault(c => c.Key == app)?.Name;
     }
 
     public FilesTabViewModel Files { get; }
@@ -155,9 +161,13 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _projects.MarkOpened(project.Id);
         _navigation.NavigateTo(this);
         Project = project;
+        _mounts.Release();
+        ViewedBranch = null;
         foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
         _watcher.Stop();
-        await RunAsync(progress => _workspace.OpenAsync(project.Path, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
+        // A project pinned to a branch (set when it was added) opens on that branch.
+        if (project.PinnedBranch is not { } pinned || !await OpenBranchAsync(project, pinned))
+            await RunAsync(progress => _workspace.OpenAsync(project.Path, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
         if (Project?.Id == project.Id && _workspace.HasRepository)
         {
             RefreshBranches();
@@ -231,7 +241,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         }
         catch (OperationCanceledException)
         {
-            StatusText = Loc.Format("Status_Failed", Loc.Get("Clone_Error_Cancelled"));
+            StatusText = Loc.Get("Status_Cancelled");
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
@@ -271,7 +281,16 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
 
     private LiveState State() => new(
         HasProject, Project?.Path ?? string.Empty, ProjectName, IsBusy, Project?.PinnedBranch,
-        HasFlow: false, SelectedTab.LabelKey, Focus: null, App: null);
+        HasFlow: _relationships.Flow is not null, SelectedTab.LabelKey, Focus: null, App: null);
+
+    /// <summary>The project's flow, once the Relationships tab has built it, for one focus or app.</summary>
+    private FlowView? Flow(string? focus, bool separated, int? band, string? app)
+    {
+        if (_relationships.Flow is not { } flow) return null;
+        var view = (app is null ? flow : flow.ForApp(app))?.View(focus) ?? flow.View(FocusId.ForApp(app!));
+        if (separated) view = view.Separated();
+        return separated && band is { } lane ? view.Band(lane) : view;
+    }
 
     private RevealResult Open(string path)
     {
@@ -279,8 +298,9 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         var target = Find(File.Exists(path) ? Path.GetDirectoryName(path) ?? path : path);
         if (Project is { } current)
         {
-            // One window holds one project: the same one is brought forward, another is refused.
-            return target?.Id == current.Id
+            // One window holds one project: the same one (or a path inside it) is brought forward,
+            // another is refused.
+            return target?.Id == current.Id || ProjectScope.Owning([current], path) is not null
                 ? new RevealResult(true, current.Name + " is open.")
                 : new RevealResult(false, "This window already holds " + current.Name + ".");
         }
@@ -291,9 +311,9 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     private RevealResult Reveal(RevealRequest request)
     {
         if (Project is null) return new RevealResult(false, "No project is open.");
-        var full = Path.GetFullPath(Path.Combine(request.Root, request.File));
+        var full = Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(request.Root) ? Project.Path : request.Root, request.File));
         var relative = Path.GetRelativePath(Project.Path, full);
-        if (relative.StartsWith("..", StringComparison.Ordinal)) return new RevealResult(false, request.File + " is not in " + Project.Name + ".");
+        if (relative.StartsWith("..", StringComparison.Ordinal) || !File.Exists(full)) return new RevealResult(false, request.File + " is not in " + Project.Name + ".");
         _navigation.NavigateTo(this);
         SelectedTab = Tabs.First(t => ReferenceEquals(t.Content, Files));
         Files.Explorer.RevealAndShow(relative);

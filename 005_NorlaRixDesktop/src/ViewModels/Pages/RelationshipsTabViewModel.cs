@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using NorlaRix.Core.Abstractions;
 using NorlaRix.Core.Models;
 using NorlaRix.Core.Relationships;
+using NorlaRix.Core.Stacks.Containers;
 using NorlaRix.Desktop.Localization;
 
 namespace NorlaRix.Desktop.ViewModels.Pages;
@@ -35,14 +36,22 @@ public sealed partial class RelationshipsTabViewModel : ExplorerTabViewModel
     /// <summary>There is nothing connected to draw.</summary>
     public bool ShowEmpty => Graph is { IsEmpty: true };
 
+    /// <summary>The project's flow over the drawn graph, which the live bridge serves.</summary>
+    public ProjectFlow? Flow { get; private set; }
+
+    /// <summary>The project's apps, which the flow is split by.</summary>
+    public ContainerSet? Apps { get; private set; }
+
     protected override async Task LoadAsync()
     {
-        var graph = await Task.Run(() => Workspace.GetProjectGraph(ProjectGraphScope.Auto));
+        var (graph, apps, stack) = await Task.Run(() => (Workspace.GetProjectGraph(ProjectGraphScope.Auto), Workspace.GetContainers().Set, Workspace.GetStack()));
+        (Flow, Apps) = (ProjectFlow.From(graph, apps, stack), apps);
         Show(graph, null);
     }
 
     protected override void Clear()
     {
+        (Flow, Apps) = (null, null);
         Graph = null;
         IsFocused = false;
         FocusTitle = Loc.Get("Relationships_WholeProject");
