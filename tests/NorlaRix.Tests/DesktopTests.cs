@@ -546,9 +546,13 @@ public class DesktopTests
 
         // Two commits picked: what changed between them, and a before/after diff of the changed function.
         Assert.Equal(["tax 19", "discount", "prices"], git.Commits.Select(c => c.Message));
+        // The first commit alone, compared with the empty tree: it added its one file.
         await git.ToggleCommitCommand.ExecuteAsync(git.Commits[2]);
+        Assert.Contains(git.Changes, c => c.Change.Status == NorlaRix.Core.Relationships.ChangeStatus.Added && c.Change.RelativePath == "src/Prices.cs");
+        Assert.Equal(Loc.Format("Git_Ov_Files", 1), git.OverviewSubtitle);
         await git.ToggleCommitCommand.ExecuteAsync(git.Commits[0]);
         Assert.Contains(git.Changes, c => c.Change.Kind == NorlaRix.Core.GitDiff.ChangeKind.FunctionAdded && c.Title.EndsWith("Discount"));
+        Assert.Equal(Loc.Format("Git_Ov_Files", 1), git.OverviewSubtitle);   // one file, whose functions changed
         git.SelectChangeCommand.Execute(git.Changes.Single(c => c.Change.Kind == NorlaRix.Core.GitDiff.ChangeKind.FunctionModified));
         Assert.Contains(git.DiffLines, l => l.Marker == "−" && l.Text.Contains("0.2m"));
         Assert.Contains(git.DiffLines, l => l.Marker == "+" && l.Text.Contains("0.19m"));

@@ -74,7 +74,7 @@ public sealed partial class GitTabViewModel(IWorkspaceService workspace, IGitSer
     public bool HasOverview => HasDiff;
     public IReadOnlyList<GitSummaryChipRow> SummaryChips => _diff?.Summary is not { } s ? [] :
     [
-        GitSummaryChipRow.Create(s.FilesAdded + s.FilesDeleted + s.FilesModified, "fa-solid fa-file-code", Loc.Get("Git_Chip_Files"), "file"),
+        GitSummaryChipRow.Create(FileChanges, "fa-solid fa-file-code", Loc.Get("Git_Chip_Files"), "file"),
         GitSummaryChipRow.Create(s.FunctionsAdded + s.FunctionsDeleted + s.FunctionsModified, "fa-solid fa-code", Loc.Get("Git_Chip_Functions"), "method"),
         GitSummaryChipRow.Create(s.ConnectionsAdded + s.ConnectionsRemoved, "fa-solid fa-link", Loc.Get("Git_Chip_Connections"), "infra:api"),
     ];
@@ -83,7 +83,8 @@ public sealed partial class GitTabViewModel(IWorkspaceService workspace, IGitSer
     public IReadOnlyList<GitStatPiece> StructureFiles => Pieces(_diff?.Summary.FilesAdded, _diff?.Summary.FilesDeleted, _diff?.Summary.FilesModified);
     public IReadOnlyList<GitStatPiece> StructureFunctions => Pieces(_diff?.Summary.FunctionsAdded, _diff?.Summary.FunctionsDeleted, _diff?.Summary.FunctionsModified);
     public IReadOnlyList<GitStatPiece> StructureConnections => Pieces(_diff?.Summary.ConnectionsAdded, _diff?.Summary.ConnectionsRemoved, 0);
-    private int FileChanges => _diff?.Summary is { } s ? s.FilesAdded + s.FilesDeleted + s.FilesModified : 0;
+    /// <summary>The distinct files among the range's changes (a file whose functions changed counts too).</summary>
+    private int FileChanges => _diff?.Changes.Select(c => c.RelativePath).OfType<string>().Distinct().Count() ?? 0;
     public string ScaleFiles => Loc.Format("Git_Ov_Files", FileChanges);
     private CommitInsight Insight => _diff?.Insight ?? CommitInsight.Empty;
     public IReadOnlyList<GitTouchRow> Layers => Insight.Roles.Select(r => GitTouchRow.Of(r.Role.ToString(), r.Count.ToString("N0"), NodeStyleCatalog.KindOf(r.Role))).ToList();
@@ -251,7 +252,8 @@ public sealed partial class GitTabViewModel(IWorkspaceService workspace, IGitSer
         // The list runs newest first: the later row is the older commit.
         var older = chosen[^1];
         var newer = chosen[0];
-        var from = chosen.Count == 2 ? older.Hash : older.Hash + "^";
+        // One commit alone is compared with its parent, or with the empty tree when it is the first.
+        var from = chosen.Count == 2 ? older.Hash : await Task.Run(() => git.ParentHash(Repo, older.Hash)) ?? GitDiffService.EmptyTreeHash;
         await DiffAsync(from, newer.Hash);
     }
 
