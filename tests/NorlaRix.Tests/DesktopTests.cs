@@ -69,7 +69,11 @@ public class DesktopTests
         using var services = App.BuildServiceProvider();
         var projects = services.GetRequiredService<NorlaRix.Core.Abstractions.IProjectManager>();
         foreach (var p in projects.Projects.ToList()) projects.Remove(p.Id);
-        var root = TestHost.Repo(new() { ["Shop/Order.cs"] = "namespace Shop;\npublic class Order { public int Total() => 1; }\n" });
+        var root = TestHost.Repo(new()
+        {
+            ["Shop/Order.cs"] = "namespace Shop;\npublic class Order { public int Total() => 1; }\n",
+            ["Shop/Cart.cs"] = "namespace Shop;\npublic class Cart { public int Sum() => new Order().Total(); }\n",
+        });
         var shell = services.GetRequiredService<MainShellViewModel>();
 
         await shell.Explorer.OpenFromStartupAsync(root);
@@ -87,6 +91,18 @@ public class DesktopTests
             Assert.True(shell.IsQuickPanelOpen);
             Assert.Same(shell.Explorer, shell.CurrentPage);
         }
+
+        // The Legend card lists the kinds of the diagram on screen; with none, only its fallback.
+        var legend = shell.NavItems[3];
+        Assert.True(((NorlaRix.Desktop.ViewModels.Quick.QuickLegendViewModel)legend.QuickPanel!).ShowFallback);
+        shell.Explorer.SelectedTab = shell.Explorer.Tabs[3];
+        var diagram = (RelationshipsTabViewModel)shell.Explorer.Tabs[3].Content;
+        await Settle(diagram.EnsureLoadedAsync().ContinueWith(_ => true));
+        legend.NavigateCommand.Execute(null);
+        legend.NavigateCommand.Execute(null);
+        var listed = ((NorlaRix.Desktop.ViewModels.Quick.QuickLegendViewModel)legend.QuickPanel!).Items.Select(i => i.Kind).ToList();
+        Assert.NotEmpty(listed);
+        Assert.Subset(diagram.Graph!.Nodes.Select(NorlaRix.Core.Relationships.NodeStyleCatalog.StyleKind).ToHashSet(), listed.ToHashSet());
         var dashboard = shell.NavItems[0];
         dashboard.NavigateCommand.Execute(null);
         dashboard.QuickPanel!.PromoteCommand.Execute(null);

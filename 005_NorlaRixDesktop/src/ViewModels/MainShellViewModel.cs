@@ -184,10 +184,16 @@ public sealed partial class MainShellViewModel : ObservableObject
         {
             DashboardViewModel page => new QuickDashboardViewModel(page, item.Label, close, promote),
             SettingsViewModel page => new QuickSettingsViewModel(page, item.Label, close, promote),
-            HelpViewModel page => new QuickLegendViewModel(page, Array.Empty<string>(), item.Label, close, promote),
+            HelpViewModel page => new QuickLegendViewModel(page, KindsOnScreen(), item.Label, close, promote),
             _ => new QuickProjectsViewModel(_dashboard, item.Label, close, promote),
         };
     }
+
+    /// <summary>The node kinds of the diagram the open project shows; none without one.</summary>
+    private IReadOnlyCollection<string> KindsOnScreen() =>
+        Explorer.SelectedTab.Content is RelationshipsTabViewModel { Graph: { } graph }
+            ? graph.Nodes.Select(NorlaRix.Core.Relationships.NodeStyleCatalog.StyleKind).ToHashSet()
+            : Array.Empty<string>();
 
     private void OnPageChanged()
     {
