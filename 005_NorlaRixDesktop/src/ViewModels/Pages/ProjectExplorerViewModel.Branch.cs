@@ -126,6 +126,8 @@ public sealed partial class ProjectExplorerViewModel
     {
         foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
         await RunAsync(progress => _workspace.OpenAsync(target, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
+        // A tab shown while indexing read a partial index; it loads again now.
+        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
         RefreshBranches();
         LoadSelected();
     }

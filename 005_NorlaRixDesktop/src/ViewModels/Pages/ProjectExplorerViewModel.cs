@@ -8,6 +8,7 @@ using NorlaRix.Core.Projects;
 using NorlaRix.Core.Relationships;
 using NorlaRix.Core.Relationships.Flow;
 using NorlaRix.Core.Watching;
+using NorlaRix.Core.Workspace;
 using NorlaRix.Desktop.Localization;
 using NorlaRix.Desktop.Services;
 using NorlaRix.Desktop.Services.Live;
@@ -163,19 +164,11 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         Project = project;
         _mounts.Release();
         ViewedBranch = null;
-        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
         _watcher.Stop();
         // A project pinned to a branch (set when it was added) opens on that branch.
         if (project.PinnedBranch is not { } pinned || !await OpenBranchAsync(project, pinned))
-            await RunAsync(progress => _workspace.OpenAsync(project.Path, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
-        if (Project?.Id == project.Id && _workspace.HasRepository)
-        {
-            RefreshBranches();
-            _watcher.Watch(project.Path);
-            // A tab shown while indexing read a partial index; it loads again now.
-            foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
-            LoadSelected();
-        }
+            await ReopenAsync(WorkspaceTarget.WorkingTree(project.Path));
+        if (Project?.Id == project.Id && _workspace.HasRepository) _watcher.Watch(project.Path);
     }
 
     /// <summary>

@@ -44,8 +44,13 @@ public sealed partial class RelationshipsTabViewModel : ExplorerTabViewModel
 
     protected override async Task LoadAsync()
     {
-        var (graph, apps, stack) = await Task.Run(() => (Workspace.GetProjectGraph(ProjectGraphScope.Auto), Workspace.GetContainers().Set, Workspace.GetStack()));
-        (Flow, Apps) = (ProjectFlow.From(graph, apps, stack), apps);
+        var (graph, apps, flow) = await Task.Run(() =>
+        {
+            var drawn = Workspace.GetProjectGraph(ProjectGraphScope.Auto);
+            var set = Workspace.GetContainers().Set;
+            return (drawn, set, ProjectFlow.From(drawn, set, Workspace.GetStack()));
+        });
+        (Flow, Apps) = (flow, apps);
         Show(graph, null);
     }
 
