@@ -270,7 +270,9 @@ public class DesktopTests
             while (!explorer.HasProject || explorer.IsBusy) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
             Assert.Equal(Path.GetFileName(root), explorer.ProjectName);
 
-            // The bridge: a reveal right after opening selects the file; one that isn't there is refused.
+            // The bridge: a reveal right after opening, with the Files tab on By role, selects the file
+            // on the Explorer lens; one that isn't there is refused.
+            await Settle(explorer.Files.SelectSubTabCommand.ExecuteAsync("1").ContinueWith(_ => true));
             using var http = new HttpClient();
             Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync($"http://127.0.0.1:{bridge.Port}/state")).StatusCode);
             http.DefaultRequestHeaders.Add("X-Dallazo-Token", NorlaRix.Core.Common.AppSessions.All().Single(s => s.Pid == Environment.ProcessId).Token);
@@ -278,6 +280,7 @@ public class DesktopTests
                 Settle(http.PostAsync($"http://127.0.0.1:{bridge.Port}/{endpoint}", new StringContent(json)));
             Assert.True((await Post("reveal", """{"file":"Shop/PriceList.cs"}""")).IsSuccessStatusCode);
             while (explorer.Files.Explorer.SelectedFileNode?.RelativePath.Replace('\\', '/') != "Shop/PriceList.cs") { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            Assert.True(explorer.Files.IsExplorerSubTab);
             Assert.False((await Post("reveal", """{"file":"Shop/Nowhere.cs"}""")).IsSuccessStatusCode);
 
             // The flow is served once the diagram has been drawn.
@@ -317,6 +320,17 @@ public class DesktopTests
         symbols.Query = "Nowhere";
         await symbols.SearchCommand.ExecuteAsync(null);
         Assert.True(symbols.ShowNoResults);
+
+        // A first open cancelled while indexing says so, and the project stays open.
+        projects.Remove(projects.Projects.Single().Id);
+        Dispatcher.UIThread.RunJobs();
+        var other = TestHost.Repo(new() { ["Notes.cs"] = "namespace Notes;\npublic class Note { }\n" });
+        var opening = explorer.OpenFromStartupAsync(other);
+        explorer.CancelIndexingCommand.Execute(null);
+        await Settle(opening.ContinueWith(_ => true));
+        await opening;
+        Assert.Equal(Loc.Get("Status_Cancelled"), explorer.StatusText);
+        Assert.Equal(Path.GetFileName(other), explorer.ProjectName);
     }
 
     /// <summary>Opens a folder as the window's only project, in English, and waits for its index.</summary>

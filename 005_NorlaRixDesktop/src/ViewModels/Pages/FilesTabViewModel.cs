@@ -208,7 +208,7 @@ public sealed partial class FilesTabViewModel : ExplorerTabViewModel
         await Surfaces.ApplyScopeAsync(appKey);
     }
 
-    private void LandOnFile(string relativePath)
+    public void LandOnFile(string relativePath)
     {
         // The Explorer is selected first so the revealed file is on screen when RevealAndShow
         // runs.

@@ -125,7 +125,7 @@ public sealed partial class ProjectExplorerViewModel
     private async Task ReopenAsync(WorkspaceTarget target)
     {
         foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
-        await RunAsync(progress => _workspace.OpenAsync(target, progress, _indexing!.Token).ContinueWith(t => t.Result.Summary));
+        await RunAsync(async progress => (await _workspace.OpenAsync(target, progress, _indexing!.Token)).Summary);
         // A tab shown while indexing read a partial index; it loads again now.
         foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
         RefreshBranches();

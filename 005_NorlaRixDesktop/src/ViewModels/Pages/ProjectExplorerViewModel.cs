@@ -98,7 +98,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         files.RelationshipsRequested += path => { SelectedTab = Tabs[3]; _ = relationships.FocusFileAsync(path); };
         pivots.RelationshipsRequested += symbol => { SelectedTab = Tabs[3]; _ = relationships.FocusSymbolAsync(symbol); };
         pivots.FileRelationshipsRequested += path => { SelectedTab = Tabs[3]; _ = relationships.FocusFileAsync(path); };
-        relationships.NodePanel.FileRequested += path => { SelectedTab = Tabs[2]; files.Explorer.RevealAndShow(path); };
+        relationships.NodePanel.FileRequested += path => { SelectedTab = Tabs[2]; files.LandOnFile(path); };
 
         _watcher.ChangesDetected += (_, _) => Dispatcher.UIThread.Post(() =>
         {
@@ -273,7 +273,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     }
 
     private LiveState State() => new(
-        HasProject, Project?.Path ?? string.Empty, ProjectName, IsBusy, Project?.PinnedBranch,
+        HasProject, Project?.Path ?? string.Empty, ProjectName, IsBusy, ViewedBranch,
         HasFlow: _relationships.Flow is not null, SelectedTab.LabelKey, Focus: null, App: null);
 
     /// <summary>The project's flow, once the Relationships tab has built it, for one focus or app.</summary>
@@ -309,7 +309,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         if (relative.StartsWith("..", StringComparison.Ordinal) || !File.Exists(full)) return new RevealResult(false, request.File + " is not in " + Project.Name + ".");
         _navigation.NavigateTo(this);
         SelectedTab = Tabs.First(t => ReferenceEquals(t.Content, Files));
-        Files.Explorer.RevealAndShow(relative);
+        Files.LandOnFile(relative);
         return new RevealResult(true, "Showing " + relative);
     }
 }
