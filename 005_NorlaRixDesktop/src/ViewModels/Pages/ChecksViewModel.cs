@@ -154,7 +154,7 @@ public sealed partial class ChecksViewModel(IWorkspaceService workspace, ISemant
             HasRun = true;
             IsRunning = false;
             // Everything the page shows derives from the report and the guidance.
-        OnPropertyChanged(string.Empty);
+            OnPropertyChanged(string.Empty);
         }
     }
 

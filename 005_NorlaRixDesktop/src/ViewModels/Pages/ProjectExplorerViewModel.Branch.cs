@@ -124,10 +124,10 @@ public sealed partial class ProjectExplorerViewModel
     /// <summary>Analyses the target instead of what is open, and shows every tab afresh.</summary>
     private async Task ReopenAsync(WorkspaceTarget target)
     {
-        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        ResetTabs();
         await RunAsync(async progress => (await _workspace.OpenAsync(target, progress, _indexing!.Token)).Summary);
         // A tab shown while indexing read a partial index; it loads again now.
-        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        ResetTabs();
         RefreshBranches();
         LoadSelected();
     }

@@ -203,7 +203,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     private async Task ReindexAsync()
     {
         await RunAsync(progress => _workspace.ReindexAsync(progress, _indexing!.Token));
-        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        ResetTabs();
         LoadSelected();
         _live.NotifyReindexed();
     }
@@ -249,6 +249,11 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         }
     }
 
+    private void ResetTabs()
+    {
+        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+    }
+
     private void LoadSelected()
     {
         if (HasProject && !IsBusy && SelectedTab.Content is ExplorerTabViewModel tab) _ = tab.EnsureLoadedAsync();
@@ -268,7 +273,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         _watcher.Stop();
         Project = null;
         StatusText = Loc.Get("Status_OpenToStart");
-        foreach (var tab in Tabs) (tab.Content as ExplorerTabViewModel)?.Reset();
+        ResetTabs();
         _live.NotifyStateChanged();
     }
 
@@ -288,12 +293,11 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     private RevealResult Open(string path)
     {
         if (!Directory.Exists(path) && !File.Exists(path)) return new RevealResult(false, "No such folder: " + path);
-        var target = Find(File.Exists(path) ? Path.GetDirectoryName(path) ?? path : path);
         if (Project is { } current)
         {
             // One window holds one project: the same one (or a path inside it) is brought forward,
             // another is refused.
-            return target?.Id == current.Id || ProjectScope.Owning([current], path) is not null
+            return ProjectScope.Owning([current], path) is not null
                 ? new RevealResult(true, current.Name + " is open.")
                 : new RevealResult(false, "This window already holds " + current.Name + ".");
         }

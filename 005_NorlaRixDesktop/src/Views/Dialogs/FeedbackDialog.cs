@@ -47,9 +47,7 @@ public sealed class FeedbackDialog : Window
 
         body.Children.Add(Bound("Diagnostics", "muted"));
         body.Children.Add(Visible(Bound("SentAs", "muted"), "IsSignedIn"));
-        var signedOut = Text("Feedback_SignedOut", "muted");
-        signedOut.Bind(IsVisibleProperty, new Binding("IsSignedOut"));
-        body.Children.Add(signedOut);
+        body.Children.Add(Visible(Text("Feedback_SignedOut", "muted"), "IsSignedOut"));
         var error = Visible(Bound("Error"), "HasError");
         error[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("ErrorBrush");
         body.Children.Add(error);

@@ -19,9 +19,7 @@ public partial class OverviewTab
     private void InitializeComponent()
     {
         var root = new StackPanel { Margin = new Thickness(24, 12, 24, 24), Spacing = 16 };
-        var loading = Text("Overview_Loading", "muted");
-        loading.Bind(IsVisibleProperty, new Binding("IsLoading"));
-        root.Children.Add(loading);
+        root.Children.Add(Visible(Text("Overview_Loading", "muted"), "IsLoading"));
 
         var header = new StackPanel { Spacing = 4 };
         header.Children.Add(Bound("Overview.Name", "h1"));
@@ -82,10 +80,8 @@ public partial class OverviewTab
 
         var identify = Action("Identify_Action", "IdentifyCommand", primary: true);
         var features = Action("Features_Create", "GroupFeaturesCommand", primary: true);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { identify, features } };
-        actions.Bind(IsVisibleProperty, new Binding("CanAskAgent"));
-        var noAgent = Text("Identify_NoAgentHint", "muted");
-        noAgent.Bind(IsVisibleProperty, new Binding("!CanAskAgent"));
+        var actions = Visible(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { identify, features } }, "CanAskAgent");
+        var noAgent = Visible(Text("Identify_NoAgentHint", "muted"), "!CanAskAgent");
         root.Children.Add(Card(Text("Identify_Title", "label"), actions, noAgent, Bound("SemanticStatus", "muted")));
 
         Content = new ScrollViewer { Content = root };

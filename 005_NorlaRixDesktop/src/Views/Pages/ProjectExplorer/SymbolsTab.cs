@@ -33,11 +33,9 @@ public sealed class SymbolsTab : UserControl
         };
         results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
         results.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty, new Binding("Selected") { Mode = BindingMode.TwoWay });
-        var none = Text("Files_NoMatches", "muted");
-        none.Bind(IsVisibleProperty, new Binding("ShowNoResults"));
+        var none = Visible(Text("Files_NoMatches", "muted"), "ShowNoResults");
 
-        var detail = new StackPanel { Spacing = 8 };
-        detail.Bind(IsVisibleProperty, new Binding("HasSelection"));
+        var detail = Visible(new StackPanel { Spacing = 8 }, "HasSelection");
         detail.Children.Add(Bound("Selected.FullName", 15));
         var definition = Bound("Definition", 12);
         definition.Classes.Add("mono");
