@@ -611,6 +611,7 @@ public class DesktopTests
         await Settle(overview.EnsureLoadedAsync().ContinueWith(_ => true));
         Assert.Equal("feature", overview.Overview!.Branch);
         Assert.Equal("tax 25", overview.Overview.RecentCommits[0].Message);
+        Assert.Equal(Path.GetFileName(root), explorer.Files.Architecture.ProjectName);
         await Settle(explorer.BackToCheckoutCommand.ExecuteAsync(null).ContinueWith(_ => true));
         Assert.False(explorer.IsViewingOtherBranch);
         Assert.Single(offers);

@@ -9,7 +9,7 @@ public sealed class ArchitectureViewModel(IWorkspaceService workspace) : Section
 {
     public string EmptyState => Loc.Get(LastScope.IsScoped ? "Files_Arch_Empty_App" : "Files_Arch_Empty");
 
-    public string ProjectName => Path.GetFileName(Workspace.CurrentSourcePath?.TrimEnd('/', '\\')) ?? string.Empty;
+    public string ProjectName => Path.GetFileName(Workspace.CurrentRepositoryPath?.TrimEnd('/', '\\')) ?? string.Empty;
 
     public int TotalFiles => Sections.Sum(s => s.TotalCount);
 

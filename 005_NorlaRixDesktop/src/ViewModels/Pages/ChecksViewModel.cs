@@ -119,7 +119,7 @@ public sealed partial class ChecksViewModel(IWorkspaceService workspace, ISemant
 
     protected override Task LoadAsync()
     {
-        ProjectPath = Workspace.CurrentSourcePath ?? string.Empty;
+        ProjectPath = Workspace.CurrentRepositoryPath ?? string.Empty;
         return Task.CompletedTask;
     }
 

@@ -72,7 +72,7 @@ public sealed partial class PivotsTabViewModel(IWorkspaceService workspace) : Ex
     protected override async Task LoadAsync()
     {
         _report = await Task.Run(() => Workspace.GetPivots());
-        ProjectPath = Workspace.CurrentSourcePath ?? string.Empty;
+        ProjectPath = Workspace.CurrentRepositoryPath ?? string.Empty;
         StatusMessage = Loc.Format("Pivots_Summary", _report.CallableCount, _report.AvgFanIn.ToString("0.#"), _report.AvgFanOut.ToString("0.#"));
         Fill();
     }
