@@ -9,6 +9,8 @@ using Avalonia.Media;
 using NorlaRix.Desktop.ViewModels.Pages;
 using Projektanker.Icons.Avalonia;
 
+using static NorlaRix.Desktop.Views.ViewParts;
+
 namespace NorlaRix.Desktop.Controls;
 
 /// <summary>
@@ -39,9 +41,7 @@ public sealed class SectionBrowser : UserControl
     {
         var body = new StackPanel { Margin = new Thickness(24, 16, 24, 24), Spacing = 14 };
 
-        var heading = new ContentControl { [!ContentProperty] = this[!HeadingProperty] };
-        heading.Bind(IsVisibleProperty, new Binding("IsHeaderVisible"));
-        body.Children.Add(heading);
+        body.Children.Add(Visible(new ContentControl { [!ContentProperty] = this[!HeadingProperty] }, "IsHeaderVisible"));
 
         var emptyIcon = new Icon { FontSize = 22, [!Icon.ValueProperty] = this[!EmptyIconProperty] };
         var empty = new StackPanel
@@ -58,7 +58,7 @@ public sealed class SectionBrowser : UserControl
         });
         body.Children.Add(empty);
 
-        body.Children.Add(Note("Files_NoMatches", "HasNoMatch"));
+        body.Children.Add(Visible(Text("Files_NoMatches", "muted"), "HasNoMatch"));
 
         var cards = new ListBox
         {
@@ -85,7 +85,7 @@ public sealed class SectionBrowser : UserControl
         section.Bind(IsVisibleProperty, new Binding("SelectedSection") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
         section.Children.Add(new TextBlock { Classes = { "h3" }, [!TextBlock.TextProperty] = new Binding("SelectedSection.Title") });
         section.Children.Add(new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("SelectedSection.Subtitle") });
-        var noneHere = Note("Files_NoMatchesHere", "SelectedSection.IsFiltered");
+        var noneHere = Text("Files_NoMatchesHere", "muted");
         noneHere.Bind(IsVisibleProperty, new MultiBinding
         {
             Converter = Avalonia.Data.Converters.BoolConverters.And,
@@ -97,8 +97,7 @@ public sealed class SectionBrowser : UserControl
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedSection.VisibleRows"));
         section.Children.Add(rows);
 
-        var pager = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        pager.Bind(IsVisibleProperty, new Binding("SelectedSection.ShowPager"));
+        var pager = Visible(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }, "SelectedSection.ShowPager");
         pager.Children.Add(PagerButton("fa-solid fa-chevron-left", "SelectedSection.PrevPageCommand", "SelectedSection.CanPrev", "Files_Page_Prev"));
         pager.Children.Add(new TextBlock { Classes = { "mono", "muted" }, VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("SelectedSection.RangeLabel") });
         pager.Children.Add(PagerButton("fa-solid fa-chevron-right", "SelectedSection.NextPageCommand", "SelectedSection.CanNext", "Files_Page_Next"));
@@ -124,13 +123,6 @@ public sealed class SectionBrowser : UserControl
     public string? EmptyIcon { get => GetValue(EmptyIconProperty); set => SetValue(EmptyIconProperty, value); }
 
     public string? EmptyText { get => GetValue(EmptyTextProperty); set => SetValue(EmptyTextProperty, value); }
-
-    private static TextBlock Note(string key, string visibleWhen)
-    {
-        var note = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new DynamicResourceExtension(key) };
-        note.Bind(IsVisibleProperty, new Binding(visibleWhen));
-        return note;
-    }
 
     private static Button PagerButton(string icon, string command, string enabledWhen, string tipKey)
     {

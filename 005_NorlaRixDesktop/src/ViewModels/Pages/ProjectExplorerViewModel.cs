@@ -178,7 +178,8 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
     public async Task OpenFromStartupAsync(string path)
     {
         var folder = File.Exists(path) ? Path.GetDirectoryName(path) ?? path : path;
-        var project = Find(folder);
+        var key = PathPolicy.Normalize(folder);
+        var project = _projects.Projects.FirstOrDefault(p => string.Equals(PathPolicy.Normalize(p.Path), key, PathPolicy.Comparison));
         if (project is null)
         {
             if (!_access.CanAddProject().IsAllowed)
@@ -259,12 +260,6 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         if (HasProject && !IsBusy && SelectedTab.Content is ExplorerTabViewModel tab) _ = tab.EnsureLoadedAsync();
     }
 
-    private Project? Find(string folder)
-    {
-        var key = PathPolicy.Normalize(folder);
-        return _projects.Projects.FirstOrDefault(p => string.Equals(PathPolicy.Normalize(p.Path), key, PathPolicy.Comparison));
-    }
-
     /// <summary>When the open project is removed from the list, the window lets it go.</summary>
     private void CloseIfRemoved()
     {
@@ -312,7 +307,7 @@ public sealed partial class ProjectExplorerViewModel : PageViewModelBase
         var relative = Path.GetRelativePath(Project.Path, full);
         if (relative.StartsWith("..", StringComparison.Ordinal) || !File.Exists(full)) return new RevealResult(false, request.File + " is not in " + Project.Name + ".");
         _navigation.NavigateTo(this);
-        SelectedTab = Tabs.First(t => ReferenceEquals(t.Content, Files));
+        SelectedTab = Tabs[2];
         Files.LandOnFile(relative);
         return new RevealResult(true, "Showing " + relative);
     }

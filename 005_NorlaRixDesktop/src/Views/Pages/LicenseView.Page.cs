@@ -31,7 +31,9 @@ public partial class LicenseView
         var tier = new Border { Classes = { "tag" }, HorizontalAlignment = HorizontalAlignment.Left };
         tier[!Border.BackgroundProperty] = new DynamicResourceExtension("AccentSoftBrush");
         tier.Child = Bound("TierText", "label");
-        account.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { tier, Bound("AccountText", null) } });
+        var accountText = Bound("AccountText", null);
+        accountText.VerticalAlignment = VerticalAlignment.Center;
+        account.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { tier, accountText } });
         account.Children.Add(Bound("UsageText", "muted"));
         account.Children.Add(Visible(Text("License_AtLimit", "muted"), "IsAtLimit"));
         var status = Visible(Bound("Status", null), "HasStatus");

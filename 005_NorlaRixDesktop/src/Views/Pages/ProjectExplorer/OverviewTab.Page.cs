@@ -63,15 +63,13 @@ public partial class OverviewTab
         languages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Overview.Languages"));
         root.Children.Add(Card(Text("Overview_Languages", "label"), languages));
 
-        var git = new StackPanel { Spacing = 4 };
-        git.Bind(IsVisibleProperty, new Binding("Overview.GitTracked"));
+        var git = Visible(new StackPanel { Spacing = 4 }, "Overview.GitTracked");
         git.Children.Add(Bound("Overview.Branch", "h3"));
         git.Children.Add(Bound("Overview.CommitCountText", null));
         git.Children.Add(Bound("Overview.ContributorsText", "muted"));
         git.Children.Add(Bound("Overview.LastMessage", null));
         git.Children.Add(Bound("Overview.LastWhen", "muted"));
-        var noGit = Text("Overview_NoGit", "muted");
-        noGit.Bind(IsVisibleProperty, new Binding("!Overview.GitTracked"));
+        var noGit = Visible(Text("Overview_NoGit", "muted"), "!Overview.GitTracked");
         root.Children.Add(Card(Text("Overview_Git", "label"), git, noGit));
 
         var evidence = new ItemsControl { ItemTemplate = new FuncDataTemplate<RoleEvidenceRow>((_, _) => BuildLevelRow()) };

@@ -13,20 +13,8 @@ public partial class RelationshipsTab
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        Metrics.ItemsPanel = ChipsPanelTemplate;
-        Metrics.ItemTemplate = new FuncDataTemplate<MetricTileViewModel>((_, _) => new Border
-        {
-            Classes = { "card" },
-            Margin = new Avalonia.Thickness(0, 0, 8, 8),
-            Child = new StackPanel
-            {
-                Children =
-                {
-                    new TextBlock { Classes = { "mono" }, FontSize = 15, [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Value"), [!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding("Accent") },
-                    new TextBlock { Classes = { "muted" }, FontSize = 10.5, [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Label") },
-                },
-            },
-        });
+        Metrics.ItemsPanel = new FuncTemplate<Panel?>(PivotsTab.BuildMetricTilesPanel);
+        Metrics.ItemTemplate = new FuncDataTemplate<MetricTileViewModel>((_, _) => PivotsTab.BuildMetricTile());
         InfoRows.ItemsPanel = RowsPanelTemplate;
         InfoRows.ItemTemplate = new FuncDataTemplate<InfoRowViewModel>((_, _) => BuildRelationshipRow());
         Composition.ItemTemplate = LinkRowTemplate;

@@ -54,8 +54,7 @@ public sealed class SymbolsTab : UserControl
         };
         references.Bind(ItemsControl.ItemsSourceProperty, new Binding("References"));
         detail.Children.Add(references);
-        var empty = Text("Detail_Empty", "muted");
-        empty.Bind(IsVisibleProperty, new Binding("!HasSelection"));
+        var empty = Visible(Text("Detail_Empty", "muted"), "!HasSelection");
 
         var left = new DockPanel { Margin = new Thickness(18, 10, 9, 18) };
         DockPanel.SetDock(search, Dock.Top);
