@@ -52,7 +52,7 @@ public class McpServerTests
     {
         var root = RegisteredRepo();
         var stranger = TestHost.Repo(new() { ["a.cs"] = "class A { }" });
-        var input = """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""" + "\n"
+        var input = "[1]\n" + """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""" + "\n"
             + """{"jsonrpc":"2.0","method":"notifications/initialized"}""" + "\n"
             + """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""" + "\n"
             + Call(3, "index_repository", new { path = root })

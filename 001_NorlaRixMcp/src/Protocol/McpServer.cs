@@ -32,9 +32,10 @@ public sealed class McpServer
             try { message = JsonNode.Parse(line); }
             catch { continue; } // not JSON — nothing to answer to
 
-            var method = message?["method"]?.GetValue<string>();
+            var method = (message as JsonObject)?["method"] is JsonValue methodValue
+                && methodValue.TryGetValue<string>(out var methodName) ? methodName : null;
             // Messages without a method are skipped before dispatch, and so are messages whose
-            // method is not a string, because GetValue throws.
+            // method is not a string, and messages that are not JSON objects.
             if (method is null) continue; // a response or notification from the client
 
             var id = message!["id"];
