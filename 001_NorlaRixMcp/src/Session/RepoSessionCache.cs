@@ -235,6 +235,11 @@ public sealed class RepoSessionCache
     internal ContainerOutcome? Containers(string path)
     {
         var full = RequireRepo(path);
+        // Any background refresh is waited out before the lock is taken, because the refresh
+        // takes the same lock when it finishes.
+        ISymbolStore? settled = null;
+        try { settled = SettledStore(full); }
+        catch { /* treated below like any other failed container resolution */ }
         lock (_gate)
         {
             if (_containers.TryGetValue(full, out var cached)) return cached;
@@ -244,10 +249,8 @@ public sealed class RepoSessionCache
             {
                 var detected = new StackDetector(_index).AnalyzeContainersAsync(full).GetAwaiter().GetResult();
 
-                // Waits for any background refresh so the overrides resolve against the settled
-                // index. SessionFor and WaitForRefresh take the same lock, which is reentrant on
-                // this thread, but the wait itself happens while the lock is held.
-                outcome = _containerOverrides.Resolve(full, detected, SettledStore(full));
+                // The overrides resolve against the store settled above, outside the lock.
+                if (settled is not null) outcome = _containerOverrides.Resolve(full, detected, settled);
             }
             catch { /* containers are advisory — repository-wide lookup still answers */ }
             _containers[full] = outcome;
