@@ -47,7 +47,7 @@ internal static class ResultBudget
             tool,
             responseChars = chars,
             approxTokens,
-            limitTokens = MaxChars,
+            limitTokens = (int)(MaxChars / CharsPerToken),
             message = $"'{tool}' produced about {Count(chars / CharsPerToken)} tokens for this repository, past what "
                 + $"the client will accept, so none of it would have reached you. Nothing was truncated — "
                 + $"ask a narrower question instead.",
