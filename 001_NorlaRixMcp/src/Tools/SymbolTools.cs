@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using NorlaRix.Core.Abstractions;
+using NorlaRix.Core.Common;
 using NorlaRix.Core.Models;
 using NorlaRix.Mcp.Payloads;
 using NorlaRix.Mcp.Protocol;
@@ -109,7 +110,11 @@ public sealed class SymbolTools
         }
         if (!string.IsNullOrWhiteSpace(file))
         {
-            var resolved = SourceAccess.ResolveFilePath(store, file) ?? file;
+            // A file the index doesn't hold is read only from inside the repository.
+            var root = System.IO.Path.GetFullPath(ToolArgs.ReqPath(args));
+            var inside = System.IO.Path.GetFullPath(file, root);
+            var resolved = SourceAccess.ResolveFilePath(store, file) ?? (PathPolicy.Contains(root, inside) ? inside : null);
+            if (resolved is null) return ToolError.NotFound("No file matching '" + file + "' in the repository.");
             var sl = args?["start_line"]?.GetValue<int>() ?? 1;
             var el = args?["end_line"]?.GetValue<int>() ?? sl + 60;
             return ToolJson.Json(new { file = resolved, startLine = sl, endLine = el,
