@@ -7,6 +7,8 @@ using IOPath = System.IO.Path;
 
 namespace NorlaRix.Core.Windows.Shells;
 
+using Environment = global::System.Environment;
+
 // Shell discovery for Windows. Every candidate is checked against what the system actually
 // reports (known install locations, the Git for Windows registry entries, PATH), and the
 // shells are listed in preference order: Git Bash, PowerShell 7, Windows PowerShell, cmd.
@@ -20,8 +22,8 @@ public sealed class WindowsShellCatalog : IShellCatalog
     /// SpecialFolder.ProgramFiles would point at the x86 folder.
     /// </summary>
     private static string ProgramFiles =>
-        System.Environment.GetEnvironmentVariable("ProgramW6432")
-        ?? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
+        Environment.GetEnvironmentVariable("ProgramW6432")
+        ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
     /// <summary>
     /// The order of additions is the preference order that Resolve relies on, so new shells must be
@@ -46,13 +48,13 @@ public sealed class WindowsShellCatalog : IShellCatalog
         }
 
         var winPowerShell = IOPath.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
+            Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
         if (File.Exists(winPowerShell))
         {
             shells.Add(new InstalledShell("powershell", "Windows PowerShell", winPowerShell, ["-NoLogo"], "fa-solid fa-terminal"));
         }
 
-        var comSpec = System.Environment.GetEnvironmentVariable("ComSpec");
+        var comSpec = Environment.GetEnvironmentVariable("ComSpec");
         if (!string.IsNullOrWhiteSpace(comSpec) && File.Exists(comSpec))
         {
             shells.Add(new InstalledShell("cmd", "Command Prompt", comSpec, [], "fa-solid fa-square-terminal"));
@@ -93,9 +95,9 @@ public sealed class WindowsShellCatalog : IShellCatalog
         var candidates = new List<string>
         {
             IOPath.Combine(ProgramFiles, "Git", "bin", "bash.exe"),
-            IOPath.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), "Git", "bin", "bash.exe"),
+            IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Git", "bin", "bash.exe"),
             IOPath.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Programs", "Git", "bin", "bash.exe"),
         };
 
