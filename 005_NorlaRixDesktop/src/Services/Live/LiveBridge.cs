@@ -41,6 +41,8 @@ public sealed class LiveBridge : IDisposable
     // Publish only queues frames into the outbound channel; the pump task is the one
     // that writes them to the subscriber streams.
     private readonly ConcurrentDictionary<Guid, Stream> _subscribers = new();
+    // Serializes writes to subscriber streams between the pump and a new subscriber's snapshot.
+    private readonly SemaphoreSlim _writeGate = new(1, 1);
     private HttpListener? _listener;
     private CancellationTokenSource? _stopping;
     private Channel<byte[]>? _outbound;
@@ -158,21 +160,29 @@ public sealed class LiveBridge : IDisposable
         {
             await foreach (var frame in frames.ReadAllAsync(token))
             {
-                // Frames are written to subscribers one after another, so a slow subscriber delays
-                // delivery to the others that follow it.
-                foreach (var (id, stream) in _subscribers)
+                await _writeGate.WaitAsync(token);
+                try
                 {
-                    try
+                    // Frames are written to subscribers one after another, so a slow subscriber delays
+                    // delivery to the others that follow it.
+                    foreach (var (id, stream) in _subscribers)
                     {
-                        await stream.WriteAsync(frame, token);
-                        await stream.FlushAsync(token);
+                        try
+                        {
+                            await stream.WriteAsync(frame, token);
+                            await stream.FlushAsync(token);
+                        }
+                        catch
+                        {
+                            // A failed write drops only that subscriber, and the loop goes on to the
+                            // rest for the same frame.
+                            Detach(id);
+                        }
                     }
-                    catch
-                    {
-                        // A failed write drops only that subscriber, and the loop goes on to the
-                        // rest for the same frame.
-                        Detach(id);
-                    }
+                }
+                finally
+                {
+                    _writeGate.Release();
                 }
             }
         }
@@ -385,10 +395,11 @@ public sealed class LiveBridge : IDisposable
         Dispatcher.UIThread.Post(() => ClientsChanged?.Invoke());
 
         // The current state goes straight to the new subscriber.
+        _writeGate.Wait();
         try
         {
             var snapshot = Encoding.UTF8.GetBytes("event: state\ndata: " + StateJsonSafe() + "\n\n");
-            // This write is synchronous and not serialized with the pump, which may write to the
+            // This write is synchronous and holds the write gate, so the pump cannot write to the
             // same stream concurrently.
             response.OutputStream.Write(snapshot);
             response.OutputStream.Flush();
@@ -396,6 +407,10 @@ public sealed class LiveBridge : IDisposable
         catch
         {
             Detach(id);
+        }
+        finally
+        {
+            _writeGate.Release();
         }
     }
 
