@@ -16,6 +16,8 @@ public partial class DeadCodeTab : UserControl
         // Clearing first means a null index leaves the tab blank instead of still showing the
         // previous report.
         DataContext = null;
+        DeadCodeItemsGrid.ItemsSource = null;
+        AllCandidatesGrid.ItemsSource = null;
         if (index is null) return;
 
         // The analysis reruns on every call, so nothing from an earlier report carries over.
