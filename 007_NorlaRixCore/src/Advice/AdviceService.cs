@@ -1033,9 +1033,11 @@ public sealed class AdviceService : IAdviceService
             SourceFiles = Files.Where(x => !TestFiles.IsTest(x.FilePath) && !ConfigFiles.IsConfig(x.FilePath)).ToList();
             TestFilesList = Files.Where(x => TestFiles.IsTest(x.FilePath)).ToList();
 
-            // ToDictionary throws on duplicate keys, so two indexed paths that differ only by
-            // letter case would stop the whole report from being built rather than just one check.
-            _languageByFile = Files.ToDictionary(x => x.FilePath, x => x.Language, StringComparer.OrdinalIgnoreCase);
+            // Two indexed paths that differ only by letter case share one entry, taking the
+            // language of the first one indexed.
+            _languageByFile = Files
+                .GroupBy(x => x.FilePath, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Language, StringComparer.OrdinalIgnoreCase);
             // Commit paths come from git in its own spelling, so the indexed files are converted
             // the same way before any membership test; comparing raw index paths would miss every
             // file stored with '\' or as an absolute path.
