@@ -58,6 +58,7 @@ public static class StackDataOverlay {
                 // are absent, compared case-insensitively, are appended.
                 List<DataProperty> merged = [.. existing.Properties, .. Props(fact).Where(p => !have.Contains(p.Name))];
                 entities[index] = existing with { Properties = merged };
+                byName.TryAdd(fact.Name, index);
             }
         }
 
