@@ -33,9 +33,9 @@ internal static class CallGuardCapture
                     break;
                 }
 
-                case ConditionalExpressionSyntax cond:
+                case ConditionalExpressionSyntax cond when !Within(child, cond.Condition):
                     // Negated when the call sits in the false arm; a call inside the condition
-                    // itself is still recorded.
+                    // itself adds nothing.
                     guards.Add(Cond(cond.Condition.ToString(), "ternary", Within(child, cond.WhenFalse)));
                     break;
                 case WhileStatementSyntax wh:
