@@ -86,6 +86,16 @@ public class WorkspaceTests
         string[] chain = ["Shop.Controllers.OrdersController", "Shop.Services.OrderService", "Shop.Data.OrderRepository", "Shop.Data.Order"];
         foreach (var (from, to) in chain.Zip(chain.Skip(1)))
             Assert.Contains(flow.Edges, e => e.SourceId == from && e.TargetId == to);
+
+        // Two files whose paths differ only by letter case, as a case-sensitive file system allows.
+        var (twins, twinSpace, _) = await Open(TestHost.Repo(new()
+        {
+            ["Data/Util.cs"] = "namespace A;\npublic class Util\n{\n    public void Unused() { }\n}\n",
+            ["Data/util.cs"] = "namespace B;\npublic class Util { }\n",
+        }));
+        using var _t = twins;
+        Assert.Contains(twinSpace.GetProjectGraph(ProjectGraphScope.Files).Nodes, n => n.Kind == "File" && n.Name.Equals("util.cs", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(twinSpace.GetAdvice().Findings, f => f.CheckId == "maint.dead-code");
     }
 
     [Fact]

@@ -336,7 +336,7 @@ public sealed partial class RelationshipService : IRelationshipService
         var nodes = new Dictionary<string, RelNode>(keyComparer);
         if (byFile)
         {
-            var indexedByPath = store.GetFiles().ToDictionary(f => f.FilePath, f => f, StringComparer.OrdinalIgnoreCase);
+            var indexedByPath = store.GetFiles().GroupBy(f => f.FilePath, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (var id in keptFiles)
             {
                 // A kept file can own no symbols (an entry file, or one kept only for references);
