@@ -38,9 +38,9 @@ public sealed class DiXmlIndexer : ILanguageIndexer
                 {
                     var local = el.Name.LocalName;
                     // Argument or item values that look like class names are referenced from the
-                    // enclosing type; el.Value concatenates descendant text, so nested items can
-                    // be counted again through their parent.
-                    if (local is "argument" or "item" && IsClassName(el.Value))
+                    // enclosing type; only elements without child elements are read, since
+                    // el.Value concatenates descendant text.
+                    if (local is "argument" or "item" && !el.HasElements && IsClassName(el.Value))
                         MarkupRefs.Add(refs, To(el.Value.Trim()), filePath, Line(el), from, el.Value.Trim());
                 }
 
