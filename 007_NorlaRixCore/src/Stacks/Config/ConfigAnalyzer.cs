@@ -138,7 +138,7 @@ public sealed partial class ConfigAnalyzer : IConfigAnalyzer
 
     /// <summary>Port bindings: server.port (properties), a "Url"/"Urls" JSON value and PORT
     /// (env); the port is the first 2–5 digit run shortly after the key.</summary>
-    [GeneratedRegex(@"(?:server\.port|""[Uu]rls?""\s*:\s*""[^""]*|PORT)\s*[:=]?\s*[^\d]{0,6}(\d{2,5})", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?:server\.port|""[Uu]rls?""\s*:\s*""[^""]*|(?-i:PORT))\s*[:=]?\s*[^\d]{0,6}(\d{2,5})", RegexOptions.IgnoreCase)]
     private static partial Regex Port();
 
     [GeneratedRegex(@"""?([A-Za-z0-9_.-]*(?:password|passwd|secret|api[_-]?key|access[_-]?key|client[_-]?secret|token)[A-Za-z0-9_.-]*)""?\s*[:=]", RegexOptions.IgnoreCase)]
