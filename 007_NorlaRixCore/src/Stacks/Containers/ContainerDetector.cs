@@ -146,7 +146,7 @@ public sealed class ContainerDetector
             string outer = direct;
             // The hop limit bounds the walk by the candidate count, so a cycle in the condensed
             // map stops there instead of looping forever.
-            for (int hop = 0; condensed.TryGetValue(outer, out string? next) && hop < candidates.Count; hop++) outer = next;
+            for (int hop = 0; !PathPolicy.Comparer.Equals(outer, inner) && condensed.TryGetValue(outer, out string? next) && hop < candidates.Count; hop++) outer = next;
             // A chain that returns to its own start folds nothing; the project keeps its verdict.
             if (PathPolicy.Comparer.Equals(outer, inner)) continue;
             if (!byNormalized.TryGetValue(inner, out var from) || !byNormalized.TryGetValue(outer, out var to)) continue;
