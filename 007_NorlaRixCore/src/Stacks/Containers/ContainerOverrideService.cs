@@ -29,7 +29,9 @@ public sealed class ContainerOverrideService
                 var stored = _store.Load(repositoryPath);
                 // Source-import container folds are overlaid onto the detected projects BEFORE we
                 // (a) publish the baseline — so the UI samples the canonical Level map — and (b)
-                // sweep overrides against it. An inferred fold is then a normal pin the user can see
+                // apply overrides on top of it (the sweep itself runs against the raw detected set,
+                // so a member an inferred fold absorbs still counts as detected). An inferred fold
+                // is then a normal pin the user can see
                 // (demote) and reset; manual merge/separate intent still wins (read first in the
                 // reconciler).
                 var (effective, inferred) = WithInferredFolds(detected, index, stored.Separated);
@@ -37,7 +39,7 @@ public sealed class ContainerOverrideService
                 if (stored.IsEmpty)
                     return new ContainerOutcome(effective, ContainerOverrides.Empty, null, inferred);
 
-                var result = ContainerOverrideReconciler.Reconcile(stored, effective, repositoryPath);
+                var result = ContainerOverrideReconciler.Reconcile(stored, detected, repositoryPath);
                 if (result.ChangedAnything)
                 {
                     // Saved only on change, so an unchanged Resolve never rewrites the store.
