@@ -51,10 +51,11 @@ internal static class ImportFold
             while (inbound.TryGetValue(root, out var next))
             {
                 // In a cycle such as A provides to B and B provides to A, the chase would never
-                // end. After as many hops as there are containers it stops at whichever member it
-                // reached.
+                // end. A chase that returns to the provider stops there. Otherwise, after as many
+                // hops as there are containers it stops at whichever member it reached.
                 if (hops++ >= containers.Count) break;
                 root = next;
+                if (string.Equals(root, child, StringComparison.Ordinal)) break;
             }
             // A chase that ends on the provider itself means the chain looped back, and a
             // container is never merged into itself.
