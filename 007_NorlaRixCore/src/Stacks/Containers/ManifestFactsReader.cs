@@ -530,14 +530,14 @@ internal static class ManifestFactsReader
     }
 
     /// <summary>
-    /// Captures the run of quoted ":path" arguments after include, with or without parentheses.
+    /// Captures the run of quoted project path arguments after include, with or without parentheses.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex GradleInclude = new(
-        "(?:^|\\n)\\s*include\\s*\\(?\\s*((?:['\"]:[^'\"]+['\"]\\s*,?\\s*)+)",
+        "(?:^|\\n)\\s*include\\s*\\(?\\s*((?:['\"]:?[^'\"]+['\"][ \\t]*(?:,\\s*)?)+)",
         System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>
-    /// Includes without a leading colon are dropped by the filter below.
+    /// Includes with or without a leading colon resolve to the same member.
     /// </summary>
     private static ManifestFacts GradleSettings(string path, string root, string text)
     {
@@ -545,7 +545,7 @@ internal static class ManifestFactsReader
         var members = GradleInclude.Matches(text)
             .SelectMany(m => m.Groups[1].Value.Split(',', StringSplitOptions.RemoveEmptyEntries))
             .Select(s => s.Trim().Trim('\'', '"'))
-            .Where(s => s.StartsWith(':'))
+            .Where(s => s.TrimStart(':').Length > 0)
             // Gradle project paths (`:a:b`) map to directories (`a/b`) under the build root.
             .Select(s => ResolveDir(root, s.TrimStart(':').Replace(':', '/')))
             .OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
