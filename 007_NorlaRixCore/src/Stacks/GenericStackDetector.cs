@@ -237,6 +237,13 @@ internal static class GoRoutes
         // The prefix is keyed by variable name only, so the same name in two files keeps whichever
         // group call came last.
         var prefix = new Dictionary<string, string>(StringComparer.Ordinal);
+        // Receiver each group was created on, so a group made on another group inherits its prefix.
+        var parentOf = new Dictionary<string, string>(StringComparer.Ordinal);
+        string? Resolve(string v, int depth) =>
+            prefix.TryGetValue(v, out var p)
+                ? (depth < prefix.Count && parentOf.TryGetValue(v, out var par) && par != v && Resolve(par, depth + 1) is { } pp
+                    ? RouteText.Combine(pp, p) : p)
+                : null;
         // Groups are collected in a first pass so that routes listed before their group call still
         // get the prefix.
         foreach (var c in calls)
@@ -245,7 +252,10 @@ internal static class GoRoutes
                 string.Equals(c.Method, "PathPrefix", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(c.Method, "Party", StringComparison.OrdinalIgnoreCase)) &&
                 c.StringArgs.Count > 0 && GroupAssign.Match(LineAt(c.FilePath, c.Line)) is { Success: true } m)
+            {
                 prefix[m.Groups[1].Value] = c.StringArgs[0];
+                parentOf[m.Groups[1].Value] = c.Receiver;
+            }
         }
 
         foreach (var c in calls)
@@ -264,7 +274,7 @@ internal static class GoRoutes
                 ? hm.Groups[1].Value.Split('.')[^1] : string.Empty;
             // For example `api := r.Group("/api")` followed by `api.GET("/users", h)` gives a path
             // built by Combine("/api", "/users").
-            var full = prefix.TryGetValue(c.Receiver, out var pre) ? RouteText.Combine(pre, raw) : raw;
+            var full = Resolve(c.Receiver, 0) is { } pre ? RouteText.Combine(pre, raw) : raw;
 
             RouteText.AddEndpoint(into, seen, cap, c.Method.ToUpperInvariant(), RouteText.RoutePath(full),
                 h, c.FilePath, EndpointOrigin.Handler);
