@@ -181,7 +181,8 @@ internal static class ManifestParser
             // parent, plugin and project coordinates outside <dependency> count as deps too
             foreach (var id in doc.Descendants()
                                   .Where(e => e.Name.LocalName is "groupId" or "artifactId"
-                                             && e.Parent?.Name.LocalName != "dependency")
+                                             && e.Parent?.Name.LocalName != "dependency"
+                                             && e.Parent?.Name.LocalName != "exclusion")
                                   .Select(e => e.Value.Trim()))
                 deps.Add(id);
         }
