@@ -291,9 +291,10 @@ internal sealed class ExpressModule : INodeModule
     private static IEnumerable<string> RouteMiddleware(string src, int from)
     {
         List<string> args = RouteArgs(src, from);
-        // The last argument is the handler, so it is excluded; an argument with no leading
-        // identifier, such as an inline object, yields nothing.
-        for (int i = 0; i < args.Count - 1; i++)
+        int handlerAt = args.FindLastIndex(a => a.Trim().Length > 0);
+        // The last non-blank argument is the handler, so it is excluded; an argument with no
+        // leading identifier, such as an inline object, yields nothing.
+        for (int i = 0; i < handlerAt; i++)
         {
             Match lead = LeadIdent.Match(args[i].Trim());
             if (lead is { Success: true })
