@@ -67,7 +67,7 @@ public sealed partial class VueTemplateIndexer : ILanguageIndexer
     private static partial Regex Mustache();
 
     // A component's declared `name` option, if any.
-    [GeneratedRegex(@"name\s*:\s*['""]([A-Za-z0-9_]+)['""]", RegexOptions.Compiled)]
+    [GeneratedRegex(@"\bname\s*:\s*['""]([A-Za-z0-9_]+)['""]", RegexOptions.Compiled)]
     private static partial Regex ComponentName();
 
     private static bool IsBuiltIn(string tag) => MarkupCatalog.BuiltInComponents.Contains(tag);
@@ -103,8 +103,17 @@ public sealed partial class VueTemplateIndexer : ILanguageIndexer
                     MarkupRefs.Add(references, FirstIdent(m.Groups[2].Value), filePath,
                         blockLine + MarkupRefs.LineAt(body, m.Index) - 1, enclosing, m.Value);
                 foreach (Match m in DirectiveBinding().Matches(body))
-                    MarkupRefs.Add(references, FirstIdent(m.Groups[1].Value), filePath,
+                {
+                    var expr = m.Groups[1].Value;
+                    if (m.Value.StartsWith("v-for", StringComparison.Ordinal))
+                    {
+                        // Reference the iterated collection, not the loop alias.
+                        var loop = Regex.Match(expr, @"\s(?:in|of)\s+(.*)$", RegexOptions.Singleline);
+                        if (loop.Success) expr = loop.Groups[1].Value;
+                    }
+                    MarkupRefs.Add(references, FirstIdent(expr), filePath,
                         blockLine + MarkupRefs.LineAt(body, m.Index) - 1, enclosing, m.Value);
+                }
                 foreach (Match m in Mustache().Matches(body))
                     MarkupRefs.Add(references, m.Groups[1].Value, filePath,
                         blockLine + MarkupRefs.LineAt(body, m.Index) - 1, enclosing, m.Value);
