@@ -55,7 +55,7 @@ internal static class PythonRoutes
     /// Unlike DjangoUrl, the path needs at least one character, so an empty path string is skipped.
     /// </summary>
     private static readonly Regex AddRoute = new(
-        @"\.add_(get|post|put|patch|delete|route|view)\s*\(\s*[a-zA-Z]*(['""])([^'""]+)\2",
+        @"\.add_(get|post|put|patch|delete|route|view)\s*\(\s*[a-zA-Z]*(['""])([^'""]+)\2(?:\s*,\s*[a-zA-Z]*(['""])([^'""]+)\4)?",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -196,10 +196,15 @@ internal static class PythonRoutes
         {
             if (into.Count >= cap) return;
             var method = m.Groups[1].Value.ToLowerInvariant();
+            var first = m.Groups[3].Value;
+            // add_route('GET', '/path') or add_route('name', '/path') carries the path second.
+            var shifted = method == "route" && m.Groups[5].Success && !first.StartsWith('/');
             // add_route and add_view do not name a verb in the method, so they are recorded as
-            // ANY.
-            var methodText = method is "route" or "view" ? "ANY" : method.ToUpperInvariant();
-            RouteText.AddEndpoint(into, seen, cap, methodText, RouteText.RoutePath(m.Groups[3].Value),
+            // ANY unless a leading verb argument names one.
+            var methodText = method is "route" or "view"
+                ? (shifted && VerbDecorators.Contains(first) ? first.ToUpperInvariant() : "ANY")
+                : method.ToUpperInvariant();
+            RouteText.AddEndpoint(into, seen, cap, methodText, RouteText.RoutePath(shifted ? m.Groups[5].Value : first),
                 fileStem, sourceFile, EndpointOrigin.Handler);
         }
     }
