@@ -105,10 +105,15 @@ internal static class ScalaRoutes
         }
     }
 
+    // Where a `:?` query guard or an `if` guard starts, with or without a slash before it.
+    private static readonly Regex GuardStart = new(@":\?|(?:^|\s)if\b", RegexOptions.Compiled);
+
     // http4s's case head after Root: `/ "lit" / param`, bare `/ "lit"`, or
     // nothing for root arms; a `:?` query guard ends the path.
     private static string PathExpression(string expr)
     {
+        var guard = GuardStart.Match(expr);
+        if (guard.Success) expr = expr[..guard.Index];
         var segs = new List<string>();
         foreach (var part in expr.Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
