@@ -164,6 +164,11 @@ public static class TerminalKeyEncoder
         // CRLF becomes a single CR first, so a Windows line ending does not turn into two Enters;
         // any lone LF then becomes CR as well.
         string normalized = text.Replace("\r\n", "\r").Replace('\n', '\r');
+        if (bracketed)
+        {
+            // ESC is dropped inside a bracketed paste so the text cannot close the paste region early.
+            normalized = normalized.Replace("\u001B", string.Empty);
+        }
         byte[] body = System.Text.Encoding.UTF8.GetBytes(normalized);
 
         if (!bracketed)
