@@ -35,5 +35,11 @@ public class TerminalTests
         emulator.Feed("\u001b[H\u001b[2J"u8);
         Assert.All(Enumerable.Range(0, screen.Rows), r => Assert.Equal(string.Empty, Row(screen, r)));
         Assert.Equal((0, 0), (screen.CursorRow, screen.CursorCol));
+
+        // Growing the window pulls lines back out of the scrollback; the cursor stays on its line.
+        emulator.Feed("a\r\nb\r\nc\r\nd\r\ne\r\nf"u8);
+        screen.Resize(20, 6);
+        emulator.Feed("!"u8);
+        Assert.Contains("f!", Enumerable.Range(0, screen.Rows).Select(r => Row(screen, r)));
     }
 }

@@ -627,6 +627,10 @@ public sealed class TerminalScreen
             // lines; e.g. growing from 24 to 30 rows with 4 scrollback lines pulls 4 and adds 2.
             int pulled = Math.Min(rows - oldRows, _mainTop);
             _mainTop -= pulled;
+            if (!_usingAlt)
+            {
+                CursorRow += pulled;
+            }
             for (int i = 0; i < rows - oldRows - pulled; i++)
             {
                 _main.Add(BlankLine());
