@@ -36,6 +36,10 @@ public class TerminalTests
         Assert.All(Enumerable.Range(0, screen.Rows), r => Assert.Equal(string.Empty, Row(screen, r)));
         Assert.Equal((0, 0), (screen.CursorRow, screen.CursorCol));
 
+        // A title in UTF-8, with a character whose last byte is 0x9C (the 8-bit string terminator).
+        emulator.Feed("\u001b]0;café “x”\u0007"u8);
+        Assert.Equal("café “x”", title);
+
         // Growing the window pulls lines back out of the scrollback; the cursor stays on its line.
         emulator.Feed("a\r\nb\r\nc\r\nd\r\ne\r\nf"u8);
         screen.Resize(20, 6);

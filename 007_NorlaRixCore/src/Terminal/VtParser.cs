@@ -431,9 +431,9 @@ public sealed class VtParser
 
     private void Osc(byte b)
     {
-        // BEL and 0x9C end the string. Other control bytes are skipped, so they never appear in
-        // the dispatched text.
-        if (b == 0x07 || b == 0x9C)
+        // BEL, and 0x9C outside a UTF-8 character, end the string. Other control bytes are
+        // skipped, so they never appear in the dispatched text.
+        if (b == 0x07 || (b == 0x9C && _utf8Pending == 0))
         {
             EndOsc();
         }
@@ -441,20 +441,73 @@ public sealed class VtParser
         {
             // other control bytes are not part of OSC content, ignore
         }
-        else if (_oscLength < MaxOscLength)
+        else if (_utf8Pending > 0 && (b & 0xC0) == 0x80)
         {
-            _osc[_oscLength++] = (char)b;
+            _utf8Rune = (_utf8Rune << 6) | (b & 0x3F);
+            if (--_utf8Pending == 0)
+                AppendOsc(_utf8Rune);
         }
         else
         {
+            if (_utf8Pending > 0)
+            {
+                _utf8Pending = 0;
+                AppendOsc(0xFFFD);
+            }
+
+            if (b < 0x80)
+            {
+                AppendOsc(b);
+            }
+            else if ((b & 0xE0) == 0xC0)
+            {
+                _utf8Pending = 1;
+                _utf8Rune = b & 0x1F;
+            }
+            else if ((b & 0xF0) == 0xE0)
+            {
+                _utf8Pending = 2;
+                _utf8Rune = b & 0x0F;
+            }
+            else if ((b & 0xF8) == 0xF0)
+            {
+                _utf8Pending = 3;
+                _utf8Rune = b & 0x07;
+            }
+            else
+            {
+                AppendOsc(0xFFFD);
+            }
+        }
+    }
+
+    private void AppendOsc(int rune)
+    {
+        if (rune > 0x10FFFF)
+            rune = 0xFFFD;
+        int needed = rune > 0xFFFF ? 2 : 1;
+        if (_oscLength + needed > MaxOscLength)
+        {
             // Text longer than MaxOscLength is not truncated. EndOsc discards the whole string.
             _oscOverflow = true;
+            return;
+        }
+        if (needed == 2)
+        {
+            rune -= 0x10000;
+            _osc[_oscLength++] = (char)(0xD800 + (rune >> 10));
+            _osc[_oscLength++] = (char)(0xDC00 + (rune & 0x3FF));
+        }
+        else
+        {
+            _osc[_oscLength++] = (char)rune;
         }
     }
 
     private void EndOsc()
     {
         _state = State.Ground;
+        _utf8Pending = 0;
         if (_oscOverflow)
         {
             _oscLength = 0;
