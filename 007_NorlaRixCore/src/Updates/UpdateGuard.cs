@@ -80,7 +80,13 @@ public static class UpdateGuard
         // Assigned before parsing so the out parameter is set even when Normalise returns null.
         version = new Version(0, 0);
         var normalised = Normalise(raw);
-        return normalised != null && Version.TryParse(normalised, out version);
+        if (normalised == null || !Version.TryParse(normalised, out version))
+        {
+            return false;
+        }
+        // Missing build/revision components count as zero so "1.2" equals "1.2.0".
+        version = new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+        return true;
     }
 
     /// <summary>
