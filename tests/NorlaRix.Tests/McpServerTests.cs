@@ -111,8 +111,8 @@ public class McpServerTests
     public void TheDemoShopsApiFilesAreLinkedAndItsPrismaClientUsesTheDatabase()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "005_NorlaRixDesktop"))) dir = dir.Parent!;
-        var root = Registered(Path.Combine(dir.FullName, "005_NorlaRixDesktop", "demo", "dallazo-demo-shop"), "Demo shop");
+        while (!Directory.Exists(Path.Combine(dir.FullName, "NorlaRix.Desktop"))) dir = dir.Parent!;
+        var root = Registered(Path.Combine(dir.FullName, "NorlaRix.Desktop", "demo", "dallazo-demo-shop"), "Demo shop");
         var (stdout, _) = Start(Call(1, "find_boundary_users", new { path = root, boundary = "database" })
             + Call(2, "get_file_relationships", new { path = root, file = "apps/api/src/server.js" }));
 
