@@ -19,7 +19,7 @@ namespace NorlaRix.Desktop.Views
     public partial class MainWindow : Window
     {
         private static Control BuildNavItem(NorlaRix.Desktop.ViewModels.SidebarItemViewModel item, INameScope scope) =>
-            (Control)XamlClosure_8.Build_2(null!);
+            (Control)Templates.BuildSidebarEntry(null!);
 
         private static Control BuildBranchChoiceItem(NorlaRix.Desktop.ViewModels.Pages.BranchChoice choice, INameScope scope) =>
             BuildItemHeader();

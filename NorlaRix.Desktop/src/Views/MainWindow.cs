@@ -17,13 +17,13 @@ namespace NorlaRix.Desktop.Views {
     /// </summary>
     public partial class MainWindow : Window {
         
-        private partial class XamlClosure_8 {
+        private partial class Templates {
             
             /// <summary>
             /// Builds one sidebar entry and returns a root Panel that holds both the quick card
             /// popup and the navigation button.
             /// </summary>
-            public static object Build_2(global::System.IServiceProvider serviceProvider) {
+            public static object BuildSidebarEntry(global::System.IServiceProvider serviceProvider) {
                 Panel root = new Panel();
                 NameScope nameScope = new NameScope();
                 // The name scope is attached to the root before any names are registered, so

@@ -188,7 +188,7 @@ namespace NorlaRix.Desktop.Views.Pages
             // The card template builds each card's controls only when the ItemsControl realises an
             // item, not once here. It applies to ProjectCardViewModel items only.
             projectList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ProjectCardViewModel>(
-                (_, _) => (Control)XamlClosure_30.Build_1(serviceProvider));
+                (_, _) => (Control)Templates.BuildProjectCard(serviceProvider));
 
             // No search results
             var noResultsCard = new Border { Padding = new Thickness(30, 30, 30, 30) };

@@ -14,13 +14,13 @@ namespace NorlaRix.Desktop.Views.Pages;
 
 public partial class ProjectsView : UserControl
 {
-    private partial class XamlClosure_30
+    private partial class Templates
     {
         /// <summary>
         /// Builds one project card. All plain Bindings resolve against the card's DataContext, the
         /// project item, so every property path named here must exist on that item.
         /// </summary>
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildProjectCard(IServiceProvider serviceProvider)
         {
             // Padding stays zero so the accent bar in column 0 sits flush against the card's
             // rounded left edge.
@@ -162,8 +162,8 @@ public partial class ProjectsView : UserControl
             // entry.
             var frameworks = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_2(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_3(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildFrameworksPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildFrameworkTag(serviceProvider))
             };
             // The frameworks list sits inside the tags WrapPanel as a single child, so its items
             // wrap by their own panel, not by the outer one.

@@ -8,14 +8,14 @@ namespace NorlaRix.Desktop.Views.Pages
 {
     public partial class ProjectsView : UserControl
     {
-        private partial class XamlClosure_30
+        private partial class Templates
         {
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildFrameworksPanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }
 
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildFrameworkTag(IServiceProvider serviceProvider)
             {
                 var tag = new Border();
                 tag.Classes.Add("tag");

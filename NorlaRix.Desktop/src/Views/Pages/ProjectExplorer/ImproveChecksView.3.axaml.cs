@@ -10,14 +10,14 @@ using Projektanker.Icons.Avalonia;
 using System;
 public partial class ImproveChecksView : UserControl
 {
-    private partial class XamlClosure_23
+    private partial class Templates
     {
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildCategoryItemsPanel(IServiceProvider serviceProvider)
         {
             return new WrapPanel();
         }
 
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildCategoryItem(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("navchip");
@@ -75,7 +75,7 @@ public partial class ImproveChecksView : UserControl
             return button;
         }
 
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildGuidanceStepItem(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             // An empty binding shows the item itself as the line's text.
@@ -89,7 +89,7 @@ public partial class ImproveChecksView : UserControl
             return textBlock;
         }
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildFindingsItemsPanel(IServiceProvider serviceProvider)
         {
             var panel = new ResponsiveWrapPanel();
             // Template priority ranks below a local value, so a value set directly on the panel

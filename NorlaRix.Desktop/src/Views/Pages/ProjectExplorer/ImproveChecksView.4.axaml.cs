@@ -14,7 +14,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 {
     public partial class ImproveChecksView : UserControl
     {
-        private partial class XamlClosure_23
+        private partial class Templates
         {
             /// <summary>
             /// A one-step path on the item, so the target updates when the item raises
@@ -42,7 +42,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
             /// This builds a whole card from code and returns it as a plain object. Every binding
             /// resolves against whatever DataContext the card inherits.
             /// </summary>
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildFindingItem(IServiceProvider serviceProvider)
             {
                 // The card's DataContext is the item, so the command is looked up on the nearest
                 // UserControl's DataContext. The empty binding passes the item
@@ -197,7 +197,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     }
                 };
 
-                // Each evidence group gets a freshly built control from Build_6, which receives
+                // Each evidence group gets a freshly built control from BuildEvidenceGroup, which receives
                 // the same service provider. The template applies only to
                 // AdviceEvidenceGroupViewModel items.
                 var evidenceGroups = new ItemsControl
@@ -205,7 +205,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                     [!ItemsControl.ItemsSourceProperty] = Bound("EvidenceGroups"),
                     [!Visual.IsVisibleProperty] = BoundVisibility("HasEvidenceGroups"),
                     ItemTemplate = new FuncDataTemplate<AdviceEvidenceGroupViewModel>(
-                        (_, _) => (Control)Build_6(serviceProvider))
+                        (_, _) => (Control)BuildEvidenceGroup(serviceProvider))
                 };
 
                 // Both the command and the visibility come from the item. When the item offers no

@@ -10,13 +10,13 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 
 public partial class ImproveChecksView : UserControl
 {
-    private partial class XamlClosure_23
+    private partial class Templates
     {
         /// <summary>
         /// Builds one suggested-check entry. The bound item must expose IconKind, Title and
         /// Description, which are matched by name at run time.
         /// </summary>
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildSkipItem(IServiceProvider serviceProvider)
         {
             var root = new StackPanel
             {
@@ -77,7 +77,7 @@ public partial class ImproveChecksView : UserControl
         /// <summary>
         /// Builds one set-aside entry: its description plus a button that restores it.
         /// </summary>
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildDismissalItem(IServiceProvider serviceProvider)
         {
             var root = new StackPanel
             {

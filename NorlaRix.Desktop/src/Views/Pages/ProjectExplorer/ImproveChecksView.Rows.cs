@@ -8,19 +8,19 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer;
 /// <summary>The Checks page's item panels and rows, each handed to the part that builds it.</summary>
 public partial class ImproveChecksView
 {
-    private static Panel CreateCategoryItemsPanel() => (Panel)XamlClosure_23.Build_1(null!);
+    private static Panel CreateCategoryItemsPanel() => (Panel)Templates.BuildCategoryItemsPanel(null!);
 
-    private static Control CreateCategoryItem(AdviceCategoryViewModel category) => (Control)XamlClosure_23.Build_2(null!);
+    private static Control CreateCategoryItem(AdviceCategoryViewModel category) => (Control)Templates.BuildCategoryItem(null!);
 
-    private static Control CreateGuidanceStepItem(string step) => (Control)XamlClosure_23.Build_3(null!);
+    private static Control CreateGuidanceStepItem(string step) => (Control)Templates.BuildGuidanceStepItem(null!);
 
-    private static Panel CreateFindingsItemsPanel() => (Panel)XamlClosure_23.Build_4(null!);
+    private static Panel CreateFindingsItemsPanel() => (Panel)Templates.BuildFindingsItemsPanel(null!);
 
-    private static Control CreateFindingItem(AdviceFindingViewModel finding) => (Control)XamlClosure_23.Build_5(null!);
+    private static Control CreateFindingItem(AdviceFindingViewModel finding) => (Control)Templates.BuildFindingItem(null!);
 
-    private static Control CreateSkipItem(AdviceSkipViewModel skip) => (Control)XamlClosure_23.Build_8(null!);
+    private static Control CreateSkipItem(AdviceSkipViewModel skip) => (Control)Templates.BuildSkipItem(null!);
 
-    private static Control CreateDismissalItem(AdviceDismissalViewModel dismissal) => (Control)XamlClosure_23.Build_9(null!);
+    private static Control CreateDismissalItem(AdviceDismissalViewModel dismissal) => (Control)Templates.BuildDismissalItem(null!);
 
     /// <summary>Something no check looks at: its title, and why.</summary>
     private static Control CreateBlindSpotItem(AdviceBlindSpot blindSpot) => new StackPanel
@@ -34,9 +34,9 @@ public partial class ImproveChecksView
         },
     };
 
-    private partial class XamlClosure_23
+    private partial class Templates
     {
         /// <summary>One evidence group of a finding card.</summary>
-        public static object Build_6(System.IServiceProvider serviceProvider) => BuildAdviceDetails();
+        public static object BuildEvidenceGroup(System.IServiceProvider serviceProvider) => BuildAdviceDetails();
     }
 }

@@ -13,17 +13,17 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 {
     public partial class PivotsTab : UserControl
     {
-        private static Control BuildPivotRow() => (Control)XamlClosure_25.Build_1(null!);
+        private static Control BuildPivotRow() => (Control)Templates.BuildListRow(null!);
 
-        private static Control BuildFilePivotRow() => (Control)XamlClosure_25.Build_1(null!);
+        private static Control BuildFilePivotRow() => (Control)Templates.BuildListRow(null!);
 
-        private partial class XamlClosure_25
+        private partial class Templates
         {
             /// <summary>
             /// Builds one list row. Relative binding paths resolve against the row's DataContext,
             /// the pivot item, so every item must expose these property names.
             /// </summary>
-            public static object Build_1(IServiceProvider prov)
+            public static object BuildListRow(IServiceProvider prov)
             {
                 // The star column takes whatever width the index and counters leave, since those
                 // two columns stay at their natural size.

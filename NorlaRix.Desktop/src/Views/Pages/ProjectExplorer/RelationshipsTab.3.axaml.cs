@@ -11,9 +11,9 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
 {
     public partial class RelationshipsTab : UserControl
     {
-        private partial class XamlClosure_26
+        private partial class FactTemplates
         {
-            public static object Build_12(IServiceProvider serviceProvider)
+            public static object BuildFactGroup(IServiceProvider serviceProvider)
             {
                 var root = new StackPanel();
                 root.Spacing = 8.0;
@@ -90,7 +90,7 @@ namespace NorlaRix.Desktop.Views.Pages.ProjectExplorer
                 // Only FactRowViewModel items match this template. The lambda ignores its
                 // arguments, so each row's data reaches the built control through its DataContext.
                 itemsControl.ItemTemplate = new FuncDataTemplate<FactRowViewModel>(
-                    (row, nameScope) => (Control)Build_13(serviceProvider));
+                    (row, nameScope) => (Control)BuildFactRow(serviceProvider));
 
                 return root;
             }

@@ -19,7 +19,7 @@ public partial class RelationshipsTab
         InfoRows.ItemTemplate = new FuncDataTemplate<InfoRowViewModel>((_, _) => BuildRelationshipRow());
         Composition.ItemTemplate = LinkRowTemplate;
         Callers.ItemTemplate = Callees.ItemTemplate = new FuncDataTemplate<CallSiteRowViewModel>((_, _) => (Control)RowTemplates.BuildRelationRow(null!));
-        FactGroups.ItemTemplate = new FuncDataTemplate<FactGroupViewModel>((_, _) => (Control)XamlClosure_26.Build_12(null!));
+        FactGroups.ItemTemplate = new FuncDataTemplate<FactGroupViewModel>((_, _) => (Control)FactTemplates.BuildFactGroup(null!));
     }
 
     /// <summary>A click on a box shows it in the node panel.</summary>
@@ -36,10 +36,10 @@ public partial class RelationshipsTab
 
     private void OnResetView(object? sender, RoutedEventArgs e) => Canvas.ResetView();
 
-    private partial class XamlClosure_26
+    private partial class FactTemplates
     {
         /// <summary>One fact line, drawn by the page's fact row template.</summary>
-        public static object Build_13(System.IServiceProvider serviceProvider) =>
+        public static object BuildFactRow(System.IServiceProvider serviceProvider) =>
             new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding() };
     }
 }
