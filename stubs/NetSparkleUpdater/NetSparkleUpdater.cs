@@ -141,7 +141,7 @@ namespace NetSparkleUpdater.Enums
         /// <summary>Nothing is checked.</summary>
         Unsafe = 0,
         /// <summary>Every download must carry a valid signature; the feed itself is read unsigned.</summary>
-        VerifyDownloads = 4,
+        OnlyVerifySoftwareDownloads = 4,
     }
 }
 

@@ -193,7 +193,7 @@ internal sealed class NetSparkleUpdateService : IUpdateService
     private SparkleUpdater Build()
     {
         return new SparkleUpdater(DallazoUrls.UpdateFeed(OperatingSystemName(), ArchitectureName()), new Ed25519Checker(
-            (SecurityMode)4,
+            SecurityMode.OnlyVerifySoftwareDownloads,
             PublicKeyBase64,
             "NetSparkle_Ed25519.pub"))
         {
