@@ -21,10 +21,10 @@ public static class AppPaths {
 
     public static string DemoRoot { get; } = Path.Combine(DataRoot, "demo");
 
-    /// <summary>Where review-worktree checkouts are materialized (doc/review-context.md (RC-7)).</summary>
+    /// <summary>Where review-worktree checkouts are materialized.</summary>
     public static string WorktreeRoot { get; } = Path.Combine(DataRoot, "worktrees");
 
-    /// <summary>Base-side index cache for diff-aware indexing for diff semantics (doc/review-context.md (RC-10)).</summary>
+    /// <summary>Base-side index cache for diff-aware indexing for diff semantics.</summary>
     public static string DiffIndexRoot { get; } = Path.Combine(IndexRoot, "diff");
 
     /// <summary>Live GUI sessions: this app registers itself here while running so the --git
@@ -38,7 +38,7 @@ public static class AppPaths {
     public static string IndexFileForRepository(string repositoryPath) =>
         Path.Combine(IndexRoot, RepoHash(repositoryPath) + ".db");
 
-    /// <summary>A per-repository + per-tip-commit index file name (UI-26).</summary>
+    /// <summary>A per-repository + per-tip-commit index file name.</summary>
     public static string BranchIndexFileFor(string repositoryPath, string tipHash) {
         // The tip hash is cut to 12 lowercase characters; a shorter hash is kept whole, and an
         // empty one gives a name ending in "-.db".

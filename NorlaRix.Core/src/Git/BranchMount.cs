@@ -6,7 +6,7 @@ namespace NorlaRix.Core.Git;
 /// </summary>
 public sealed record BranchMount(string SourcePath, string? Branch, string? Tip, BranchMountOutcome Outcome)
 {
-    /// <summary>True when the files on disk ARE this branch — materialised, read-only, resettable (FR-008).</summary>
+    /// <summary>True when the files on disk ARE this branch — materialised, read-only, resettable.</summary>
     public bool IsMounted => Outcome == BranchMountOutcome.Mounted;
 
     /// <summary>
@@ -23,7 +23,7 @@ public sealed record BranchMount(string SourcePath, string? Branch, string? Tip,
 
     /// <summary>
     /// The branch the memory context declares — what the files on disk actually are. Null when
-    /// the source is the branch the agent checked out (FR-022), when the asked-for branch fell
+    /// the source is the branch the agent checked out, when the asked-for branch fell
     /// back to something else, or there's no branch at all.
     ///
     /// This is the thing the Branch trailer has to declare. Declaring the asked-for branch when the
@@ -33,7 +33,7 @@ public sealed record BranchMount(string SourcePath, string? Branch, string? Tip,
     public string? ShownBranch => FellBack ? null : Branch;
 
     /// <summary>
-    /// FR-022: no isolated tree — the source root is the whole answer, and there is nothing to
+    /// No isolated tree — the source root is the whole answer, and there is nothing to
     /// clean up or keep fresh, because the agent's own checkout is already that source.
     /// </summary>
     public static BranchMount FollowingCheckout(string repositoryPath) =>

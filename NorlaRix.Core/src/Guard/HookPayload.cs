@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace NorlaRix.Core.Guard;
 
-/// <summary>The fields a PreToolUse hook for a search-like call needs (FR-017).</summary>
+/// <summary>The fields a PreToolUse hook for a search-like call needs.</summary>
 public sealed record HookPayload(
     string SessionId,
     string ToolName,
@@ -11,11 +11,11 @@ public sealed record HookPayload(
     string? PermissionMode,
     string? AgentId)
 {
-    /// <summary>FR-021: the agent is planning; the forcing gate disables itself.</summary>
+    /// <summary>The agent is planning; the forcing gate disables itself.</summary>
     public bool IsPlanMode => string.Equals(PermissionMode, "plan", StringComparison.Ordinal);
 
     /// <summary>
-    /// FR-006: any event a parent's own action caused, whether a subagent ran it or a command it
+    /// Any event a parent's own action caused, whether a subagent ran it or a command it
     /// ran did. Checked first, always.
     /// </summary>
     public bool IsSubagent => !string.IsNullOrEmpty(AgentId);

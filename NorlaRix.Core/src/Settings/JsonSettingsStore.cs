@@ -78,7 +78,7 @@ public sealed record AppSettings
     public double TerminalDrawerHeight { get; init; } = 260;
 
     /// <summary>
-    /// Multi-Project Explorer (Phase 6): the newest upstream release whose
+    /// Multi-Project Explorer: the newest upstream release whose
     /// user offer was dismissed. The offer appears once, on the first
     /// session where an upgrade is available, and never again until a
     /// NEWER tag is offered — so real use in a build that never upgrades
@@ -87,7 +87,7 @@ public sealed record AppSettings
     public string? HighestOfferedVersion { get; init; }
 
     /// <summary>
-    /// Multi-Project Explorer (Phase 6): when projects are ADDED, locally
+    /// Multi-Project Explorer: when projects are ADDED, locally
     /// or by an upgrade's new manifest entries. The offer to index them
     /// appears only when RecentlyAdded holds at least
     /// <c>MultiProjectOffer.ThresholdCount</c> dates inside a week
@@ -98,7 +98,7 @@ public sealed record AppSettings
     public IReadOnlyList<DateTimeOffset> RecentProjectAdds { get; init; } = Array.Empty<DateTimeOffset>();
 
     /// <summary>
-    /// Multi-Project Explorer (Phase 6): when the add-offer toast was last
+    /// Multi-Project Explorer: when the add-offer toast was last
     /// shown — the re-ask backoff that makes a dismissal mean more than
     /// "not this moment". Null = it has never been shown.
     /// </summary>
