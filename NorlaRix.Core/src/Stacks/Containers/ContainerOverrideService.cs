@@ -31,9 +31,8 @@ public sealed class ContainerOverrideService
                 // (a) publish the baseline — so the UI samples the canonical Level map — and (b)
                 // apply overrides on top of it (the sweep itself runs against the raw detected set,
                 // so a member an inferred fold absorbs still counts as detected). An inferred fold
-                // is then a normal pin the user can see
-                // (demote) and reset; manual merge/separate intent still wins (read first in the
-                // reconciler).
+                // is then a normal pin the user can see (demote) and reset; manual merge/separate
+                // intent still wins (read first in the reconciler).
                 var (effective, inferred) = WithInferredFolds(detected, index, stored.Separated);
                 // With nothing stored there is nothing to reconcile, so the store is not written.
                 if (stored.IsEmpty)
