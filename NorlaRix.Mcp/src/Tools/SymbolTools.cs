@@ -111,8 +111,8 @@ public sealed class SymbolTools
         if (!string.IsNullOrWhiteSpace(file))
         {
             // A file the index doesn't hold is read only from inside the repository.
-            var root = System.IO.Path.GetFullPath(ToolArgs.ReqPath(args));
-            var inside = System.IO.Path.GetFullPath(file, root);
+            var root = Path.GetFullPath(ToolArgs.ReqPath(args));
+            var inside = Path.GetFullPath(file, root);
             var resolved = SourceAccess.ResolveFilePath(store, file) ?? (PathPolicy.Contains(root, inside) ? inside : null);
             if (resolved is null) return ToolError.NotFound("No file matching '" + file + "' in the repository.");
             var sl = args?["start_line"]?.GetValue<int>() ?? 1;
