@@ -89,14 +89,17 @@ public class SemanticTests
             var named = await identity.RefreshAsync(root, stack);
             Assert.True(named.Changed, named.Failure + " " + named.Detail);
             Assert.Contains("User", named.Identity!.Name);
+            Assert.False((await identity.RefreshAsync(root, stack)).Changed);   // fresh: nothing ran
 
             var features = await services.GetRequiredService<AppFeaturesService>().RefreshAsync(root, stack);
             Assert.True(features.Changed, features.Failure + " " + features.Detail);
             var seeds = FeatureSeedTable.From(stack, DomainVocabularyReader.From(stack, null), null).Select(s => s.Id).ToHashSet();
             Assert.All(features.Features!.Definitions.SelectMany(d => d.SeedIds), id => Assert.Contains(id, seeds));
+            Assert.False((await services.GetRequiredService<AppFeaturesService>().RefreshAsync(root, stack)).Changed);
 
             var guidance = await services.GetRequiredService<AppGuidanceService>().RefreshAsync(root, Findings, named.Identity.Name, "other");
             Assert.True(guidance.Changed, guidance.Failure + " " + guidance.Detail);
+            Assert.False((await services.GetRequiredService<AppGuidanceService>().RefreshAsync(root, Findings, named.Identity.Name, "other")).Changed);
         }
 
         using var reloaded = TestHost.Services();

@@ -61,10 +61,10 @@ public sealed class AppFeaturesService
         var vocabulary = DomainVocabularyReader.From(stack, roles);
         var plan = FeaturesPlan.Evaluate(catalogue.Features, vocabulary, FeatureEngine.Version);
 
-        // When the plan says no compute is needed, the stored features come back unchanged with
+        // When the plan says no compute is needed, no features come back (nothing changed), with
         // zero cost and duration, and nothing is sent to the provider.
         if (!plan.CanCompute)
-            return new FeaturesOutcome(plan, catalogue.Features, SemanticFailure.None, null,
+            return new FeaturesOutcome(plan, null, SemanticFailure.None, null,
                 null, false, TimeSpan.Zero);
 
         var seeds = FeatureSeedTable.From(stack, vocabulary, roles);

@@ -41,7 +41,7 @@ public sealed class AppGuidanceService
         // A missing report or one without findings sends no request, even when the plan allows
         // one.
         if (!plan.CanCompute || report is null || report.Findings.Count == 0)
-            return new GuidanceOutcome(plan, catalogue.Guidance, SemanticFailure.None, null, null, false, TimeSpan.Zero);
+            return new GuidanceOutcome(plan, null, SemanticFailure.None, null, null, false, TimeSpan.Zero);
 
         SemanticResponse response = await _provider.AskAsync(Request(report, appName, archetype, model), ct);
         if (!response.Ok)

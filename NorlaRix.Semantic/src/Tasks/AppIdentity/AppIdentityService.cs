@@ -51,7 +51,7 @@ public sealed class AppIdentityService
         // false.
         IdentityPlan plan = AppIdentityPlan.Evaluate(catalogue.App, vocabulary, SemanticEngine.Version);
         if (!plan.CanCompute)
-            return new IdentityOutcome(plan, catalogue.App, SemanticFailure.None, null, null, false, TimeSpan.Zero);
+            return new IdentityOutcome(plan, null, SemanticFailure.None, null, null, false, TimeSpan.Zero);
 
         SemanticResponse response = await _provider.AskAsync(Request(vocabulary, catalogue.App, model), ct);
         if (!response.Ok)
