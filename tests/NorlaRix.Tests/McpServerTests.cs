@@ -65,12 +65,13 @@ public class McpServerTests
             + Call(10, "detect_stack", new { path = root })
             + Call(11, "no_such_tool", new { })
             + Call(12, "search_symbols", new { path = stranger, query = "A" })
-            + Call(13, "get_source", new { path = root, symbol = "NoSuchThing" });
+            + Call(13, "get_source", new { path = root, symbol = "NoSuchThing" })
+            + Call(14, "get_file_tree", new { path = root, depth = 1 });
         var (stdout, exit) = Start(input);
         Assert.Equal(0, exit);
 
         var replies = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToDictionary(r => (int)r["id"]!);
-        Assert.Equal(13, replies.Count);   // the notification got none
+        Assert.Equal(14, replies.Count);   // the notification got none
         Assert.Equal("norlarix", (string?)replies[1]["result"]!["serverInfo"]!["name"]);
         Assert.Equal(28, replies[2]["result"]!["tools"]!.AsArray().Count);
 
@@ -85,6 +86,7 @@ public class McpServerTests
         Assert.True(IsError(12));
         Assert.Contains("not registered", Text(12));
         Assert.True(IsError(13), Text(13));   // a not-found reply with no list of what is available
+        Assert.Contains("\"truncated\":true", Text(14));   // the two folders' files lie below the depth
     }
 
     [Fact]
