@@ -115,6 +115,18 @@ public class StackDetectionTests
     }
 
     [Fact]
+    public void AnHttp4sClientIsNoApiServer()
+    {
+        var (r, _, _) = Detect(new()
+        {
+            ["build.sbt"] = "libraryDependencies += \"org.http4s\" %% \"http4s-ember-client\" % \"0.23.27\"\n",
+            ["src/main/scala/Main.scala"] = "object Main { def main(a: Array[String]): Unit = () }\n",
+        });
+        Assert.Contains("http4s", r.Frameworks);
+        Assert.Equal(ProjectSurface.ApiClient, r.Surfaces);
+    }
+
+    [Fact]
     public void AnEmptyFolderGivesAnEmptyReport()
     {
         var (r, overlay, root) = Detect(new());

@@ -10,11 +10,12 @@ internal sealed class Http4sModule : IScalaModule
 {
     /// <summary>
     /// The same stack splits across surfaces: server artefacts mark ApiServer, client artefacts
-    /// ApiClient, and the JWT add-on Auth.
+    /// ApiClient, and the JWT add-on Auth. The group name, which every artefact carries, names
+    /// the framework alone.
     /// </summary>
     private static readonly DepSignal[] Signals =
     [
-        new("org.http4s", ProjectSurface.ApiServer, "http4s"),
+        new("org.http4s", ProjectSurface.None, "http4s"),
         new("http4s-dsl", ProjectSurface.ApiServer, "http4s"),
         new("http4s-core", ProjectSurface.ApiServer, "http4s"),
         new("http4s-server", ProjectSurface.ApiServer, "http4s"),
