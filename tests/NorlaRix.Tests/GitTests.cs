@@ -98,6 +98,13 @@ public class GitTests
         Assert.Equal("Price.cs", conflict.FilePath);
         Assert.Contains("<<<<<<<", conflict.Hunk);
         Assert.False(Git.AnalyzeMerge(repo, "main", "main")!.HasConflicts);
+
+        // A file renamed as it is: its functions are not new, and the change names the old path.
+        Run(repo, "mv", "Cart.cs", "Basket.cs");
+        Run(repo, "commit", "-q", "-m", "rename");
+        var renamed = await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, last, Run(repo, "rev-parse", "HEAD"));
+        var moved = Assert.Single(renamed.Changes, c => c.Kind != ChangeKind.ConnectionAdded && c.Kind != ChangeKind.ConnectionRemoved);
+        Assert.Equal((ChangeKind.FileModified, "Cart.cs → Basket.cs"), (moved.Kind, moved.Detail));
     }
 
     [Fact]

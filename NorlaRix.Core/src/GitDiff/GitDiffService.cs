@@ -59,8 +59,9 @@ public sealed class GitDiffService : IGitDiffService
             // built by the one ahead of it.
             if (_cache.TryGetValue(key, out cached)) return cached;
             var built = await BuildAsync(repositoryPath, fromHash, toHash, analyzeMerge, progress, cancellationToken).ConfigureAwait(false);
-            // A build that throws is never stored, so the next call builds it again.
-            _cache[key] = built;
+            // A build that throws or comes back empty (a commit could not be checked out) is
+            // never stored, so the next call builds it again.
+            if (!built.IsEmpty) _cache[key] = built;
             return built;
         }
         finally { _buildLock.Release(); }
@@ -113,7 +114,9 @@ public sealed class GitDiffService : IGitDiffService
         // empty is therefore indexed again on every build.
         if (store.GetStats().Files > 0) return store;
 
-        var worktree = await _git.AddWorktreeAsync(repo, hash, ct).ConfigureAwait(false);
+        GitWorktree? worktree;
+        try { worktree = await _git.AddWorktreeAsync(repo, hash, ct).ConfigureAwait(false); }
+        catch { store.Dispose(); throw; }
         // Without a worktree the store is closed here and null returned, and the caller then
         // reports an empty diff.
         if (worktree is null)
@@ -123,9 +126,11 @@ public sealed class GitDiffService : IGitDiffService
         }
         try
         {
-            // The worktree is removed even when indexing throws or is cancelled.
+            // The worktree is removed even when indexing throws or is cancelled; the store is
+            // closed then too, as the caller only closes a store it is given.
             await Task.Run(() => _index.IndexRepository(worktree.Path, store, null, ct), ct).ConfigureAwait(false);
         }
+        catch { store.Dispose(); throw; }
         finally { _git.RemoveWorktree(repo, worktree); }
         return store;
     }
@@ -150,6 +155,9 @@ public sealed class GitDiffService : IGitDiffService
         // reported.
         var contentFiles = files.Where(c => c.Kind is GitFileChangeKind.Modified or GitFileChangeKind.Renamed)
             .Select(c => Rel(c.Path)).ToHashSet(RelCmp);
+        // A renamed file's earlier side is read under its old path.
+        var oldPaths = files.Where(c => c.Kind == GitFileChangeKind.Renamed && c.OldPath != null)
+            .ToDictionary(c => Rel(c.Path), c => Rel(c.OldPath!), RelCmp);
 
         var changes = new List<CodeChange>();
         var involved = new Dictionary<string, ChangeStatus>(RelCmp);
@@ -179,7 +187,8 @@ public sealed class GitDiffService : IGitDiffService
 
         foreach (var rel in contentFiles.OrderBy(x => x, RelCmp))
         {
-            var before = CallablesByFullName(symbolsBefore.GetValueOrDefault(rel));
+            var old = oldPaths.GetValueOrDefault(rel, rel);
+            var before = CallablesByFullName(symbolsBefore.GetValueOrDefault(old));
             var after = CallablesByFullName(symbolsAfter.GetValueOrDefault(rel));
             var anySymbolChange = false;
 
@@ -198,12 +207,12 @@ public sealed class GitDiffService : IGitDiffService
                 {
                     anySymbolChange = true;
                     Mark(involved, rel, ChangeStatus.Modified);
-                    changes.Add(FunctionChange(ChangeKind.FunctionDeleted, ChangeStatus.Removed, rel, syms, Bodies(ReadSide(from, rel), syms), string.Empty));
+                    changes.Add(FunctionChange(ChangeKind.FunctionDeleted, ChangeStatus.Removed, rel, syms, Bodies(ReadSide(from, old), syms), string.Empty));
                 }
             foreach (var (fullName, after1) in after.OrderBy(k => k.Key, StringComparer.Ordinal))
                 if (before.TryGetValue(fullName, out var before1))
                 {
-                    var b = Bodies(ReadSide(from, rel), before1);
+                    var b = Bodies(ReadSide(from, old), before1);
                     var a = Bodies(ReadSide(to, rel), after1);
                     if (NormalizeBody(b) == NormalizeBody(a)) continue;   // formatting-only: real diff tools hide these
                     anySymbolChange = true;
@@ -217,8 +226,8 @@ public sealed class GitDiffService : IGitDiffService
                 // symbol): still worth a node change so it isn't reported as zero-touch.
                 Mark(involved, rel, ChangeStatus.Modified);
                 changes.Add(new CodeChange { Kind = ChangeKind.FileModified, Status = ChangeStatus.Modified,
-                    Title = Path.GetFileName(rel), Detail = rel, RelativePath = rel, NodeId = rel,
-                    BeforeCode = WholeFile(ReadSide(from, rel)), AfterCode = WholeFile(ReadSide(to, rel)) });
+                    Title = Path.GetFileName(rel), Detail = old == rel ? rel : $"{old} → {rel}", RelativePath = rel, NodeId = rel,
+                    BeforeCode = WholeFile(ReadSide(from, old)), AfterCode = WholeFile(ReadSide(to, rel)) });
             }
         }
 
