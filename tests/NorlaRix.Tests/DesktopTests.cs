@@ -515,7 +515,11 @@ public class DesktopTests
             Assert.False(checks.HasGuidance);
 
             // Dead code: the private method nothing calls, with high confidence and its file.
+            improve.SelectedSubTab = 1;   // the view is up before its report arrives
+            Dispatcher.UIThread.RunJobs();
             await improve.SelectSubTabCommand.ExecuteAsync("1");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Same(improve.DeadCode.DeadCodeRows[0], improve.DeadCode.SelectedDeadCodeRow);   // the first is shown at once
             var legacy = improve.DeadCode.DeadCodeRows.Single(r => r.Name == "LegacyDiscount");
             Assert.Equal("HIGH", legacy.Severity);
             improve.DeadCode.SelectedDeadCodeRow = legacy;

@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Threading;
 using Projektanker.Icons.Avalonia;
 using NorlaRix.Desktop.ViewModels;
 using NorlaRix.Desktop.ViewModels.Pages;
@@ -79,6 +80,7 @@ public partial class DeadCodeTab : UserControl
                     },
                     new ListBox
                     {
+                        Name = "FilesList",
                         [Grid.RowProperty] = 1,
                         [!ListBox.ItemsSourceProperty] = Bound("DeadCodeRows"),
                         [!ListBox.SelectedItemProperty] = Bound("SelectedDeadCodeRow"),
@@ -524,6 +526,7 @@ public partial class DeadCodeTab : UserControl
 
         var scope = new NameScope();
         scope.Register("DeadDetailScroll", DeadDetailScroll);
+        scope.Register("FilesList", ((Grid)listPane.Child!).Children[1]);
         NameScope.SetNameScope(this, scope);
         scope.Complete();
     }
@@ -562,11 +565,12 @@ public partial class DeadCodeTab : UserControl
     {
         var list = this.FindControl<ListBox>("FilesList");
         if (list == null) return;
-        // When files arrived and nothing is selected, select the first one and return early.
-        // Otherwise the current detail view is scrolled back to the top.
+        // When files arrived and nothing is selected, select the first one and return early; it is
+        // posted, as the list takes the new rows only after this event. Otherwise the current
+        // detail view is scrolled back to the top.
         if (_deadCode?.Files.Count > 0 && list.SelectedIndex < 0)
         {
-            list.SelectedIndex = 0;
+            Dispatcher.UIThread.Post(() => list.SelectedIndex = 0);
             return;
         }
 
