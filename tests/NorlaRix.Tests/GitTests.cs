@@ -102,7 +102,12 @@ public class GitTests
         // A file renamed as it is: its functions are not new, and the change names the old path.
         Run(repo, "mv", "Cart.cs", "Basket.cs");
         Run(repo, "commit", "-q", "-m", "rename");
-        var renamed = await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, last, Run(repo, "rev-parse", "HEAD"));
+        var head = Run(repo, "rev-parse", "HEAD");
+        // A commit that can't be checked out once (a file stands in the way) gives an empty diff, but not for good.
+        File.WriteAllText(GitService.WorktreeRootFor(repo, head), "");
+        Assert.True((await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, last, head)).IsEmpty);
+        File.Delete(GitService.WorktreeRootFor(repo, head));
+        var renamed = await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, last, head);
         var moved = Assert.Single(renamed.Changes, c => c.Kind != ChangeKind.ConnectionAdded && c.Kind != ChangeKind.ConnectionRemoved);
         Assert.Equal((ChangeKind.FileModified, "Cart.cs → Basket.cs"), (moved.Kind, moved.Detail));
     }
