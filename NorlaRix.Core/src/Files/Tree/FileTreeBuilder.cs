@@ -122,8 +122,8 @@ internal static class FileTreeBuilder
         if (depth <= 0)
         {
             // Each cut folder counts itself plus every folder beneath it. Example: one cut folder
-            // holding two subfolders adds 3. Files holding no folder beside them count their own
-            // folder once, so a folder left with its files cut never reads as complete.
+            // holding two subfolders adds 3. A folder whose cut children are files alone counts
+            // itself once, so it never reads as complete with its files left out.
             int folders = nodes.Where(n => n.IsDirectory).Sum(n => CountFolders(n) + 1);
             dropped += folders == 0 && nodes.Count > 0 ? 1 : folders;
             return [];
