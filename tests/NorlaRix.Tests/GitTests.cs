@@ -110,6 +110,13 @@ public class GitTests
         var renamed = await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, last, head);
         var moved = Assert.Single(renamed.Changes, c => c.Kind != ChangeKind.ConnectionAdded && c.Kind != ChangeKind.ConnectionRemoved);
         Assert.Equal((ChangeKind.FileModified, "Cart.cs → Basket.cs"), (moved.Kind, moved.Detail));
+
+        // Two files renamed to paths that differ only in case still compare.
+        Directory.CreateDirectory(Path.Combine(repo, "Lib"));
+        Run(repo, "mv", "Basket.cs", "Lib/Shop.cs");
+        Run(repo, "mv", "Price.cs", "Lib/shop.cs");
+        Run(repo, "commit", "-q", "-m", "case twins");
+        Assert.NotEmpty((await Services.GetRequiredService<IGitDiffService>().DiffCommitsAsync(repo, head, Run(repo, "rev-parse", "HEAD"))).Changes);
     }
 
     [Fact]

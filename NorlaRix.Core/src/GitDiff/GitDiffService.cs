@@ -155,9 +155,10 @@ public sealed class GitDiffService : IGitDiffService
         // reported.
         var contentFiles = files.Where(c => c.Kind is GitFileChangeKind.Modified or GitFileChangeKind.Renamed)
             .Select(c => Rel(c.Path)).ToHashSet(RelCmp);
-        // A renamed file's earlier side is read under its old path.
+        // A renamed file's earlier side is read under its old path. Paths that differ only in case
+        // are one file here, as in contentFiles, so the first rename of them is kept.
         var oldPaths = files.Where(c => c.Kind == GitFileChangeKind.Renamed && c.OldPath != null)
-            .ToDictionary(c => Rel(c.Path), c => Rel(c.OldPath!), RelCmp);
+            .DistinctBy(c => Rel(c.Path), RelCmp).ToDictionary(c => Rel(c.Path), c => Rel(c.OldPath!), RelCmp);
 
         var changes = new List<CodeChange>();
         var involved = new Dictionary<string, ChangeStatus>(RelCmp);
